@@ -1,0 +1,3 @@
+namespace TaldeZa;
+
+public enum ClassResolution { Loaded, Deferred, NotFound }
