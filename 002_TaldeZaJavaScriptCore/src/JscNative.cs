@@ -3,10 +3,24 @@ using System.Runtime.InteropServices;
 
 namespace TaldeZa.JavaScriptCore;
 
-// Direct P/Invoke over the public C API of JavaScriptCore.framework.
+// Direct P/Invoke over the public C API of JavaScriptCore.framework (or its GTK port on Linux).
 internal static class JscNative
 {
     private const string Lib = "/System/Library/Frameworks/JavaScriptCore.framework/JavaScriptCore";
+
+    /// <summary>
+    /// Where the framework folder does not exist (Linux), Lib resolves to the GTK port's library,
+    /// which exports the same C API.
+    /// </summary>
+    private const string LinuxLib = "libjavascriptcoregtk-4.1.so.0";
+
+    static JscNative()
+    {
+        NativeLibrary.SetDllImportResolver(typeof(JscNative).Assembly, (name, assembly, path) =>
+            name == Lib && !Directory.Exists(Path.GetDirectoryName(Lib))
+                ? NativeLibrary.Load(LinuxLib, assembly, path)
+                : IntPtr.Zero);
+    }
 
     /// <summary>
     /// These must match the engine's JSType numbering, because FromJs switches on them.

@@ -119,8 +119,8 @@ public class Script
 
         var joined = _joined; // snapshot (atomic ref read): concurrent bind swaps in a new list
 
-        // The script's own API surface, then each joined class's. A function receives
-        // the handler name as its first argument.
+        // The script's own API surface, then each joined class's. The invoker consumes
+        // the handler name, so a function receives only the args.
         if (HasExport(_ownHandlers, _module, funcName))
         {
             call = BuildCall(funcName, args);
@@ -141,7 +141,7 @@ public class Script
     /// <summary>
     /// Class-MODULE hook: invokes a capability-class method, but only on the module
     /// that joined the given class. Returns true if that binding exists and exports the
-    /// method (invoked; receives the method name as its first argument); false if the
+    /// method (invoked; receives only the args); false if the
     /// script didn't join the class or the class has no such method.
     /// </summary>
     public bool TryInvokeClass(string className, string funcName, params object?[] args)

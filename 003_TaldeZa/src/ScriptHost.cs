@@ -396,7 +396,9 @@ public abstract class ScriptHost : IDisposable
                                   string? selfName, string group = "",
                                   object? self = null, bool created = false, bool initialize = true) {
         // The script-scope globals point at this script during top-level evaluation. The finally
-        // block resets them to null, even when evaluation throws.
+        // block restores the previous values, even when evaluation throws.
+        var prevName = Js.GetGlobal("__currentScript");
+        var prevKey = Js.GetGlobal("__currentScriptKey");
         try {
             Js.SetGlobal("__currentScript", selfName ?? scriptName);
             Js.SetGlobal("__currentScriptKey", scriptName);
@@ -424,8 +426,8 @@ public abstract class ScriptHost : IDisposable
             }
             return script;
         } finally {
-            Js.SetGlobal("__currentScript", null);
-            Js.SetGlobal("__currentScriptKey", null);
+            Js.SetGlobal("__currentScript", prevName);
+            Js.SetGlobal("__currentScriptKey", prevKey);
             Dispatcher.Flush();
         }
     }
@@ -590,6 +592,8 @@ public abstract class ScriptHost : IDisposable
 
     /// <summary>Import a class module by specifier as an ES module, without registering it under any script key.</summary>
     protected JsObject ImportClassModule(string className, string specifier) {
+        var prevName = Js.GetGlobal("__currentScript");
+        var prevKey = Js.GetGlobal("__currentScriptKey");
         try {
             Js.SetGlobal("__currentScript", className);
             // Class top-level code runs under a "class:" key rather than any joiner's key. Nothing
@@ -597,14 +601,16 @@ public abstract class ScriptHost : IDisposable
             Js.SetGlobal("__currentScriptKey", $"class:{className}");
             return ModuleEngine.ImportModule(specifier, "__classloader_" + specifier);
         } finally {
-            Js.SetGlobal("__currentScript", null);
-            Js.SetGlobal("__currentScriptKey", null);
+            Js.SetGlobal("__currentScript", prevName);
+            Js.SetGlobal("__currentScriptKey", prevKey);
             Dispatcher.Flush();
         }
     }
 
     /// <summary>Evaluate a class's IIFE-format bundle with the same wrapper as <see cref="LoadBundle"/> and return its exports.</summary>
     protected JsObject ImportClassBundle(string className, string bundleJs, string documentName) {
+        var prevName = Js.GetGlobal("__currentScript");
+        var prevKey = Js.GetGlobal("__currentScriptKey");
         try {
             Js.SetGlobal("__currentScript", className);
             Js.SetGlobal("__currentScriptKey", $"class:{className}");
@@ -615,8 +621,8 @@ public abstract class ScriptHost : IDisposable
             Js.DrainMicrotasks();
             return ns;
         } finally {
-            Js.SetGlobal("__currentScript", null);
-            Js.SetGlobal("__currentScriptKey", null);
+            Js.SetGlobal("__currentScript", prevName);
+            Js.SetGlobal("__currentScriptKey", prevKey);
             Dispatcher.Flush();
         }
     }
@@ -629,7 +635,7 @@ public abstract class ScriptHost : IDisposable
             return (JsObject)Js.CallGlobal(
                 "__makeScriptInvoker", module, script.SelfName, scriptKey, joinerDefaultSelf)!;
         }
-        finally { (joinerDefaultSelf as IDisposable)?.Dispose(); }
+        finally { (joinerDefaultSelf as JsObject)?.Dispose(); }
     }
 
     private void FireClassCreated(Script script, string scriptKey, string className) {

@@ -61,24 +61,27 @@ public class ScriptScheduler : IDisposable {
             // module top-level code runs before the self is registered.
             globalThis.setTimeout = function (callback, ms, ...args) {
                 const key = globalThis.__currentScriptKey;
-                return __setTimer(() => callback.apply(__scriptSelves.get(key), args),
+                return __setTimer(() => callback.apply(globalThis.__scriptSelves?.get(key), args),
                     (ms || 0) / 1000, false, key, globalThis.__currentScript);
             };
 
             globalThis.setInterval = function (callback, ms, ...args) {
                 const key = globalThis.__currentScriptKey;
-                return __setTimer(() => callback.apply(__scriptSelves.get(key), args),
+                return __setTimer(() => callback.apply(globalThis.__scriptSelves?.get(key), args),
                     (ms || 0) / 1000, true, key, globalThis.__currentScript);
             };
 
             // Like browsers/Node, a missing or non-numeric id is a no-op
-            // (clearTimeout(this.timer) before any timer was set).
+            // (clearTimeout(this.timer) before any timer was set). The block keeps
+            // the helper's name out of the global scope.
+            {
             const clearTimer = function (id) {
                 const n = Number(id);
                 if (id != null && Number.isFinite(n)) __clearTimer(n);
             };
             globalThis.clearTimeout = clearTimer;
             globalThis.clearInterval = clearTimer;
+            }
 
             // Fires an owned timer's callback with the owner's script
             // context asserted. Deliberately no restore: Tick drains the

@@ -174,7 +174,7 @@ namespace TaldeZa.V8
                 return null!;
             });
             // The namespace comes back through a global, which is then set to undefined so it does
-            // not stay reachable from script. The returned object has no parent.
+            // not stay reachable from script. The returned object is a child of _global.
             var mod = (JsObject)_global.Get("__loadedModule")!;
             _global.Set("__loadedModule", JsUndefined.Value);
             return mod;

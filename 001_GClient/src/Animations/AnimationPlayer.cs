@@ -193,7 +193,7 @@ public sealed class AnimationPlayer
         switch (sprite.Kind)
         {
             case GanSpriteKind.Plain:
-                return gans.GetTexture(sprite.Source, AssetCategory.Tileset);
+                return gans.GetTexture(sprite.Source, AssetCategory.Image);
             case GanSpriteKind.Head:
                 // Fallback order is the owner's head, then the animation's default, then
                 // "head0.png".
@@ -202,9 +202,9 @@ public sealed class AnimationPlayer
                 return gans.GetBodyTexture(FirstNonEmpty(owner.Body, gan.DefaultBody, DefaultBodyImage), owner.Colors);
             case GanSpriteKind.AttrSprite:
                 // The sprite is skipped when the owner has no image for that attribute.
-                return owner.AttrImage(sprite.AttrName) is { } attr ? gans.GetTexture(attr, AssetCategory.Tileset) : null;
+                return owner.AttrImage(sprite.AttrName) is { } attr ? gans.GetTexture(attr, AssetCategory.Image) : null;
             case GanSpriteKind.ParamSprite:
-                return owner.AniParam(sprite.Param) is { } param ? gans.GetTexture(param, AssetCategory.Tileset) : null;
+                return owner.AniParam(sprite.Param) is { } param ? gans.GetTexture(param, AssetCategory.Image) : null;
             default:
                 // The set is static, so each unsupported kind is logged once across all players.
                 if (LoggedUnresolvedKinds.Add(sprite.Kind))

@@ -18,7 +18,7 @@ public sealed class GmapContext
     public readonly string Name;
     public readonly GmapData Map;
     public readonly int SegW, SegH;
-    public (int Col, int Row) Center = (-1, -1);
+    public (int cx, int cy) Center = (-1, -1);
     public readonly Dictionary<(int Col, int Row), Level> Loaded = [];
     public readonly HashSet<(int Col, int Row)> Pending = [];
     public readonly string TilesetName;
@@ -45,7 +45,7 @@ public sealed class GmapContext
         new(col * SegW * TileSize, row * SegH * TileSize);
     public Vector2 OriginTiles(int col, int row) => new(col * SegW, row * SegH);
 
-    public (int Col, int Row) CellAt(float gx, float gy) =>
+    public (int cx, int cy) CellAt(float gx, float gy) =>
         ((int)MathF.Floor(gx / SegW), (int)MathF.Floor(gy / SegH));
 
     /// <summary>Global tile to a position on the grid: the cell under it and the local
@@ -54,8 +54,8 @@ public sealed class GmapContext
         Map.TryToLocal(gx, gy, SegW, SegH, out _, out col, out row, out lx, out ly);
 
     /// <summary>The cells within <see cref="WindowRadius"/> of a center cell.</summary>
-    public IEnumerable<(int Col, int Row)> WindowCells((int Col, int Row) center) =>
-        Map.Window(center.Col, center.Row, WindowRadius);
+    public IEnumerable<(int cx, int cy)> WindowCells((int cx, int cy) center) =>
+        Map.Window(center.cx, center.cy, WindowRadius);
 
     /// <summary>Level at a global tile, or null if that cell isn't loaded.</summary>
     private Level? LevelAt(float gx, float gy, out float lx, out float ly)

@@ -2,7 +2,6 @@ using GClient.Animations;
 using GClient.Audio;
 using GClient.Rendering;
 using GClient.Scripting;
-using RalmeRen.Maps;
 using RalmeRen.Networking;
 using RalmeRen.Networking.Packets;
 using RalmeRen.Npcs;
@@ -345,7 +344,7 @@ public sealed class NpcClientManager
         // The footprint is computed once per step and reused for every probe in it.
         var foot = npc.BlockFootprint(_gans);
         var origin = npc.OriginTiles;
-        float fx = foot.fx, fy = foot.fy, fw = foot.fw, fh = foot.fh;
+        float fx = foot.X, fy = foot.Y, fw = foot.W, fh = foot.H;
         float x = npc.Position.X, y = npc.Position.Y;
 
         _moveEvents.Clear();

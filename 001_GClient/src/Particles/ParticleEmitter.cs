@@ -8,15 +8,15 @@ namespace GClient.Particles;
 internal sealed class ParticleTemplate
 {
     /// <summary>
-    /// Relative to the emitter, in pixels; a live particle's PosPx is absolute in level pixels.
+    /// Relative to the emitter, in tiles; a live particle's PosPx is absolute in level pixels.
     /// </summary>
     public float X, Y;               // start position relative to emitter
-    public float MoveX, MoveY;       // pixels per second
+    public float MoveX, MoveY;       // tiles per second
     /// <summary>
     /// Angle and Speed move the particle forward; MoveX and MoveY add a fixed drift.
     /// </summary>
     public float Angle;              // initial movement angle, radians
-    public float Speed;              // forward speed, pixels per second
+    public float Speed;              // forward speed, tiles per second
     public float Spin;               // rotation per second, radians
     /// <summary>
     /// Seconds a particle lives; a particle's Age counts toward it.

@@ -60,7 +60,7 @@ public sealed class GameScene : Scene
     private KeyboardState _previousScriptKeys;
     /// <summary>
     /// "PM notification" trigger: a GScript-visible
-    /// <see cref="SessionState.PmNotified"/>, forwarded to
+    /// <see cref="GClient.Session.ClientSession.PmNotified"/>, forwarded to
     /// <c>onTextNotified</c>. Wired in <see cref="Enter"/>, removed in
     /// <see cref="Exit"/>.
     /// </summary>
@@ -534,7 +534,7 @@ public sealed class GameScene : Scene
         Rgb rgb = default;
         if (parts.Length == 2
             && PlayerColors.TryParseSlot(parts[0], out int slot)
-            && PlayerColors.TryParseColor(parts[1], ref rgb))
+            && PlayerColors.TryParseColor(parts[1], out rgb))
         {
             _players!.SetLocalColor(slot, rgb);
         }
@@ -1174,7 +1174,7 @@ public sealed class GameScene : Scene
                 _level = level;
                 _gmap = null;
                 _currentLevelName = levelName;
-                _players.SetGmap(null);
+                _players.SetLevel(level.Data);
                 _players.OnLevelEntered();
                 // A null spawn (hot-reload) keeps the current position, and the packet below then
                 // reports that same position.

@@ -75,13 +75,13 @@ public sealed class LoginScene(SceneContext ctx, string initialStatus = "") : Sc
             // A required update leaves the form busy and returns before MaybeResume, so a saved
             // session is never resumed on a too-old build.
             _screen.SetBusy(true, _initialStatus);
-            _screen.SetUpdate($"Version {result.Manifest!.Version} is required to play.", required: true);
+            _screen.SetUpdate($"Version {result.Manifest!.Version} is required to play.", buttonVisible: true);
             return;
         }
         else if (result.Available)
         {
             _screen.SetUpdate($"Version {result.Manifest!.Version} is available.",
-                required: true, action: "Update now");
+                buttonVisible: true, buttonText: "Update now");
         }
         MaybeResume();
     }
@@ -144,7 +144,7 @@ public sealed class LoginScene(SceneContext ctx, string initialStatus = "") : Sc
                     return;
                 }
                 _downloading = false;
-                _screen.SetUpdate(error, required: true, action: "Retry update");
+                _screen.SetUpdate(error, buttonVisible: true, buttonText: "Retry update");
                 // After a failed download, a required update keeps sign-in and sign-up locked; an
                 // optional one hands the form back.
                 if (!_updateRequired) _screen.SetBusy(false);

@@ -251,7 +251,7 @@ public abstract class ClientScriptHost : ScriptHost
             // color. SetColors is called even if no slot changed.
             for (int i = 0; i < 5 && i < args.Length; i++)
                 if (args[i].ValueKind == JsonValueKind.String
-                    && PlayerColors.TryParseColor(args[i].GetString(), ref rgb))
+                    && PlayerColors.TryParseColor(args[i].GetString(), out rgb))
                     colors = colors.With(i, rgb);
             p.SetColors(colors);
         });

@@ -111,9 +111,9 @@ public sealed class WeaponRuntime : ClientScriptHost
     }
 
     /// <summary>
-    /// There are three outcomes. NotListed when no store is attached or the class is unknown.
-    /// NotReady when the class is listed but its JS has not arrived, in which case the joiner waits
-    /// for ClassReady. Ok with the module and its hash.
+    /// There are three outcomes. NotFound when no store is attached or the class is unknown.
+    /// Deferred when the class is listed but its JS has not arrived, in which case the joiner waits
+    /// for ClassReady. Loaded with the module and its hash.
     /// </summary>
     protected override ClassResolution ResolveClassModule(
         string className, string joinerKey, out string? hashHex, out JsObject? module)
@@ -121,7 +121,7 @@ public sealed class WeaponRuntime : ClientScriptHost
         hashHex = null;
         module = null;
         if (_classStore == null || !_classStore.IsListed(className))
-            return ClassResolution.NotListed;
+            return ClassResolution.NotFound;
         if (!_classStore.TryGetJs(className, out var js))
         {
             // Class missing from store: park joiners for ClassReady. A
@@ -132,13 +132,13 @@ public sealed class WeaponRuntime : ClientScriptHost
             // joins it once.
             if (!waiters.Contains(joinerKey))
                 waiters.Add(joinerKey);
-            return ClassResolution.NotReady;
+            return ClassResolution.Deferred;
         }
         // The module is reused while the content hash is unchanged.
         var (hash, bundle) = EnsureClassModule(className, js);
         hashHex = hash;
         module = bundle;
-        return ClassResolution.Ok;
+        return ClassResolution.Loaded;
     }
 
     /// <summary>
@@ -1169,7 +1169,7 @@ public sealed class WeaponRuntime : ClientScriptHost
             // this key.
             var self = (JsObject)Js.CallGlobal("__makeNpcSelf", (double)npcId);
             var module = LoadBundle(key, js, $"npc:{version}", $"npc-{npcId}", "npc",
-                sender: self, onCreated: false);
+                self: self, created: false);
             module.TryInvoke("onCreated");
         }
         catch (Exception e)
@@ -2447,7 +2447,7 @@ public sealed class WeaponRuntime : ClientScriptHost
             players.SetLocalDirection(direction);
 
         public void SetChat(string text) =>
-            players.SetLocalChat(text, sync: true);
+            players.SetLocalChat(text, sendToServer: true);
 
         public void SetHead(string head) => players.SetLocalHead(head);
 

@@ -399,7 +399,7 @@ public sealed class ClientSession
     {
         try
         {
-            await _network.ConnectAsync(host, port, pins);
+            await _network.ConnectAsync(host, port, Account, _token, pinnedFingerprints: pins);
         }
         catch (ProtocolVersionMismatchException ex)
         {

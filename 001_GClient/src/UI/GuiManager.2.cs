@@ -134,7 +134,7 @@ public sealed partial class GuiManager
 		{
 			if (!_hovered.Contains(entry.Name))
 			{
-				Emit(entry, "mouseenter", HoverPayload(entry, cursor));
+				QueuePointerEvent(entry, "mouseenter", PositionPayload(entry, cursor));
 			}
 		}
 
@@ -144,7 +144,7 @@ public sealed partial class GuiManager
 		{
 			if (!current.Any(e => e.Name == name) && _controls.TryGetValue(name, out var entry))
 			{
-				Emit(entry, "mouseleave", HoverPayload(entry, cursor));
+				QueuePointerEvent(entry, "mouseleave", PositionPayload(entry, cursor));
 			}
 		}
 
@@ -158,7 +158,7 @@ public sealed partial class GuiManager
 		{
 			foreach (var entry in current)
 			{
-				Emit(entry, "mousemove", HoverPayload(entry, cursor));
+				QueuePointerEvent(entry, "mousemove", PositionPayload(entry, cursor));
 			}
 		}
 
@@ -173,7 +173,7 @@ public sealed partial class GuiManager
 			{
 				foreach (var entry in current)
 				{
-					Emit(entry, "mousedown", ButtonPayload(entry, i, cursor));
+					QueuePointerEvent(entry, "mousedown", ButtonPayload(entry, i, cursor));
 				}
 
 				// Remembers which controls took the press, so mouseup reaches them even after the
@@ -186,7 +186,7 @@ public sealed partial class GuiManager
 				{
 					if (_controls.TryGetValue(name, out var entry))
 					{
-						Emit(entry, "mouseup", ButtonPayload(entry, i, cursor));
+						QueuePointerEvent(entry, "mouseup", ButtonPayload(entry, i, cursor));
 					}
 				}
 
@@ -198,10 +198,10 @@ public sealed partial class GuiManager
 					{
 						if (pushedNames.Contains(entry.Name))
 						{
-							Emit(entry, "click", ButtonPayload(entry, i, cursor));
+							QueuePointerEvent(entry, "click", ButtonPayload(entry, i, cursor));
 							if (doubles[i])
 							{
-								Emit(entry, "doubleclick", ButtonPayload(entry, i, cursor));
+								QueuePointerEvent(entry, "doubleclick", ButtonPayload(entry, i, cursor));
 							}
 						}
 					}
@@ -215,8 +215,8 @@ public sealed partial class GuiManager
 		{
 			foreach (var entry in current)
 			{
-				var (x, y) = CanvasPoint(entry, cursor);
-				Emit(entry, "mousewheel", new
+				var (x, y) = LocalPosition(entry, cursor);
+				QueuePointerEvent(entry, "mousewheel", new
 				{
 					delta = cursor.ScrollWheelChange,
 					x,

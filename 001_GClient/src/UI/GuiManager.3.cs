@@ -337,7 +337,7 @@ public sealed partial class GuiManager
         {
             var now = GetText(focused) ?? "";
             if (focused.Listened.Contains("submit"))
-                _pendingEvents.Add(new GuiEvent(focused.Name, "submit", System.Text.Json.JsonSerializer.Serialize(new { value = now })));
+                _pendingEvents.Add(new GuiEvent(focused.Name, "submit", System.Text.Json.JsonSerializer.Serialize(new { text = now })));
             // "onAction" is queued whether or not anything listens for it, unlike "submit".
             _pendingEvents.Add(new GuiEvent(focused.Name, "onAction", null));
         }

@@ -74,9 +74,9 @@ namespace GClient.UI
                     if (entry.Kind != "stretch") break;
                     entry.ScaleSkins = value.GetBoolean();
                     // ToList copies the matching entries first, so the calls below can change
-                    // _controls without breaking the enumeration. Only entries whose StretchParent
+                    // _controls without breaking the enumeration. Only entries whose Parent
                     // is this stretch are visited directly.
-                    foreach (Entry child in _controls.Values.Where(e => e.StretchParent == entry.Id).ToList())
+                    foreach (Entry child in _controls.Values.Where(e => e.Parent == entry.Name).ToList())
                         ApplySkinScaleTree(child);
                     break;
 

@@ -14,7 +14,6 @@ using TaldeZa;
 using RalmeRen.Networking;
 using RalmeRen.Players;
 using GClient.Animations;
-using GClient.Localization;
 using RalmeRen.Text;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

@@ -14,7 +14,6 @@ using Gum.GueDeriving;
 using Gum.Managers;
 using Gum.Wireframe;
 using MonoGameGum;
-using GClient.Skinning;
 using RalmeRen.Networking;
 using GueControl = Gum.Forms.Controls.FrameworkElement;
 
@@ -445,7 +444,7 @@ public sealed partial class GuiManager
         {
             // Forget the old text defaults so TextDefaults holds no text from removed tabs.
             if (((GueControl)button).Visual is ButtonVisual oldVisual)
-                entry.TextDefaults.RemoveAll(t => t.Text == oldVisual.TextInstance);
+                entry.TextDefaults.RemoveAll(t => t.T == oldVisual.TextInstance);
             button.Visual.Parent = null; // the strip's own Children list removes it
         }
         entry.TabButtons.Clear();

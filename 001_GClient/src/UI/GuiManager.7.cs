@@ -136,10 +136,30 @@ public sealed partial class GuiManager
         );
     }
 
+    /// <summary>
+    /// A touch event for a control of the chain captured at touchstart. The chain can outlive its
+    /// controls, so a destroyed, non-interactive or no longer listening control drops the event.
+    /// <paramref name="x"/> and <paramref name="y"/> are screen coordinates; the local position
+    /// follows <see cref="LocalPosition"/>.
+    /// </summary>
+    private void TouchEmit(string name, string ev, int pointer, float x, float y)
+    {
+        if (!_controls.TryGetValue(name, out var e) || !EffectivelyInteractive(e) || !e.Listened.Contains(ev)) return;
+        var (unitX, unitY) = UnitsOf(e);
+        _pendingEvents.Add(new GuiEvent(name, ev, JsonSerializer.Serialize(new
+        {
+            id = pointer,
+            x = Math.Round((x - e.Control.AbsoluteLeft) / unitX, 1),
+            y = Math.Round((y - e.Control.AbsoluteTop) / unitY, 1),
+            screenx = x,
+            screeny = y,
+        })));
+    }
+
     private static object PositionPayload(Entry e, Cursor cursor)
     {
         var (x, y) = LocalPosition(e, cursor);
-        return new { X = x, Y = y };
+        return new { x, y };
     }
 
     private static object ButtonPayload(Entry e, int b, Cursor cursor)
@@ -147,7 +167,7 @@ public sealed partial class GuiManager
         var (x, y) = LocalPosition(e, cursor);
         // b must be 0, 1 or 2 (left, right, middle). Any other value throws
         // IndexOutOfRangeException.
-        return new { Button = ButtonNames[b], X = x, Y = y };
+        return new { button = ButtonNames[b], x, y };
     }
 
     private sealed class Entry

@@ -8,8 +8,6 @@ using Gum.Forms;
 using Gum.Forms.Controls;
 using KernSmith;
 using RenderingLibrary.Graphics;
-using GClient.Render;
-using GClient.WorldObjects;
 using RalmeRen;
 
 namespace GClient.UI;

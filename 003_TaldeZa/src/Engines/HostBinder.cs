@@ -59,7 +59,8 @@ public static class HostBinder {
                 var del = (Delegate)target;
                 var del_params = DelegateParams.GetOrAdd(
                     del.Method, m => m.GetParameters());
-                return del.DynamicInvoke(ConvertArgs(del_params, args));
+                var ret = del.DynamicInvoke(ConvertArgs(del_params, args));
+                return del.Method.ReturnType == typeof(void) ? JsUndefined.Value : ret;
             }
             // Ops are looked up by the target's runtime type, so op indices must come from that
             // type's SpecJson.

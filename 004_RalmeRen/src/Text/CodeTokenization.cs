@@ -14,9 +14,17 @@ public enum CodeTokenKind
 	Comment,
 	Preprocessor,
 	Operator,
-	Punct,
+	Punctuation,
 	Emphasis,
 	Color,
+	Property,
+	Literal,
+	Regex,
+	// Kinds of the editor's template and markup modes.
+	Tag,
+	Variable,
+	Param,
+	Placeholder,
 }
 
 /// <summary>

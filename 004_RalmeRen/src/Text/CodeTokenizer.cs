@@ -291,7 +291,7 @@ public static class CodeTokenizer
         else if (keywords.Contains(word))
           Emit(i, end, CodeTokenKind.Keyword);
         else
-          _last = CodeTokenKind.Default;
+          _last = CodeTokenKind.Text;
         return end;
       }
 

@@ -361,7 +361,12 @@ public enum ProjectileStopReason : byte
     DieByDefault = 17,
     ForceDieByCollideWall = 18,
     ForceDie = 19,
-    Invalid = 20
+    Invalid = 20,
+    // Names the client reacts to: a wall or shield strike, or a hit on an NPC or a player.
+    StrikeTile = CollideWall,
+    HitPlayer = CollidePlayer,
+    HitNpc = CollideNPC,
+    StrikeShield = 21
 }
 
 public sealed class ProjectileStopPacket : IPacket
