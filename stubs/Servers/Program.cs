@@ -1,5 +1,7 @@
 // Stand-in for all of the game's outside servers in one program: the auth, server-list, social and
 // update web services (stubs/Servers/Web) and the Login Server and game servers (stubs/Servers/Game).
+using System.Runtime.InteropServices;
+
 namespace GClient.StandIns;
 
 public static class Program
@@ -17,8 +19,8 @@ public static class Program
             : null;
 
         using var cts = new CancellationTokenSource();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => cts.Cancel();
+        using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, s => { s.Cancel = true; cts.Cancel(); });
+        using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, s => { s.Cancel = true; cts.Cancel(); });
 
         await using var web = await WebServices.StartAsync(dataDir, cts.Token, release);
         Console.WriteLine($"[standins] Data folder {dataDir}");

@@ -26,8 +26,24 @@ public class PacketRegistryTests
         {
             var packet = (IPacket)Activator.CreateInstance(type)!;
             Assert.True(seen.Add(packet.Id), $"{type.Name} reuses {packet.Id}");
-            var back = PacketRegistry.Deserialize(PacketRegistry.Serialize(packet));
-            Assert.IsType(type, back);
+            Assert.IsType(type, PacketRegistry.Deserialize(PacketRegistry.Serialize(packet)));
+            // Distinct values in every plain field catch a field read in the wrong order (a tile
+            // type rect must match its value count, so that packet keeps its defaults).
+            if (type == typeof(PaintTileTypePacket)) continue;
+            var n = 1;
+            foreach (var f in type.GetFields())
+            {
+                if (f.IsLiteral || f.IsInitOnly) continue;
+                var t = f.FieldType;
+                object? v = t == typeof(string) ? f.Name + n : t == typeof(bool) ? true : t == typeof(byte[]) ? new[] { (byte)n }
+                    : t.IsEnum ? Enum.ToObject(t, Enum.GetValues(t).Cast<object>().Select(Convert.ToInt64).Aggregate(
+                        t.IsDefined(typeof(FlagsAttribute), false) ? 0L : long.MinValue, (a, b) => t.IsDefined(typeof(FlagsAttribute), false) ? a | b : Math.Max(a, b)))
+                    : t.IsPrimitive ? Convert.ChangeType(n % 100 + 1, t) : null;
+                if (v != null) f.SetValue(packet, v);
+                n++;
+            }
+            var bytes = PacketRegistry.Serialize(packet);
+            Assert.True(bytes.SequenceEqual(PacketRegistry.Serialize(PacketRegistry.Deserialize(bytes)!)), type.Name);
         }
     }
 

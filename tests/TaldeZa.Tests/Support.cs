@@ -33,7 +33,7 @@ public sealed class V8FactAttribute : FactAttribute
     public V8FactAttribute() => Skip = Arch.V8Skip;
 }
 
-static class Engine
+static class Engines
 {
     public static JsEngine Create(string name) => name == "v8" ? new V8JsEngine() : new JscEngine();
 }
@@ -46,7 +46,7 @@ sealed class TestHost : ScriptHost
     public readonly HashSet<string> Deferred = [];
     public bool ClassesAreModules;
 
-    public TestHost(string engine) : this(Engine.Create(engine)) { }
+    public TestHost(string engine) : this(Engines.Create(engine)) { }
 
     public TestHost(JsEngine engine) : base(engine) =>
         engine.SetGlobal("log", new Action<object>(v => Log.Add(Convert.ToString(v, CultureInfo.InvariantCulture) ?? "null")));
@@ -61,6 +61,9 @@ sealed class TestHost : ScriptHost
     public Script Load(string key, string members, string group = "", object? self = null, bool created = true,
         string[]? ps = null, object?[]? args = null)
         => LoadBundle(key, Bundle(members), key + ".js", null, group, self, created, true, ps, args);
+
+    public Script LoadJs(string key, string js, string[]? ps = null, object?[]? args = null)
+        => LoadBundle(key, js, key + ".js", created: true, factoryParams: ps, factoryArgs: args);
 
     public Script LoadMod(string key, string specifier) => LoadModule(key, specifier, created: true);
 

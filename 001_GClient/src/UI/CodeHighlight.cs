@@ -1,6 +1,7 @@
 using System.Drawing;
 using RalmeRen.Text;
 using RenderingLibrary.Graphics;
+using Gum.Wireframe;
 
 namespace GClient.UI;
 

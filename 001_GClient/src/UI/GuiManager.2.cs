@@ -2,7 +2,7 @@ using Gum.Forms;
 using Gum.Forms.Controls;
 using Gum.Forms.DefaultVisuals;
 using Gum.Forms.DefaultVisuals.V3;
-using Gum.Forms.Input;
+using Gum;
 using Gum.Wireframe;
 using Gum.GueDeriving;
 using MonoGameGum;

@@ -1,0 +1,11 @@
+// Client script of the guard NPC in start.glvl (member of the greeter class).
+var __bundle = (() => {
+    const e = {};
+    Object.defineProperty(e, "__esModule", { value: true });
+    e.onPlayerEnters = function (player) {
+        this.chat = typeof this.greet === "function" ? this.greet(player.nick || player.name) : "Halt!";
+    };
+    e.onActionSay = function (text) { this.chat = String(text); };
+    e.onMovementFinished = function () { this.dir = "down"; };
+    return e;
+})();

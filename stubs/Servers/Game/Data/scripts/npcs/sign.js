@@ -1,0 +1,8 @@
+// Client script of the sign NPC in start.glvl.
+var __bundle = (() => {
+    const e = {};
+    Object.defineProperty(e, "__esModule", { value: true });
+    e.onPlayerEnters = function (player) { this.chat = "Welcome to the stand-in world!"; };
+    e.onActionSay = function (text) { this.chat = String(text); };
+    return e;
+})();

@@ -1,0 +1,67 @@
+// Game server weapon (Default flags): a small window with the player's client.visits flag, the
+// serverr flags, the "news" collection, and buttons that call the server (shoot, post news, poke
+// the nearest NPC). Typing "/shoot" in the chat bar shoots too.
+var __bundle = (() => {
+    const e = {};
+    Object.defineProperty(e, "__esModule", { value: true });
+
+    let win, info, news, reply;
+
+    function add(ctrl, x, y, w, h, props) {
+        ctrl.x = x; ctrl.y = y; ctrl.width = w; ctrl.height = h;
+        Object.assign(ctrl, props || {});
+        win.addControl(ctrl);
+        return ctrl;
+    }
+
+    function showNews() {
+        const lines = [];
+        collection("news").forEach((key, record) => lines.push(key + ". " + record.title + " (" + record.author + ")"));
+        news.text = lines.join("\n");
+    }
+
+    function showInfo() {
+        info.text = "Visits: " + (client.visits ?? 0) + "   Players online: " + (serverr.online ?? "?")
+            + "\n" + (serverr.motd ?? "");
+    }
+
+    e.onCreated = function () {
+        client.visits = (client.visits ?? 0) + 1;
+        win = new GuiWindowCtrl("Demo_Window");
+        win.x = 10; win.y = 10; win.width = 330; win.height = 300;
+        win.text = "Demo"; win.canclose = false; win.canmove = true;
+        info = add(new GuiTextCtrl("Demo_Info"), 12, 30, 306, 40, {});
+        news = add(new GuiMultiLineTextCtrl("Demo_News"), 12, 74, 306, 110, { readonly: true });
+        reply = add(new GuiTextCtrl("Demo_Reply"), 12, 190, 306, 20, { text: "" });
+        const shoot = add(new GuiButtonCtrl("Demo_Shoot"), 12, 218, 96, 28, { text: "Shoot" });
+        shoot.onAction = () => triggerServer("weapon", "demo", "shoot");
+        const post = add(new GuiButtonCtrl("Demo_Post"), 117, 218, 96, 28, { text: "Post news" });
+        post.onAction = () => triggerServer("weapon", "demo", "news", "Hello from " + player.account);
+        const poke = add(new GuiButtonCtrl("Demo_Poke"), 222, 218, 96, 28, { text: "Poke NPC" });
+        poke.onAction = () => triggerAction(player.x + 1, player.y + 1, "poke");
+        const query = add(new GuiButtonCtrl("Demo_Query"), 12, 254, 306, 28, { text: "Query the latest news" });
+        query.onAction = async () => {
+            const records = await collection("news").query({ limit: 3 });
+            reply.text = "Query: " + JSON.stringify(records).slice(0, 60);
+        };
+        collection("news").on("change", showNews).on("reset", showNews);
+        showNews();
+        showInfo();
+        setInterval(showInfo, 1000);
+    };
+
+    // The server echoes every triggerServer call back as ("echo", ...params).
+    e.onActionClientSide = function (kind, ...args) {
+        reply.text = "Server: " + kind + " " + JSON.stringify(args);
+    };
+
+    e.onPlayerChats = function (who, text) {
+        if (text === "/shoot" && who.id === player.id) triggerServer("weapon", "demo", "shoot");
+    };
+
+    e.onShotAt = function (x, y, data) {
+        echo("arrow struck at " + Math.round(x) + "," + Math.round(y));
+    };
+
+    return e;
+})();

@@ -1,0 +1,350 @@
+// Stand-in for a game server: the start level, levels and a .gmap, players relayed within a level,
+// link warps, NPCs with client scripts, projectiles, painted tiles, weapons (Default flags) and
+// classes, flags, one collection ("news"), triggers and kicks.
+using System.Text.Json;
+using RalmeRen.Levels;
+using RalmeRen.Networking;
+using RalmeRen.Networking.Packets;
+using RalmeRen.Players;
+
+namespace GClient.StandIns;
+
+public sealed class GameServer : StandInServer
+{
+    /// <summary>An NPC of a level, as NpcAddPacket describes it.</summary>
+    private sealed record Npc(uint Id, string Level, NpcAddPacket Add);
+
+    public const float StartX = 30, StartY = 30;
+    public const string NewsCollection = "news";
+
+    public readonly World World = new();
+    private readonly List<Npc> _npcs = [];
+    private readonly List<(long At, Action Run)> _timers = [];
+    /// <summary>client.* flags per account, kept across sessions.</summary>
+    private readonly Dictionary<string, Dictionary<string, string>> _savedFlags = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> _serverFlags = new(StringComparer.Ordinal);
+    private readonly SortedDictionary<string, string> _news = new(StringComparer.Ordinal);
+    private ulong _newsVersion = 1;
+    private uint _nextProjectile;
+    private bool _guardAway;
+
+    protected override string Tag => "game";
+
+    public GameServer(string dataDir) : base(dataDir, "game-server.key")
+    {
+        foreach (var script in Content.Scripts("weapons").Values)
+            Weapons[script.Name] = (script, WeaponFlags.Default);
+        _news["1"] = JsonSerializer.Serialize(new { title = "The stand-in world is open", author = "staff" });
+        _news["2"] = JsonSerializer.Serialize(new { title = "Try the house north of the spawn", author = "staff" });
+        _serverFlags["motd"] = "\"Welcome to the stand-in game server\"";
+        _npcs.Add(new Npc(1, World.StartLevel, new NpcAddPacket
+        {
+            NpcId = 1, LevelName = World.StartLevel, X = 24, Y = 27, Image = "sign.png",
+            ClientJs = Content.Script("npcs", "sign"), HasShape = true, ShapeW = 2, ShapeH = 2,
+        }));
+        _npcs.Add(new Npc(2, World.StartLevel, new NpcAddPacket
+        {
+            NpcId = 2, LevelName = World.StartLevel, X = 36, Y = 22, ShowCharacter = true,
+            Head = "head0.png", Body = "body.png", Ani = "idle", Nick = "Guard",
+            ClientJs = Content.Script("npcs", "guard"), JoinedClasses = ["greeter"],
+        }));
+    }
+
+    // ---- operations a console or a test runs (posted to the loop) ----
+
+    /// <summary>Warps <paramref name="account"/> (C-7/C-8).</summary>
+    public void Warp(string account, string level, float x, float y) => Post(() =>
+    {
+        foreach (var c in Find(account))
+            c.Send(new PlayerWarpPacket { Level = level, X = x, Y = y, Reenter = true });
+    });
+
+    /// <summary>Paints one tile of a level for everyone in it (C-8).</summary>
+    public void PaintTile(string level, int x, int y, ushort tile) => Post(() =>
+    {
+        if (!World.Levels.TryGetValue(level, out var data)) return;
+        data.SetTile(0, x, y, tile);
+        Broadcast(level, new PaintTilePacket { LevelName = level, Layer = 0, X = (ushort)x, Y = (ushort)y, TileId = tile });
+    });
+
+    /// <summary>Tells everyone in <paramref name="level"/> to load it again (C-8).</summary>
+    public void ReloadLevel(string level) => Post(() => Broadcast(level, new LevelReloadPacket { Name = level }));
+
+    /// <summary>Sets a serverr flag for everyone (C-15); "" deletes it.</summary>
+    public void SetServerFlag(string name, string valueJson) => Post(() =>
+    {
+        if (valueJson.Length == 0) _serverFlags.Remove(name); else _serverFlags[name] = valueJson;
+        foreach (var c in Clients.Where(c => c.LoggedIn))
+            c.Send(new ServerFlagPacket { Name = name, ValueJson = valueJson });
+    });
+
+    /// <summary>Adds or replaces a record of the news collection and pushes the delta (C-16).</summary>
+    public void PostNews(string key, string json) => Post(() => PutNews(key, json));
+
+    /// <summary>The client.* flags the server holds for <paramref name="account"/>.</summary>
+    public Task<Dictionary<string, string>> FlagsOfAsync(string account) =>
+        QueryAsync(() => new Dictionary<string, string>(SavedFlags(account)));
+
+    /// <summary>Where <paramref name="account"/> stands: level and position.</summary>
+    public Task<(string Level, float X, float Y)?> PositionOfAsync(string account) =>
+        QueryAsync(() => Find(account).Select(c => ((string, float, float)?)(c.Level, c.X, c.Y)).FirstOrDefault());
+
+    // ---- session ----
+
+    protected override void OnLogin(Client c)
+    {
+        c.Send(new LoginResponsePacket { Success = true, PlayerId = c.Id, StartLevel = World.StartLevel, StartX = StartX, StartY = StartY });
+        c.Send(new ClassListPacket { Classes = Classes.Values.Select(k => (k.Name, k.Hash)).ToList() });
+        SendWeaponList(c);
+        // The demo weapon is a member of the greeter class (C-12).
+        c.Send(new ClassJoinPacket { TargetKind = ClassTargetKind.Weapon, WeaponName = "demo", ClassName = "greeter" });
+        c.Flags.Clear();
+        foreach (var (k, v) in SavedFlags(c.Account)) c.Flags[k] = v;
+        c.Send(new FlagSnapshotPacket
+        {
+            ClientJson = JsonObject(c.Flags),
+            ClientRJson = JsonSerializer.Serialize(new { account = c.Account, id = c.Id }),
+            ServerRJson = JsonObject(_serverFlags),
+        });
+        c.Send(new CollectionSnapshotPacket { Collection = NewsCollection, Scope = "", Version = _newsVersion, Records = _news.Select(r => (r.Key, r.Value)).ToList() });
+        SetServerFlag("online", Clients.Count(o => o.LoggedIn).ToString());
+    }
+
+    protected override void OnLeft(Client c)
+    {
+        LeaveLevel(c);
+        SetServerFlag("online", Clients.Count(o => o.LoggedIn && o != c).ToString());
+    }
+
+    protected override void OnPacket(Client c, IPacket packet)
+    {
+        switch (packet)
+        {
+            case LevelRequestPacket request: ServeLevel(c, request); break;
+            case GmapRequestPacket request:
+                if (!request.Name.Equals(World.GmapName, StringComparison.OrdinalIgnoreCase))
+                {
+                    c.Send(new LevelNotFoundPacket { Name = request.Name });
+                    break;
+                }
+                byte[] gmap = GmapCodec.Encode(World.Gmap);
+                c.Send(new GmapDataPacket
+                {
+                    Name = request.Name, TilesetName = Art.TilesetName, WindowRadius = 1,
+                    SegWidth = World.SegSize, SegHeight = World.SegSize,
+                    RawSize = (uint)gmap.Length, DeflatedData = LevelCodec.Compress(gmap),
+                });
+                break;
+            case PlayerEnterLevelPacket enter: EnterLevel(c, enter); break;
+            case PlayerMovePacket move:
+                (c.X, c.Y, c.Direction) = (move.X, move.Y, move.Direction);
+                Broadcast(c.Level, new PlayerMovedPacket { PlayerId = c.Id, X = c.X, Y = c.Y, Direction = c.Direction }, except: c);
+                break;
+            case PlayerPropsPacket props:
+                if (props.Mask.HasFlag(PlayerPropMask.Ani)) (c.Ani, c.AniParamsJson) = (props.Ani, props.AniParamsJson);
+                if (props.Mask.HasFlag(PlayerPropMask.Head)) c.Head = props.Head;
+                if (props.Mask.HasFlag(PlayerPropMask.Body)) c.Body = props.Body;
+                if (props.Mask.HasFlag(PlayerPropMask.Nick)) c.Nick = PlayerNick.Sanitize(props.Nick) is { Length: > 0 } nick ? nick : c.Account;
+                if (props.Mask.HasFlag(PlayerPropMask.Colors)) c.Colors = props.Colors;
+                Broadcast(c.Level, new PlayerPropsChangedPacket
+                {
+                    PlayerId = c.Id, Mask = props.Mask & (PlayerPropMask.Ani | PlayerPropMask.Head | PlayerPropMask.Body | PlayerPropMask.Nick | PlayerPropMask.Colors),
+                    Ani = c.Ani, AniParamsJson = c.AniParamsJson, Head = c.Head, Body = c.Body, Nick = c.Nick, Colors = c.Colors,
+                }, except: c);
+                break;
+            case PlayerChatPacket chat:
+                c.Chat = ChatText.Sanitize(chat.Text);
+                Broadcast(c.Level, new PlayerChatPacket { PlayerId = c.Id, Text = c.Chat });
+                break;
+            case LinkTouchPacket touch:
+                if (World.FindLink(c.Level, touch.X, touch.Y) is { } link)
+                {
+                    Console.WriteLine($"[game] {c.Account} takes the link to {link.DestLevel}");
+                    c.Send(new PlayerWarpPacket { Level = link.DestLevel, X = link.DestX, Y = link.DestY, Reenter = true });
+                }
+                break;
+            case NpcTriggerActionPacket action:
+                var npc = _npcs.Where(n => n.Level.Equals(c.Level, StringComparison.OrdinalIgnoreCase))
+                    .OrderBy(n => MathF.Abs(n.Add.X - action.X) + MathF.Abs(n.Add.Y - action.Y)).FirstOrDefault();
+                Console.WriteLine($"[game] {c.Account} triggers '{action.Action}' at ({action.X},{action.Y}) {action.ParamsJson}");
+                if (npc is not null)
+                    c.Send(new NpcTriggerClientPacket { NpcId = npc.Id, Action = "say", ParamsJson = JsonSerializer.Serialize(new[] { $"{c.Nick} did '{action.Action}'" }) });
+                break;
+            case SetPlayerFlagPacket flag:
+                var saved = SavedFlags(c.Account);
+                if (flag.ValueJson.Length == 0) { saved.Remove(flag.Name); c.Flags.Remove(flag.Name); }
+                else { saved[flag.Name] = flag.ValueJson; c.Flags[flag.Name] = flag.ValueJson; }
+                Console.WriteLine($"[game] {c.Account} client.{flag.Name} = {flag.ValueJson}");
+                break;
+            case CollectionQueryPacket query:
+                c.Send(query.Collection != NewsCollection
+                    ? new CollectionQueryResultPacket { RequestId = query.RequestId, Ok = false, Error = $"unknown collection '{query.Collection}'" }
+                    : new CollectionQueryResultPacket
+                    {
+                        RequestId = query.RequestId, Ok = true,
+                        Records = _news.Skip(Math.Max(0, query.Offset)).Take(query.Limit > 0 ? query.Limit : int.MaxValue).Select(r => (r.Key, r.Value)).ToList(),
+                    });
+                break;
+            case CollectionFetchPacket fetch:
+                c.Send(fetch.Collection != NewsCollection
+                    ? new CollectionFetchResultPacket { RequestId = fetch.RequestId, Ok = false, Error = $"unknown collection '{fetch.Collection}'" }
+                    : new CollectionFetchResultPacket
+                    {
+                        RequestId = fetch.RequestId, Ok = true, Collection = NewsCollection, Scope = "", Version = _newsVersion,
+                        Records = fetch.Keys.Where(_news.ContainsKey).Select(k => (k, _news[k])).ToList(),
+                        Missing = fetch.Keys.Where(k => !_news.ContainsKey(k)).ToList(),
+                    });
+                break;
+            case UpdateLevelPacket:
+                if (c.Level.Length > 0) c.Send(new LevelReloadPacket { Name = c.Level });
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Weapon calls: "shoot" fires a projectile from the player, "news" posts a record, anything
+    /// else is echoed back to the calling weapon's onActionClientSide.
+    /// </summary>
+    protected override void OnTriggerServer(Client c, TriggerServerPacket trigger)
+    {
+        var args = JsonSerializer.Deserialize<JsonElement[]>(trigger.ParamsJson) ?? [];
+        string verb = args.Length > 0 && args[0].ValueKind == JsonValueKind.String ? args[0].GetString()! : "";
+        if (verb == "shoot")
+        {
+            float angle = c.Direction switch { Direction.Up => MathF.PI / 2, Direction.Left => MathF.PI, Direction.Down => -MathF.PI / 2, _ => 0 };
+            Shoot(c.Level, c.X + 1, c.Y + 1.5f, angle, c.Id);
+        }
+        else if (verb == "news" && args.Length > 1)
+            PutNews((_news.Count + 1).ToString(), JsonSerializer.Serialize(new { title = args[1].ToString(), author = c.Account }));
+        c.Send(new TriggerClientPacket { ScriptType = "weapon", Name = trigger.Name, ParamsJson = JsonSerializer.Serialize<object[]>(["echo", .. args]) });
+    }
+
+    protected override void OnTick()
+    {
+        long now = Environment.TickCount64;
+        foreach (var timer in _timers.Where(t => t.At <= now).ToList())
+        {
+            _timers.Remove(timer);
+            timer.Run();
+        }
+    }
+
+    // ---- levels and players ----
+
+    private void ServeLevel(Client c, LevelRequestPacket request)
+    {
+        if (!World.Levels.TryGetValue(request.Name, out var level))
+        {
+            c.Send(new LevelNotFoundPacket { Name = request.Name });
+            return;
+        }
+        byte[] raw = LevelCodec.Encode(level);
+        if (System.Security.Cryptography.SHA256.HashData(raw).AsSpan().SequenceEqual(request.CachedHash))
+            c.Send(new LevelUpToDatePacket { Name = request.Name, TilesetName = Art.TilesetName });
+        else
+            c.Send(new LevelDataPacket { Name = request.Name, TilesetName = Art.TilesetName, RawSize = (uint)raw.Length, DeflatedData = LevelCodec.Compress(raw) });
+    }
+
+    private void EnterLevel(Client c, PlayerEnterLevelPacket enter)
+    {
+        bool sameLevel = c.Level.Equals(enter.LevelName, StringComparison.OrdinalIgnoreCase);
+        if (!sameLevel) LeaveLevel(c);
+        c.Level = enter.LevelName;
+        if (enter.HasSpawn) (c.X, c.Y) = (enter.X, enter.Y);
+        Console.WriteLine($"[game] {c.Account} enters {c.Level} at ({c.X},{c.Y})");
+        // The client drops every remote player on entering, so the others are sent again.
+        foreach (var other in InLevel(c.Level).Where(o => o != c))
+        {
+            c.Send(AddOf(other));
+            if (!sameLevel) other.Send(AddOf(c));
+        }
+        foreach (var npc in _npcs.Where(n => n.Level.Equals(c.Level, StringComparison.OrdinalIgnoreCase)))
+            c.Send(npc.Add);
+        if (!c.Level.Equals(World.StartLevel, StringComparison.OrdinalIgnoreCase)) return;
+        // Something to see on arrival: a painted tile with a blocking type, the guard walking and
+        // greeting, and an arrow the guard shoots at the wall.
+        c.Send(new PaintTilePacket { LevelName = c.Level, Layer = 0, X = 20, Y = 20, TileId = Art.Painted });
+        c.Send(new PaintTileTypePacket { LevelName = c.Level, X = 20, Y = 20, W = 1, H = 1, Types = [LevelData.BlockingType] });
+        _guardAway = !_guardAway;
+        Broadcast(c.Level, new NpcMovePacket { NpcId = 2, Mode = NpcMoveMode.Start, ToX = _guardAway ? 40 : 36, ToY = 22, Duration = 1.5f });
+        c.Send(new NpcTriggerClientPacket { NpcId = 2, Action = "say", ParamsJson = JsonSerializer.Serialize(new[] { $"Hello {c.Nick}!" }) });
+        Shoot(c.Level, 36, 24, MathF.PI / 2, 0);
+    }
+
+    private void LeaveLevel(Client c)
+    {
+        if (c.Level.Length == 0) return;
+        Broadcast(c.Level, new PlayerRemovePacket { PlayerId = c.Id }, except: c);
+        c.Level = "";
+    }
+
+    /// <summary>Adds a projectile for everyone in the level and stops it where it strikes a wall or NPC.</summary>
+    private void Shoot(string level, float x, float y, float angle, uint shooter)
+    {
+        const float Speed = 12, Lifetime = 2;
+        uint id = ++_nextProjectile;
+        Broadcast(level, new ProjectileAddPacket
+        {
+            ProjectileId = id, LevelName = level, Gan = "arrow", X = x, Y = y, Angle = angle, Speed = Speed,
+            Lifetime = Lifetime, DataJson = JsonSerializer.Serialize(new { shooter }),
+        });
+        var (vx, vy) = ProjectileMath.VelocityFor(angle, Speed);
+        World.Levels.TryGetValue(level, out var data);
+        var stop = new ProjectileStopPacket { ProjectileId = id, Reason = ProjectileStopReason.Clean };
+        float t = 0;
+        for (; t < Lifetime; t += 0.02f)
+        {
+            float px = x + vx * t, py = y + vy * t;
+            (stop.X, stop.Y) = (px, py);
+            if (data is not null && (px < 0 || py < 0 || px >= data.Width || py >= data.Height || data.GetCollision((int)px, (int)py) == LevelData.BlockingType))
+            {
+                stop.Reason = ProjectileStopReason.StrikeTile;
+                break;
+            }
+            if (_npcs.FirstOrDefault(n => n.Level == level && n.Id != shooter && MathF.Abs(n.Add.X + 1 - px) < 1 && MathF.Abs(n.Add.Y + 1 - py) < 1) is { } hit && t > 0.1f)
+            {
+                (stop.Reason, stop.HitId) = (ProjectileStopReason.HitNpc, hit.Id);
+                break;
+            }
+        }
+        _timers.Add((Environment.TickCount64 + (long)(t * 1000), () => Broadcast(level, stop)));
+    }
+
+    private void PutNews(string key, string json)
+    {
+        _news[key] = json;
+        _newsVersion++;
+        foreach (var c in Clients.Where(c => c.LoggedIn))
+            c.Send(new CollectionDeltaPacket
+            {
+                Collection = NewsCollection, Scope = "", Version = _newsVersion,
+                Ops = [new CollectionOp { Kind = CollectionOpKind.Put, Key = key, Json = json }],
+            });
+    }
+
+    private PlayerAddPacket AddOf(Client c) => new()
+    {
+        PlayerId = c.Id, Name = c.Account, X = c.X, Y = c.Y, Direction = c.Direction, Chat = c.Chat,
+        Ani = c.Ani, AniParamsJson = c.AniParamsJson, Head = c.Head, Body = c.Body, Nick = c.Nick, Colors = c.Colors,
+    };
+
+    private IEnumerable<Client> InLevel(string level) =>
+        Clients.Where(c => c.LoggedIn && c.Level.Length > 0 && c.Level.Equals(level, StringComparison.OrdinalIgnoreCase));
+
+    private void Broadcast(string level, IPacket packet, Client? except = null)
+    {
+        foreach (var c in InLevel(level))
+            if (c != except) c.Send(packet);
+    }
+
+    private Dictionary<string, string> SavedFlags(string account)
+    {
+        if (!_savedFlags.TryGetValue(account, out var flags))
+            _savedFlags[account] = flags = new(StringComparer.Ordinal);
+        return flags;
+    }
+
+    /// <summary>A JSON object of name → raw JSON values.</summary>
+    private static string JsonObject(Dictionary<string, string> values) =>
+        "{" + string.Join(",", values.Select(kv => JsonSerializer.Serialize(kv.Key) + ":" + kv.Value)) + "}";
+}

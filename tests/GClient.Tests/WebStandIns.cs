@@ -1,0 +1,78 @@
+using Xunit;
+using System.Collections.Concurrent;
+using GClient.Networking;
+using GClient.StandIns;
+
+namespace GClient.Tests;
+
+/// <summary>Tests that start the stand-in servers on their fixed ports share this collection, so they never run at once.</summary>
+[CollectionDefinition(Name)]
+public sealed class StandInCollection : ICollectionFixture<WebStandIns>
+{
+    public const string Name = "Stand-in servers";
+}
+
+/// <summary>The web stand-ins, started in-process once for the collection, with a throw-away data folder.</summary>
+public sealed class WebStandIns : IAsyncLifetime
+{
+    public const string AuthUrl = "http://127.0.0.1:4000", ListerUrl = "http://127.0.0.1:4001",
+        SocialUrl = "ws://127.0.0.1:4002/ws", UpdateUrl = "http://127.0.0.1:4003";
+
+    public readonly string Root = Path.Join(Path.GetTempPath(), "gclient-web-" + Guid.NewGuid().ToString("N"));
+    public WebServices Services { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        // Keeps the client's data folder (update staging) out of the real profile.
+        if (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") == null)
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Join(Root, "config"));
+        Services = await WebServices.StartAsync(Path.Join(Root, "data"));
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Services.DisposeAsync();
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+
+    /// <summary>Signs a fresh account up and logs it in through the client's AuthService.</summary>
+    public async Task<AuthLoginResult> NewAccountAsync(string name)
+    {
+        var auth = new AuthService(AuthUrl);
+        var signup = await auth.SignupAsync(name + "@test.invalid", name, "password1");
+        Assert.True(signup.Success, signup.Error);
+        return await auth.LoginAsync(name + "@test.invalid", "password1");
+    }
+}
+
+/// <summary>A SocialClient whose "main thread" is a lock, with its events recorded as short lines.</summary>
+public sealed class SocialPeer : IDisposable
+{
+    private readonly BlockingCollection<string> _events = new();
+    public SocialClient Client { get; }
+
+    public SocialPeer(AuthLoginResult login, SocialServer server)
+    {
+        Client = new SocialClient(WebStandIns.SocialUrl, a => { lock (this) a(); });
+        Client.ConnectionChanged += up => _events.Add($"connected {up}");
+        Client.FriendsChanged += f => _events.Add(f == null ? "friends" : $"friend {f.Account} {f.Online} {f.Server?.Name ?? "-"}");
+        Client.FriendRemoved += a => _events.Add($"removed {a}");
+        Client.FriendError += (a, e) => _events.Add($"friend-error {a} {e}");
+        Client.PmReceived += (s, t) => _events.Add($"pm {s.Account} {s.Server} {s.System} {t}");
+        Client.PmFailed += (to, e) => _events.Add($"pm-failed {to} {e}");
+        Do(c => c.Start(login.AccountName!, login.Token!, server));
+        Next("friends");
+    }
+
+    public void Do(Action<SocialClient> action) { lock (this) action(Client); }
+
+    /// <summary>The next event starting with <paramref name="prefix"/>, skipping others.</summary>
+    public string Next(string prefix)
+    {
+        while (_events.TryTake(out var e, TimeSpan.FromSeconds(10)))
+            if (e.StartsWith(prefix)) return e;
+        throw new TimeoutException($"No '{prefix}' event.");
+    }
+
+    public void Dispose() => Do(c => c.Stop());
+}
