@@ -29,7 +29,7 @@ public static class Program
                           (release == null ? " (no update seeded)" : $" (offering {release.Version} from {release.Folder})"));
         try
         {
-            // await GameServices.RunAsync(dataDir, cts.Token); // PENDING: enabled once stubs/Servers/Game provides it
+            await GameServices.RunAsync(dataDir, cts.Token);
             await Task.Delay(Timeout.Infinite, cts.Token);
         }
         catch (OperationCanceledException) { }

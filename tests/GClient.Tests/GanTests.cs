@@ -112,6 +112,7 @@ public class GanTests
         version = gans.Version;
         gans.OnAssetRefreshed("other.gan", AssetCategory.Gan, Path.Join(dir, "new.gan"));
         Assert.Equal(version, gans.Version);
+        Directory.Delete(dir, recursive: true);
     }
 
     [Fact]

@@ -26,8 +26,9 @@ public sealed class UpdateTests : IDisposable
     public void Dispose()
     {
         _web.Services.Release = null;
-        string staging = Path.Join(ClientSettings.DataDir, "updates", "staging-" + Next);
-        if (Directory.Exists(staging)) Directory.Delete(staging, true);
+        string updates = Path.Join(ClientSettings.DataDir, "updates");
+        if (Directory.Exists(Path.Join(updates, "staging-" + Next))) Directory.Delete(Path.Join(updates, "staging-" + Next), true);
+        File.Delete(Path.Join(updates, $"Mytharyn-{Next}-{UpdateService.Rid}.zip"));
     }
 
     [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace GClient.Tests;
 
-public class WeaponStoreTests
+public class WeaponStoreTests : IDisposable
 {
     private const string Js = "weapon.onCreated = () => {};";
     private static readonly byte[] Hash = SHA256.HashData(Encoding.UTF8.GetBytes(Js));
@@ -23,6 +23,8 @@ public class WeaponStoreTests
     }
 
     private static WeaponListPacket List(byte[] hash) => new() { Weapons = [("sword", hash, WeaponFlags.Persistent)] };
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
 
     private string CacheFile => Path.Join(_root, "scripts", "weapons", "sword.gw");
 

@@ -23,7 +23,9 @@ public sealed class WebStandIns : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        // Keeps the client's data folder (update staging) out of the real profile.
+        // The client resolves its data folder (update staging) once per process: let ClientSettingsTests
+        // choose it first, as it expects, else keep it out of the real profile.
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ClientSettingsTests).TypeHandle);
         if (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") == null)
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Join(Root, "config"));
         Services = await WebServices.StartAsync(Path.Join(Root, "data"));

@@ -3,6 +3,7 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text;
+using RalmeRen.Players;
 
 namespace GClient.StandIns;
 
@@ -17,7 +18,7 @@ public static class Art
 
     /// <summary>Body sheet colours that the client recolours with the player colours (skin, coat, sleeves, shoes, belt).</summary>
     public static readonly (byte R, byte G, byte B)[] BodyKeys =
-        [(255, 173, 107), (255, 255, 255), (255, 0, 0), (206, 24, 41), (0, 0, 255)];
+        PlayerColors.KeyColors.Select(k => (k.R, k.G, k.B)).ToArray();
 
     /// <summary>Relative path → PNG bytes of every generated image.</summary>
     public static Dictionary<string, byte[]> Generate() => new()
@@ -27,7 +28,22 @@ public static class Art
         ["bodies/body.png"] = Body(),
         ["images/arrow.png"] = Arrow(),
         ["images/sign.png"] = Sign(),
+        ["sounds/step.wav"] = Step(),
     };
+
+    /// <summary>A short, quiet tick: 16-bit mono PCM WAV at 22050 Hz.</summary>
+    private static byte[] Step()
+    {
+        const int Rate = 22050, Samples = Rate / 25;
+        var wav = new MemoryStream();
+        var w = new BinaryWriter(wav);
+        w.Write("RIFF"u8); w.Write(36 + Samples * 2); w.Write("WAVE"u8);
+        w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(Rate); w.Write(Rate * 2); w.Write((short)2); w.Write((short)16);
+        w.Write("data"u8); w.Write(Samples * 2);
+        for (int i = 0; i < Samples; i++)
+            w.Write((short)(Math.Sin(i * 2 * Math.PI * 180 / Rate) * 3000 * (1 - i / (double)Samples)));
+        return wav.ToArray();
+    }
 
     private static byte[] Tileset()
     {

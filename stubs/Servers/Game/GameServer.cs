@@ -266,6 +266,7 @@ public sealed class GameServer : StandInServer
         c.Send(new PaintTilePacket { LevelName = c.Level, Layer = 0, X = 20, Y = 20, TileId = Art.Painted });
         c.Send(new PaintTileTypePacket { LevelName = c.Level, X = 20, Y = 20, W = 1, H = 1, Types = [LevelData.BlockingType] });
         _guardAway = !_guardAway;
+        Broadcast(c.Level, new NpcPropsChangedPacket { NpcId = 2, Mask = NpcPropMask.Ani, Ani = "walk" });
         Broadcast(c.Level, new NpcMovePacket { NpcId = 2, Mode = NpcMoveMode.Start, ToX = _guardAway ? 40 : 36, ToY = 22, Duration = 1.5f });
         c.Send(new NpcTriggerClientPacket { NpcId = 2, Action = "say", ParamsJson = JsonSerializer.Serialize(new[] { $"Hello {c.Nick}!" }) });
         Shoot(c.Level, 36, 24, MathF.PI / 2, 0);

@@ -11,7 +11,7 @@ internal static class ServerListStandIn
     private sealed record Listed(string Name, string Ip, int Port);
 
     /// <summary>The game server stand-in, listed when the data folder has no servers.json.</summary>
-    private static readonly Listed GameServer = new("Stand-in World", "127.0.0.1", 14902);
+    private static readonly Listed GameServer = new("Stand-in World", "127.0.0.1", GameServices.GameServerPort);
 
     public static void Map(WebApplication app, string dataDir, SocialStandIn social)
     {
