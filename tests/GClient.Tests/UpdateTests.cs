@@ -27,6 +27,7 @@ public sealed class UpdateTests : IDisposable
     {
         _web.Services.Release = null;
         string updates = Path.Join(ClientSettings.DataDir, "updates");
+        if (!Directory.Exists(updates)) return;
         if (Directory.Exists(Path.Join(updates, "staging-" + Next))) Directory.Delete(Path.Join(updates, "staging-" + Next), true);
         File.Delete(Path.Join(updates, $"Mytharyn-{Next}-{UpdateService.Rid}.zip"));
     }

@@ -50,25 +50,7 @@ public sealed class GameServer : StandInServer
         }));
     }
 
-    // ---- operations a console or a test runs (posted to the loop) ----
-
-    /// <summary>Warps <paramref name="account"/> (C-7/C-8).</summary>
-    public void Warp(string account, string level, float x, float y) => Post(() =>
-    {
-        foreach (var c in Find(account))
-            c.Send(new PlayerWarpPacket { Level = level, X = x, Y = y, Reenter = true });
-    });
-
-    /// <summary>Paints one tile of a level for everyone in it (C-8).</summary>
-    public void PaintTile(string level, int x, int y, ushort tile) => Post(() =>
-    {
-        if (!World.Levels.TryGetValue(level, out var data)) return;
-        data.SetTile(0, x, y, tile);
-        Broadcast(level, new PaintTilePacket { LevelName = level, Layer = 0, X = (ushort)x, Y = (ushort)y, TileId = tile });
-    });
-
-    /// <summary>Tells everyone in <paramref name="level"/> to load it again (C-8).</summary>
-    public void ReloadLevel(string level) => Post(() => Broadcast(level, new LevelReloadPacket { Name = level }));
+    // ---- operations a test runs (posted to the loop) ----
 
     /// <summary>Sets a serverr flag for everyone (C-15); "" deletes it.</summary>
     public void SetServerFlag(string name, string valueJson) => Post(() =>
@@ -78,16 +60,9 @@ public sealed class GameServer : StandInServer
             c.Send(new ServerFlagPacket { Name = name, ValueJson = valueJson });
     });
 
-    /// <summary>Adds or replaces a record of the news collection and pushes the delta (C-16).</summary>
-    public void PostNews(string key, string json) => Post(() => PutNews(key, json));
-
     /// <summary>The client.* flags the server holds for <paramref name="account"/>.</summary>
     public Task<Dictionary<string, string>> FlagsOfAsync(string account) =>
         QueryAsync(() => new Dictionary<string, string>(SavedFlags(account)));
-
-    /// <summary>Where <paramref name="account"/> stands: level and position.</summary>
-    public Task<(string Level, float X, float Y)?> PositionOfAsync(string account) =>
-        QueryAsync(() => Find(account).Select(c => ((string, float, float)?)(c.Level, c.X, c.Y)).FirstOrDefault());
 
     // ---- session ----
 
@@ -98,11 +73,9 @@ public sealed class GameServer : StandInServer
         SendWeaponList(c);
         // The demo weapon is a member of the greeter class (C-12).
         c.Send(new ClassJoinPacket { TargetKind = ClassTargetKind.Weapon, WeaponName = "demo", ClassName = "greeter" });
-        c.Flags.Clear();
-        foreach (var (k, v) in SavedFlags(c.Account)) c.Flags[k] = v;
         c.Send(new FlagSnapshotPacket
         {
-            ClientJson = JsonObject(c.Flags),
+            ClientJson = JsonObject(SavedFlags(c.Account)),
             ClientRJson = JsonSerializer.Serialize(new { account = c.Account, id = c.Id }),
             ServerRJson = JsonObject(_serverFlags),
         });
@@ -172,8 +145,8 @@ public sealed class GameServer : StandInServer
                 break;
             case SetPlayerFlagPacket flag:
                 var saved = SavedFlags(c.Account);
-                if (flag.ValueJson.Length == 0) { saved.Remove(flag.Name); c.Flags.Remove(flag.Name); }
-                else { saved[flag.Name] = flag.ValueJson; c.Flags[flag.Name] = flag.ValueJson; }
+                if (flag.ValueJson.Length == 0) saved.Remove(flag.Name);
+                else saved[flag.Name] = flag.ValueJson;
                 Console.WriteLine($"[game] {c.Account} client.{flag.Name} = {flag.ValueJson}");
                 break;
             case CollectionQueryPacket query:

@@ -24,9 +24,8 @@ public abstract class StandInServer : IAsyncDisposable
         public Direction Direction = Direction.Down;
         public string Ani = "idle", AniParamsJson = "", Head = "", Body = "", Nick = "", Chat = "";
         public PlayerColors Colors = PlayerColors.Default;
-        /// <summary>client.* flags the client set, name → JSON.</summary>
-        public readonly Dictionary<string, string> Flags = new(StringComparer.Ordinal);
-        public long LastPong;
+        /// <summary>Pongs received, each answering one of the server's pings.</summary>
+        public int Pongs;
         public void Send(IPacket packet) => Connection.Send(packet);
     }
 
@@ -43,7 +42,7 @@ public abstract class StandInServer : IAsyncDisposable
     /// <summary>Weapons this server grants, name → (script, flags).</summary>
     protected readonly Dictionary<string, (Content.ScriptFile Script, WeaponFlags Flags)> Weapons = new(StringComparer.OrdinalIgnoreCase);
     protected readonly Dictionary<string, Content.ScriptFile> Classes;
-    private long _nextPing;
+    private long _lastPing;
 
     /// <summary>Seconds between pings to every client.</summary>
     public double PingInterval { get; set; } = 20;
@@ -83,8 +82,8 @@ public abstract class StandInServer : IAsyncDisposable
         return done.Task;
     }
 
-    /// <summary>Accounts logged in here.</summary>
-    public Task<string[]> AccountsAsync() => QueryAsync(() => Clients.Where(c => c.LoggedIn).Select(c => c.Account).ToArray());
+    /// <summary>Pongs the server got from <paramref name="account"/>'s connections (C-19).</summary>
+    public Task<int> PongsFromAsync(string account) => QueryAsync(() => Find(account).Sum(c => c.Pongs));
 
     /// <summary>Kicks every connection of <paramref name="account"/> with a DisconnectPacket (C-19).</summary>
     public void Kick(string account, string reason) => Post(() =>
@@ -96,13 +95,6 @@ public abstract class StandInServer : IAsyncDisposable
             // The client closes on the packet; a client that doesn't is closed shortly after.
             _ = Task.Delay(2000).ContinueWith(_ => c.Connection.Close());
         }
-    });
-
-    /// <summary>Sends a TriggerClientPacket to a weapon of <paramref name="account"/>'s client.</summary>
-    public void TriggerClient(string account, string weapon, string paramsJson) => Post(() =>
-    {
-        foreach (var c in Find(account))
-            c.Send(new TriggerClientPacket { ScriptType = "weapon", Name = weapon, ParamsJson = paramsJson });
     });
 
     protected IEnumerable<Client> Find(string account) =>
@@ -122,7 +114,7 @@ public abstract class StandInServer : IAsyncDisposable
                     using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
                     timeout.CancelAfter(TimeSpan.FromSeconds(10));
                     var connection = await NetConnection.AcceptAsync(tcp, _identity, timeout.Token);
-                    Post(() => Clients.Add(new Client(connection) { LastPong = Environment.TickCount64 }));
+                    Post(() => Clients.Add(new Client(connection)));
                 }
                 catch (Exception e) { Console.WriteLine($"[{Tag}] handshake failed: {e.Message}"); }
             });
@@ -162,9 +154,9 @@ public abstract class StandInServer : IAsyncDisposable
             }
         }
         long now = Environment.TickCount64;
-        if (now >= _nextPing)
+        if (now - _lastPing >= PingInterval * 1000)
         {
-            _nextPing = now + (long)(PingInterval * 1000);
+            _lastPing = now;
             foreach (var c in Clients.Where(c => c.LoggedIn))
                 c.Send(new PingPacket { Timestamp = now });
         }
@@ -189,7 +181,7 @@ public abstract class StandInServer : IAsyncDisposable
                 else
                     c.Send(new ClassNotFoundPacket { Name = request.Name });
                 break;
-            case PongPacket pong: c.LastPong = Environment.TickCount64; break;
+            case PongPacket: c.Pongs++; break;
             case TriggerServerPacket trigger:
                 Console.WriteLine($"[{Tag}] triggerServer {trigger.ScriptType} '{trigger.Name}' {trigger.ParamsJson} from {c.Account}");
                 OnTriggerServer(c, trigger);
