@@ -28,7 +28,8 @@ public sealed class WebStandIns : IAsyncLifetime
         System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ClientSettingsTests).TypeHandle);
         if (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") == null)
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Join(Root, "config"));
-        Services = await WebServices.StartAsync(Path.Join(Root, "data"));
+        try { Services = await WebServices.StartAsync(Path.Join(Root, "data")); }
+        catch { Directory.Delete(Root, true); throw; }   // e.g. the ports are taken by a running Servers program
     }
 
     public async Task DisposeAsync()

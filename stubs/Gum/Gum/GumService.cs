@@ -15,7 +15,6 @@ namespace Gum
     public class GumService
     {
         readonly Queue<char> _typed = new();
-        Game _game;
 
         public static GumService Default { get; } = new();
 
@@ -29,7 +28,6 @@ namespace Gum
         /// <summary>Creates the managers and the root, and takes the window's typed characters.</summary>
         public void Initialize(Game game, DefaultVisualsVersion defaultVisualsVersion)
         {
-            _game = game;
             SystemManagers = SystemManagers.Default = new SystemManagers(game.GraphicsDevice);
             Root = new ContainerRuntime { Name = "Root", HasEvents = false };
             Root.Dock(Wireframe.Dock.Fill);
@@ -45,8 +43,7 @@ namespace Gum
         {
             if (Root == null) return;
             Cursor.Update(Mouse.GetState(), gameTime.TotalGameTime.TotalSeconds);
-            var screen = SystemManagers.ScreenBounds;
-            bool inWindow = _game.IsActive && screen.Contains(Cursor.X, Cursor.Y);
+            bool inWindow = SystemManagers.ScreenBounds.Contains(Cursor.X, Cursor.Y);
             Cursor.VisualOver = inWindow ? HitTest(Cursor.X, Cursor.Y) : null;
             FrameworkElement.UpdateInput(Cursor, Keyboard.GetState(), _typed, (float)gameTime.ElapsedGameTime.TotalSeconds);
             _typed.Clear();

@@ -48,8 +48,6 @@ namespace RenderingLibrary
                 if (element.Parent == null) element.DrawTree(_pass, screen, 1f);
             _pass.End();
         }
-
-        internal Texture2D WhitePixel => _pass.White;
     }
 
     /// <summary>One SpriteBatch pass with a stack of scissor rectangles for clipping containers.</summary>

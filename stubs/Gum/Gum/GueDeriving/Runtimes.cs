@@ -108,6 +108,7 @@ namespace Gum.GueDeriving
         /// <summary>Degrees, counter-clockwise, about the centre.</summary>
         public float Rotation { get; set; }
 
+        /// <summary>Kept for the client; every element draws with alpha blending.</summary>
         public BlendState BlendState { get; set; }
 
         internal Color Color { set => (Red, Green, Blue, Alpha) = (value.R, value.G, value.B, value.A); }

@@ -173,9 +173,11 @@ namespace Gum.Forms.Controls
             element?.OnFocusChanged();
         }
 
-        /// <summary>Moves focus to the next shown, enabled focusable control within the same parent container.</summary>
+        /// <summary>Moves focus to the next shown, enabled focusable control within the same parent container;
+        /// a control placed straight on the root keeps focus.</summary>
         internal void FocusNext()
         {
+            if (Visual.Parent == null || Visual.Parent == GumService.Default.Root) return;
             var all = new List<FrameworkElement>();
             void Walk(GraphicalUiElement e)
             {
@@ -183,7 +185,7 @@ namespace Gum.Forms.Controls
                 if (e.FormsControlAsObject is FrameworkElement { IsFocusable: true, IsEnabled: true } f && f.Visual == e) all.Add(f);
                 foreach (var c in e.Children) Walk(c);
             }
-            Walk(Visual.Parent ?? Visual);
+            Walk(Visual.Parent);
             if (all.Count > 0) Focus(all[(all.IndexOf(this) + 1) % all.Count]);
         }
 

@@ -90,7 +90,7 @@ namespace Gum.Forms.DefaultVisuals.V3
         public static readonly Color Button = new(54, 98, 176), Field = new(28, 32, 42), Window = new(40, 45, 58),
             TitleBar = new(58, 66, 88), Track = new(30, 34, 44), Text = new(235, 240, 250), Placeholder = new(130, 140, 160),
             Focus = new(122, 172, 255), Selection = new(61, 115, 214, 170), DisabledText = new(140, 145, 155), Item = new(0, 0, 0, 0),
-            ItemHover = new(60, 80, 120), ItemSelected = new(61, 115, 214);
+            ItemHover = new(60, 80, 120), ItemSelected = new(61, 115, 214), Marker = new(70, 78, 100);
 
         public static Color Lighter(Color c) => Color.Lerp(c, Color.White, .18f) with { A = c.A };
         public static Color Darker(Color c) => Color.Lerp(c, Color.Black, .25f) with { A = c.A };

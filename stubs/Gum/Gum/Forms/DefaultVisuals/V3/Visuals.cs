@@ -146,7 +146,7 @@ namespace Gum.Forms.DefaultVisuals.V3
 
     public class CheckBoxVisual : InteractiveGue
     {
-        Color _background = Palette.Field, _focus = Palette.Focus;
+        Color _background = Palette.Marker, _focus = Palette.Focus;
 
         public CheckBoxVisual(bool fullInstantiation = true, bool tryCreateFormsObject = true)
         {
@@ -174,7 +174,7 @@ namespace Gum.Forms.DefaultVisuals.V3
         /// <summary>A 20px box at the left, centred vertically, with an inner mark.</summary>
         internal static NineSliceRuntime Marker(GraphicalUiElement parent, StateSave look, out NineSliceRuntime inner)
         {
-            var box = new NineSliceRuntime { Width = 20, Height = 20, YUnits = GeneralUnitType.PixelsFromMiddle, YOrigin = VerticalAlignment.Center, Color = Palette.Field };
+            var box = new NineSliceRuntime { Width = 20, Height = 20, YUnits = GeneralUnitType.PixelsFromMiddle, YOrigin = VerticalAlignment.Center, Color = Palette.Marker };
             box.ApplyState(look);
             inner = new NineSliceRuntime
             {
@@ -201,7 +201,7 @@ namespace Gum.Forms.DefaultVisuals.V3
 
     public class RadioButtonVisual : InteractiveGue
     {
-        Color _background = Palette.Field, _foreground = Palette.Text, _focus = Palette.Focus;
+        Color _background = Palette.Marker, _foreground = Palette.Text, _focus = Palette.Focus;
 
         public RadioButtonVisual(bool fullInstantiation = true, bool tryCreateFormsObject = true)
         {
@@ -210,7 +210,7 @@ namespace Gum.Forms.DefaultVisuals.V3
             RadioBackground = CheckBoxVisual.Marker(this, Styling.ActiveStyle.NineSlice.Bordered, out var dot);
             Radio = dot;
             foreach (var round in new[] { RadioBackground, Radio })
-                (round.Texture, round.CustomFrameTextureCoordinateWidth) = (StockTextures.Circle, 8);
+                (round.Texture, round.CustomFrameTextureCoordinateWidth) = (StockTextures.Circle, 7);
             TextInstance = Parts.Caption(this, 28, false);
             (TextInstance.Width, TextInstance.WidthUnits) = (-28, DimensionUnitType.RelativeToParent);
             FocusedIndicator = Parts.Outline(RadioBackground, _focus);
