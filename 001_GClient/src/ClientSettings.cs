@@ -14,7 +14,7 @@ public sealed class ClientSettings
         if (OperatingSystem.IsIOS())
             return Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 "Library", "Application Support", "Lanlabex");
-        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
         var dir = Path.Join(appData, "Lanlabex");
         var legacy = Path.Join(appData, "GClient");
         // One-time move of an existing install; a failure just keeps the old

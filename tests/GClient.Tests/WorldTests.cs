@@ -36,10 +36,12 @@ public sealed class WorldServers : IAsyncLifetime
 public sealed class WorldPeer : IDisposable
 {
     private readonly ConcurrentQueue<string> _events = new();
-    public readonly NetworkClient Net = new(Directory.CreateTempSubdirectory("gclient-cache-").FullName);
+    private readonly string _cache = Directory.CreateTempSubdirectory("gclient-cache-").FullName;
+    public readonly NetworkClient Net;
 
     public WorldPeer()
     {
+        Net = new NetworkClient(_cache);
         Net.Weapons.TrustFlags = () => true;
         Net.LoginCompleted += r => _events.Enqueue($"login {r.Success} {r.SessionRejected} {r.StartLevel}");
         Net.Disconnected += e => _events.Enqueue($"disconnected {e?.Message}");
@@ -104,7 +106,11 @@ public sealed class WorldPeer : IDisposable
     public void Enter(string level, float x = 30, float y = 30) =>
         Net.Send(new PlayerEnterLevelPacket { LevelName = level, HasSpawn = true, X = x, Y = y });
 
-    public void Dispose() => Net.CloseNow();
+    public void Dispose()
+    {
+        Net.CloseNow();
+        try { Directory.Delete(_cache, true); } catch (IOException) { }
+    }
 }
 
 [Collection(StandInCollection.Name)]

@@ -69,10 +69,7 @@ public sealed class GameServer : StandInServer
     protected override void OnLogin(Client c)
     {
         c.Send(new LoginResponsePacket { Success = true, PlayerId = c.Id, StartLevel = World.StartLevel, StartX = StartX, StartY = StartY });
-        c.Send(new ClassListPacket { Classes = Classes.Values.Select(k => (k.Name, k.Hash)).ToList() });
-        SendWeaponList(c);
-        // The demo weapon is a member of the greeter class (C-12).
-        c.Send(new ClassJoinPacket { TargetKind = ClassTargetKind.Weapon, WeaponName = "demo", ClassName = "greeter" });
+        // Flags and collections first, so that the weapons find them when they start.
         c.Send(new FlagSnapshotPacket
         {
             ClientJson = JsonObject(SavedFlags(c.Account)),
@@ -80,6 +77,10 @@ public sealed class GameServer : StandInServer
             ServerRJson = JsonObject(_serverFlags),
         });
         c.Send(new CollectionSnapshotPacket { Collection = NewsCollection, Scope = "", Version = _newsVersion, Records = _news.Select(r => (r.Key, r.Value)).ToList() });
+        c.Send(new ClassListPacket { Classes = Classes.Values.Select(k => (k.Name, k.Hash)).ToList() });
+        SendWeaponList(c);
+        // The demo weapon is a member of the greeter class (C-12).
+        c.Send(new ClassJoinPacket { TargetKind = ClassTargetKind.Weapon, WeaponName = "demo", ClassName = "greeter" });
         SetServerFlag("online", Clients.Count(o => o.LoggedIn).ToString());
     }
 

@@ -72,10 +72,10 @@ public abstract class StandInServer : IAsyncDisposable
     }
 
     /// <summary>Runs <paramref name="action"/> on the server loop.</summary>
-    public void Post(Action action) => _posted.Enqueue(action);
+    protected void Post(Action action) => _posted.Enqueue(action);
 
     /// <summary>Runs <paramref name="query"/> on the server loop and returns its result.</summary>
-    public Task<T> QueryAsync<T>(Func<T> query)
+    protected Task<T> QueryAsync<T>(Func<T> query)
     {
         var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
         Post(() => { try { done.SetResult(query()); } catch (Exception e) { done.SetException(e); } });

@@ -34,7 +34,8 @@ var __bundle = (() => {
             remove.onAction = () => friends.remove(f.account);
             rows.push(pm, remove);
         });
-        if (!friends.connected) notice.text = "Friends service not connected.";
+        notice.text = !friends.connected ? "Friends service not connected."
+            : rows.length === 0 ? "No friends yet: add one below." : "";
     }
 
     function readPMs(sender) {
@@ -53,7 +54,7 @@ var __bundle = (() => {
 
     e.onCreated = function () {
         win = new GuiWindowCtrl("Social_Window");
-        win.x = 480; win.y = 40; win.width = 360; win.height = 520;
+        win.x = Math.max(470, ScreenWidth - 370); win.y = 40; win.width = 360; win.height = 520;
         win.text = "Friends"; win.canclose = false; win.canmove = true;
         back = add(new GuiButtonCtrl("Social_Back"), 16, 32, 328, 28, { text: "Back to the Login Server" });
         back.onAction = () => servers.returnToLogin();
@@ -77,7 +78,7 @@ var __bundle = (() => {
 
     e.onServerChanged = function (server, isLogin) { if (back) back.visible = !isLogin; };
     e.onFriendsChanged = function () { showFriends(); };
-    e.onFriendRemoved = function (account) { notice.text = account + " was removed."; showFriends(); };
+    e.onFriendRemoved = function (account) { showFriends(); notice.text = account + " was removed."; };
     e.onFriendError = function (account, code) { notice.text = "Friend " + account + ": " + code; };
     e.onPMReceived = function (sender) { readPMs(sender); };
     e.onPMFailed = function (to, code) { say("(not delivered to " + to + ": " + code + ")"); };
