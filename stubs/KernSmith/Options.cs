@@ -16,8 +16,9 @@ namespace KernSmith
         /// <summary>Printable ASCII, ' ' to '~'.</summary>
         public static CharacterSet Ascii { get; } = new(Enumerable.Range(32, 95));
 
-        /// <summary>Printable ASCII plus the printable Latin-1 block (U+00A0 to U+00FF).</summary>
-        internal static CharacterSet Latin1 { get; } = new(Enumerable.Range(32, 95).Concat(Enumerable.Range(160, 96)));
+        /// <summary>Printable ASCII, the printable Latin-1 block (U+00A0 to U+00FF) and the dashes, quotes,
+        /// bullet and ellipsis of U+2010 to U+2027.</summary>
+        internal static CharacterSet Latin1 { get; } = new(Enumerable.Range(32, 95).Concat(Enumerable.Range(160, 96)).Concat(Enumerable.Range(0x2010, 0x18)));
     }
 
     /// <summary>Empty pixels added on every side of each glyph image.</summary>

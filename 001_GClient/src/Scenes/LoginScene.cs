@@ -58,7 +58,7 @@ public sealed class LoginScene(SceneContext ctx, string initialStatus = "") : Sc
                 // The scene may have been switched while the check was running.
                 if (!_active) return;
                 // Puts back the status that the busy text replaced before the result is applied.
-                _screen.SetBusy(false, _initialStatus);
+                _screen.SetBusy(false); _screen.SetStatus(_initialStatus);
                 ApplyCheck(result);
             });
         });

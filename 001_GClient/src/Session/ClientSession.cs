@@ -401,7 +401,7 @@ public sealed class ClientSession
         {
             await _network.ConnectAsync(host, port, Account, _token, pinnedFingerprints: pins);
         }
-        catch (ProtocolVersionMismatchException ex)
+        catch (ProtocolVersionMismatchException ex) when (_connectionIsLogin)
         {
             // The await may resume off the main thread, so the outcome is handed to
             // _runOnMainThread and checked against the current attempt there.

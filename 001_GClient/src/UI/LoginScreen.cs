@@ -108,6 +108,10 @@ namespace GClient.UI
 				element.Anchor(Anchor.Top);
 			}
 
+			// Anchoring resets Y, and Relayout places only the form column, so the banner rows are set again here.
+			_updateLabel.Y = 40;
+			_updateButton.Y = 100;
+
 			_submit.Click += (_, _) => Submit();
 			_toggleMode.Click += (_, _) =>
 			{

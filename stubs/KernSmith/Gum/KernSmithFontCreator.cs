@@ -42,7 +42,7 @@ namespace KernSmith.Gum
             var texture = new Texture2D(_device, page.Width, page.Height, false, SurfaceFormat.Color);
             texture.SetData(page.GetPremultipliedRgbaPixelData());
 
-            var chars = new BitmapCharacterInfo[256];
+            var chars = new BitmapCharacterInfo[0x2028];
             foreach (var c in result.Model.Characters)
                 if (c.Id < chars.Length)
                     chars[c.Id] = new BitmapCharacterInfo

@@ -24,7 +24,8 @@ public static class Art
     public static Dictionary<string, byte[]> Generate() => new()
     {
         ["images/" + TilesetName] = Tileset(),
-        ["heads/head0.png"] = Head(),
+        ["heads/head0.png"] = Head((90, 50, 20)),
+        ["heads/head1.png"] = Head((230, 200, 90)),   // fair hair, for sethead
         ["bodies/body.png"] = Body(),
         ["images/arrow.png"] = Arrow(),
         ["images/sign.png"] = Sign(),
@@ -69,14 +70,14 @@ public static class Art
     }
 
     /// <summary>Four 32×32 heads in <see cref="RalmeRen.Players.Direction"/> order (up, left, down, right).</summary>
-    private static byte[] Head()
+    private static byte[] Head((byte R, byte G, byte B) hair)
     {
         var img = new Image(128, 32);
         for (int d = 0; d < 4; d++)
         {
             int x = d * 32;
             img.Ellipse(x + 16, 17, 11, 11, BodyKeys[0]);
-            img.Rect(x + 6, 5, 20, d == 0 ? 20 : 7, (90, 50, 20));   // hair; all hair seen from behind
+            img.Rect(x + 6, 5, 20, d == 0 ? 20 : 7, hair);   // hair; all hair seen from behind
             if (d == 2) { img.Rect(x + 11, 16, 3, 3, (0, 0, 0)); img.Rect(x + 18, 16, 3, 3, (0, 0, 0)); }
             if (d == 1) img.Rect(x + 8, 16, 3, 3, (0, 0, 0));
             if (d == 3) img.Rect(x + 21, 16, 3, 3, (0, 0, 0));

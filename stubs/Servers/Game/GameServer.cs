@@ -15,7 +15,9 @@ public sealed class GameServer : StandInServer
     private sealed record Npc(uint Id, string Level, NpcAddPacket Add);
 
     public const float StartX = 30, StartY = 30;
-    public const string NewsCollection = "news";
+    public const string NewsCollection = "news", TipsCollection = "tips";
+    /// <summary>The tips never change, so their version stays.</summary>
+    private const ulong TipsVersion = 1;
 
     public readonly World World = new();
     private readonly List<Npc> _npcs = [];
@@ -25,8 +27,16 @@ public sealed class GameServer : StandInServer
     private readonly Dictionary<string, string> _serverFlags = new(StringComparer.Ordinal);
     private readonly SortedDictionary<string, string> _news = new(StringComparer.Ordinal);
     private ulong _newsVersion = 1;
+    /// <summary>Records scripts fetch by key and the client keeps in its cache across runs (C-16).</summary>
+    private readonly Dictionary<string, string> _tips = new()
+    {
+        ["1"] = """{"text":"Walk with the arrow keys"}""",
+        ["2"] = """{"text":"Press Tab to chat"}""",
+    };
     private uint _nextProjectile;
     private bool _guardAway;
+    /// <summary>Accounts whose demo weapon has left the greeter class.</summary>
+    private readonly HashSet<string> _demoLeft = new(StringComparer.OrdinalIgnoreCase);
 
     protected override string Tag => "game";
 
@@ -76,10 +86,11 @@ public sealed class GameServer : StandInServer
             ClientRJson = JsonSerializer.Serialize(new { account = c.Account, id = c.Id }),
             ServerRJson = JsonObject(_serverFlags),
         });
-        c.Send(new CollectionSnapshotPacket { Collection = NewsCollection, Scope = "", Version = _newsVersion, Records = _news.Select(r => (r.Key, r.Value)).ToList() });
+        SendCollections(c);
         c.Send(new ClassListPacket { Classes = Classes.Values.Select(k => (k.Name, k.Hash)).ToList() });
         SendWeaponList(c);
         // The demo weapon is a member of the greeter class (C-12).
+        _demoLeft.Remove(c.Account);
         c.Send(new ClassJoinPacket { TargetKind = ClassTargetKind.Weapon, WeaponName = "demo", ClassName = "greeter" });
         SetServerFlag("online", Clients.Count(o => o.LoggedIn).ToString());
     }
@@ -127,6 +138,7 @@ public sealed class GameServer : StandInServer
                 }, except: c);
                 break;
             case PlayerChatPacket chat:
+                if (WorldCommand(c, ChatText.Sanitize(chat.Text))) break;
                 c.Chat = ChatText.Sanitize(chat.Text);
                 Broadcast(c.Level, new PlayerChatPacket { PlayerId = c.Id, Text = c.Chat });
                 break;
@@ -160,13 +172,15 @@ public sealed class GameServer : StandInServer
                     });
                 break;
             case CollectionFetchPacket fetch:
-                c.Send(fetch.Collection != NewsCollection
+                IDictionary<string, string>? records = fetch.Collection switch { NewsCollection => _news, TipsCollection => _tips, _ => null };
+                c.Send(records is null
                     ? new CollectionFetchResultPacket { RequestId = fetch.RequestId, Ok = false, Error = $"unknown collection '{fetch.Collection}'" }
                     : new CollectionFetchResultPacket
                     {
-                        RequestId = fetch.RequestId, Ok = true, Collection = NewsCollection, Scope = "", Version = _newsVersion,
-                        Records = fetch.Keys.Where(_news.ContainsKey).Select(k => (k, _news[k])).ToList(),
-                        Missing = fetch.Keys.Where(k => !_news.ContainsKey(k)).ToList(),
+                        RequestId = fetch.RequestId, Ok = true, Collection = fetch.Collection, Scope = "",
+                        Version = fetch.Collection == TipsCollection ? TipsVersion : _newsVersion,
+                        Records = fetch.Keys.Where(records.ContainsKey).Select(k => (k, records[k])).ToList(),
+                        Missing = fetch.Keys.Where(k => !records.ContainsKey(k)).ToList(),
                     });
                 break;
             case UpdateLevelPacket:
@@ -176,8 +190,9 @@ public sealed class GameServer : StandInServer
     }
 
     /// <summary>
-    /// Weapon calls: "shoot" fires a projectile from the player, "news" posts a record, anything
-    /// else is echoed back to the calling weapon's onActionClientSide.
+    /// Weapon calls: "shoot" fires a projectile from the player, "news" posts a record, "class"
+    /// makes the demo weapon leave the greeter class or join it again; every call is echoed back to
+    /// the calling weapon's onActionClientSide.
     /// </summary>
     protected override void OnTriggerServer(Client c, TriggerServerPacket trigger)
     {
@@ -190,7 +205,64 @@ public sealed class GameServer : StandInServer
         }
         else if (verb == "news" && args.Length > 1)
             PutNews((_news.Count + 1).ToString(), JsonSerializer.Serialize(new { title = args[1].ToString(), author = c.Account }));
+        else if (verb == "class")
+        {
+            bool join = _demoLeft.Remove(c.Account);
+            if (!join) _demoLeft.Add(c.Account);
+            Console.WriteLine($"[game] {c.Account}'s demo weapon {(join ? "joins" : "leaves")} the greeter class");
+            c.Send(join
+                ? new ClassJoinPacket { TargetKind = ClassTargetKind.Weapon, WeaponName = "demo", ClassName = "greeter" }
+                : new ClassLeavePacket { TargetKind = ClassTargetKind.Weapon, WeaponName = "demo", ClassName = "greeter" });
+        }
         c.Send(new TriggerClientPacket { ScriptType = "weapon", Name = trigger.Name, ParamsJson = JsonSerializer.Serialize<object[]>(["echo", .. args]) });
+    }
+
+    /// <summary>
+    /// Chat commands for the server-driven world changes (C-8), said where the player stands:
+    /// "!warp" moves the player to the middle of the level (or gmap member), "!paint" paints a blocking row two
+    /// tiles below the player, "!links" lays a door three tiles to the right that leads into the
+    /// house, "!reload" swaps grass and flowers in the level (or gmap member) and has it reloaded.
+    /// </summary>
+    private bool WorldCommand(Client c, string text)
+    {
+        if (!text.StartsWith('!') || World.Resolve(c.Level, c.X + 1, c.Y + 1.5f) is not { } at) return false;
+        int x = (int)at.X, y = (int)at.Y;
+        Console.WriteLine($"[game] {c.Account} says {text} in {at.Name} at ({x},{y})");
+        switch (text)
+        {
+            case "!warp":
+                // (x, y) of the level's top-left corner in the map the player is in (a gmap or the level).
+                float ox = c.X + 1 - at.X, oy = c.Y + 1.5f - at.Y;
+                (c.X, c.Y) = (ox + at.Data.Width / 2 - 1, oy + at.Data.Height / 2 - 1);
+                c.Send(new PlayerWarpPacket { Level = c.Level, X = c.X, Y = c.Y, Reenter = false });
+                return true;
+            case "!paint":
+                if (y + 2 >= at.Data.Height) return true;
+                for (int px = Math.Max(0, x - 1); px <= Math.Min(at.Data.Width - 1, x + 1); px++)
+                    Broadcast(c.Level, new PaintTilePacket { LevelName = at.Name, Layer = 0, X = (ushort)px, Y = (ushort)(y + 2), TileId = Art.Painted });
+                Broadcast(c.Level, new PaintTileTypePacket { LevelName = at.Name, X = (ushort)Math.Max(0, x - 1), Y = (ushort)(y + 2), W = 3, H = 1, Types = [LevelData.BlockingType, LevelData.BlockingType, LevelData.BlockingType] });
+                return true;
+            case "!links":
+                if (x + 5 > at.Data.Width || y < 1) return true;
+                var door = new LevelLink { X = (ushort)(x + 3), Y = (ushort)(y - 1), W = 2, H = 2, DestLevel = World.HouseLevel, DestX = 15, DestY = 26 };
+                at.Data.Links.RemoveAll(l => l.DestLevel == door.DestLevel && l.H == 2);
+                at.Data.Links.Add(door);
+                for (int i = 0; i < 4; i++)
+                {
+                    at.Data.SetTile(0, door.X + i % 2, door.Y + i / 2, Art.Door);
+                    Broadcast(c.Level, new PaintTilePacket { LevelName = at.Name, Layer = 0, X = (ushort)(door.X + i % 2), Y = (ushort)(door.Y + i / 2), TileId = Art.Door });
+                }
+                Broadcast(c.Level, new LevelLinksPacket { LevelName = at.Name, Links = at.Data.Links });
+                return true;
+            case "!reload":
+                for (int ty = 0; ty < at.Data.Height; ty++)
+                    for (int tx = 0; tx < at.Data.Width; tx++)
+                        if (at.Data.GetTile(0, tx, ty) is (Art.Grass or Art.Flowers) and var tile)
+                            at.Data.SetTile(0, tx, ty, tile == Art.Grass ? Art.Flowers : Art.Grass);
+                Broadcast(c.Level, new LevelReloadPacket { Name = at.Name });
+                return true;
+        }
+        return false;
     }
 
     protected override void OnTick()
@@ -240,8 +312,9 @@ public sealed class GameServer : StandInServer
         c.Send(new PaintTilePacket { LevelName = c.Level, Layer = 0, X = 20, Y = 20, TileId = Art.Painted });
         c.Send(new PaintTileTypePacket { LevelName = c.Level, X = 20, Y = 20, W = 1, H = 1, Types = [LevelData.BlockingType] });
         _guardAway = !_guardAway;
+        _npcs[1].Add.X = _guardAway ? 40 : 36;   // where later arrivals see it and arrows hit it
         Broadcast(c.Level, new NpcPropsChangedPacket { NpcId = 2, Mask = NpcPropMask.Ani, Ani = "walk" });
-        Broadcast(c.Level, new NpcMovePacket { NpcId = 2, Mode = NpcMoveMode.Start, ToX = _guardAway ? 40 : 36, ToY = 22, Duration = 1.5f });
+        Broadcast(c.Level, new NpcMovePacket { NpcId = 2, Mode = NpcMoveMode.Start, ToX = _npcs[1].Add.X, ToY = 22, Duration = 1.5f });
         c.Send(new NpcTriggerClientPacket { NpcId = 2, Action = "say", ParamsJson = JsonSerializer.Serialize(new[] { $"Hello {c.Nick}!" }) });
         Shoot(c.Level, 36, 24, MathF.PI / 2, 0);
     }
@@ -276,13 +349,36 @@ public sealed class GameServer : StandInServer
                 stop.Reason = ProjectileStopReason.StrikeTile;
                 break;
             }
-            if (_npcs.FirstOrDefault(n => n.Level == level && n.Id != shooter && MathF.Abs(n.Add.X + 1 - px) < 1 && MathF.Abs(n.Add.Y + 1 - py) < 1) is { } hit && t > 0.1f)
+            if (_npcs.FirstOrDefault(n => n.Level == level && MathF.Abs(n.Add.X + 1 - px) < 1 && MathF.Abs(n.Add.Y + 1 - py) < 1) is { } hit && t > 0.1f)
             {
                 (stop.Reason, stop.HitId) = (ProjectileStopReason.HitNpc, hit.Id);
                 break;
             }
         }
         _timers.Add((Environment.TickCount64 + (long)(t * 1000), () => Broadcast(level, stop)));
+    }
+
+    /// <summary>
+    /// The collections at entry (C-16): the news subscription as a snapshot, or up to date when the
+    /// client announced the current version from its cache; the tips it fetched in an earlier run,
+    /// up to date when the cached version is current, else the cached keys again.
+    /// </summary>
+    private void SendCollections(Client c)
+    {
+        if (c.CachedCollections.OfType<CollectionHavePacket>().Any(h => h.Collection == NewsCollection && h.Version == _newsVersion))
+            c.Send(new CollectionUpToDatePacket { Collection = NewsCollection, Scope = "", Version = _newsVersion });
+        else
+            c.Send(new CollectionSnapshotPacket { Collection = NewsCollection, Scope = "", Version = _newsVersion, Records = _news.Select(r => (r.Key, r.Value)).ToList() });
+        if (c.CachedCollections.OfType<CollectionCacheHavePacket>().FirstOrDefault(h => h.Collection == TipsCollection) is not { } tips) return;
+        c.Send(tips.Version == TipsVersion
+            ? new CollectionUpToDatePacket { Collection = TipsCollection, Scope = "", Version = TipsVersion }
+            : new CollectionDeltaPacket
+            {
+                Collection = TipsCollection, Scope = "", Version = TipsVersion,
+                Ops = tips.Keys.Select(k => _tips.TryGetValue(k, out var json)
+                    ? new CollectionOp { Kind = CollectionOpKind.Put, Key = k, Json = json }
+                    : new CollectionOp { Kind = CollectionOpKind.Remove, Key = k }).ToList(),
+            });
     }
 
     private void PutNews(string key, string json)

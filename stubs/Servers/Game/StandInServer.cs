@@ -26,6 +26,8 @@ public abstract class StandInServer : IAsyncDisposable
         public PlayerColors Colors = PlayerColors.Default;
         /// <summary>Pongs received, each answering one of the server's pings.</summary>
         public int Pongs;
+        /// <summary>The collections the client said it holds in its cache, sent before its login (C-16).</summary>
+        public readonly List<IPacket> CachedCollections = [];
         public void Send(IPacket packet) => Connection.Send(packet);
     }
 
@@ -169,6 +171,7 @@ public abstract class StandInServer : IAsyncDisposable
         {
             // Before the login only the cache announcements and the login itself are read.
             if (packet is LoginRequestPacket login) Login(c, login);
+            else if (packet is CollectionHavePacket or CollectionCacheHavePacket) c.CachedCollections.Add(packet);
             return;
         }
         switch (packet)

@@ -1,6 +1,7 @@
 // Stand-in for the update service (GET /api/updates/gclient/{rid} on port 4003): offers the seeded
 // release, a zip it builds from a folder it is pointed at, and serves that zip under /files/.
 using System.IO.Compression;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
@@ -19,8 +20,25 @@ internal sealed partial class UpdateStandIn(string dataDir)
     private readonly string _dir = Path.Join(dataDir, "updates");
     private readonly Dictionary<string, Built> _built = new();   // zip file name → zip
 
-    /// <summary>The seeded release; null answers 404 (no update).</summary>
-    public volatile UpdateRelease? Release;
+    private volatile UpdateRelease? _release;
+
+    /// <summary>The seeded release; null answers 404 (no update). A usable release is zipped for this
+    /// machine's platform when it is set, so the client's check (5 s) is not kept waiting on the zip.</summary>
+    public UpdateRelease? Release
+    {
+        get => _release;
+        set
+        {
+            if (value != null && Usable(value)) Build(value, LocalRid);
+            _release = value;
+        }
+    }
+
+    private static string LocalRid => (OperatingSystem.IsWindows() ? "win" : OperatingSystem.IsMacOS() ? "osx" : "linux") + "-" +
+        RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant();
+
+    private static bool Usable(UpdateRelease release) =>
+        release.Version.Length > 0 && release.Version.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && Directory.Exists(release.Folder);
 
     [GeneratedRegex("^(linux|osx|win)-[a-z0-9]+$")]
     private static partial Regex RidPattern();
@@ -31,7 +49,7 @@ internal sealed partial class UpdateStandIn(string dataDir)
         {
             var release = Release;
             if (release == null || !RidPattern().IsMatch(rid)) return Results.Json(new { error = "No update." }, statusCode: 404);
-            if (release.Version.Length == 0 || release.Version.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || !Directory.Exists(release.Folder))
+            if (!Usable(release))
                 return Results.Json(new { error = "The seeded release is not usable." }, statusCode: 500);
             var zip = Build(release, rid);
             return Results.Json(new

@@ -6,6 +6,7 @@ var __bundle = (() => {
         this.chat = typeof this.greet === "function" ? this.greet(player.nick || player.name) : "Halt!";
     };
     e.onActionSay = function (text) { this.chat = String(text); };
+    e.onShot = function (data) { this.chat = "Ouch!"; };
     e.onMovementFinished = function () { this.setAni("idle"); };
     return e;
 })();

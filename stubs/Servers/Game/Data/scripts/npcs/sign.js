@@ -4,5 +4,6 @@ var __bundle = (() => {
     Object.defineProperty(e, "__esModule", { value: true });
     e.onPlayerEnters = function (player) { this.chat = "Welcome to the stand-in world!"; };
     e.onActionSay = function (text) { this.chat = String(text); };
+    e.onShot = function (data) { this.chat = "Ouch!"; };
     return e;
 })();

@@ -1,5 +1,5 @@
 // Friends and private messages (persistent system script, stays loaded on game servers), with the
-// way back to the Login Server while on a game server.
+// way back to the Login Server while on a game server and the reason a join failed or a server dropped.
 var __bundle = (() => {
     const e = {};
     Object.defineProperty(e, "__esModule", { value: true });
@@ -38,10 +38,10 @@ var __bundle = (() => {
             : rows.length === 0 ? "No friends yet: add one below." : "";
     }
 
+    // A sender is an onPMReceived argument or a pendingPMs() entry: { account, server, system }.
     function readPMs(sender) {
-        const account = sender.account ?? sender.Account;
-        for (const m of openPM(account))
-            say(((m.system ?? m.System) ? "[system] " : account + ": ") + (m.text ?? m.Text));
+        for (const m of openPM(sender))
+            say((m.system ? "[system] " : sender.account + ": ") + m.text);
     }
 
     function sendTyped() {
@@ -82,6 +82,11 @@ var __bundle = (() => {
     e.onFriendError = function (account, code) { notice.text = "Friend " + account + ": " + code; };
     e.onPMReceived = function (sender) { readPMs(sender); };
     e.onPMFailed = function (to, code) { say("(not delivered to " + to + ": " + code + ")"); };
+    // This script stays loaded while the hub is away, so it reports failed joins and drops.
+    e.onServerSwitchFailed = function (target, reason) {
+        notice.text = "Could not join " + (target ? target.name : "the server") + ": " + reason;
+    };
+    e.onServerDisconnected = function (reason) { notice.text = "Disconnected: " + reason; };
 
     return e;
 })();

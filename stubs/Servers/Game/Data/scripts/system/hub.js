@@ -57,10 +57,6 @@ var __bundle = (() => {
         if (isLogin && status) refresh();
     };
 
-    e.onServerSwitchFailed = function (target, reason) {
-        if (status) status.text = "Could not join " + (target ? target.name : "the server") + ": " + reason;
-    };
-
     // The Login Server answers triggerServer("weapon", "hub", "hello") with ("motd", text, accounts).
     e.onActionClientSide = function (kind, text, accounts) {
         if (kind !== "motd") return;
