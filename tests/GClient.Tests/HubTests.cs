@@ -29,11 +29,15 @@ public static class HubGame
         xvfb.BeginErrorReadLine();
         setenv("DISPLAY", ":" + xvfb.StandardOutput.ReadLine()!.Trim(), 1);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { xvfb.Kill(); } catch (InvalidOperationException) { } };
+        T("xvfb");
         var game = new Game1();
+        T("game");
         ((IGraphicsDeviceManager)game.Services.GetService(typeof(IGraphicsDeviceManager))!).CreateDevice();
         Gum.GumService.Default.Initialize(game, Gum.Forms.DefaultVisualsVersion.V3);
+        T("gum");
         return game;
     }
+    public static void T(string m) => File.AppendAllText("/tmp/hub/trace.log", DateTime.Now.ToString("HH:mm:ss.fff ") + m + "\n");
 }
 
 /// <summary>
@@ -65,6 +69,7 @@ public sealed class HubClient : IDisposable
             Social = social, Gui = new GuiManager(), Session = Session, Scenes = Scenes,
             Updates = new UpdateService(WebStandIns.UpdateUrl, false), RunOnMainThread = _main.Enqueue,
         });
+        HubGame.T("begin");
         Session.Begin(login.AccountName + "@test.invalid", login.AccountName!, login.Token!, login.ExpiresAt, false);
     }
 
@@ -79,6 +84,7 @@ public sealed class HubClient : IDisposable
         while (!done())
         {
             if (DateTime.UtcNow > end) throw new TimeoutException();
+            HubGame.T("frame " + Session.State);
             while (_main.TryDequeue(out var action)) action();
             Net.Update();
             Scenes.Update(frame);

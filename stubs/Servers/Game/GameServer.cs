@@ -30,8 +30,8 @@ public sealed class GameServer : StandInServer
     /// <summary>Records scripts fetch by key and the client keeps in its cache across runs (C-16).</summary>
     private readonly Dictionary<string, string> _tips = new()
     {
-        ["1"] = """{"text":"Walk with the arrow keys"}""",
-        ["2"] = """{"text":"Press Tab to chat"}""",
+        ["1"] = """{"text":"Arrow keys walk"}""",
+        ["2"] = """{"text":"Tab opens the chat"}""",
     };
     private uint _nextProjectile;
     private bool _guardAway;
@@ -315,6 +315,9 @@ public sealed class GameServer : StandInServer
         _npcs[1].Add.X = _guardAway ? 40 : 36;   // where later arrivals see it and arrows hit it
         Broadcast(c.Level, new NpcPropsChangedPacket { NpcId = 2, Mask = NpcPropMask.Ani, Ani = "walk" });
         Broadcast(c.Level, new NpcMovePacket { NpcId = 2, Mode = NpcMoveMode.Start, ToX = _npcs[1].Add.X, ToY = 22, Duration = 1.5f });
+        // Server-driven moves raise no onMovementFinished on the client: the server sets idle itself.
+        string level = c.Level;
+        _timers.Add((Environment.TickCount64 + 1500, () => Broadcast(level, new NpcPropsChangedPacket { NpcId = 2, Mask = NpcPropMask.Ani, Ani = "idle" })));
         c.Send(new NpcTriggerClientPacket { NpcId = 2, Action = "say", ParamsJson = JsonSerializer.Serialize(new[] { $"Hello {c.Nick}!" }) });
         Shoot(c.Level, 36, 24, MathF.PI / 2, 0);
     }

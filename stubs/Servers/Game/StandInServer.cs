@@ -99,6 +99,13 @@ public abstract class StandInServer : IAsyncDisposable
         }
     });
 
+    /// <summary>Takes a weapon away from every connection of <paramref name="account"/> for this session (C-11).</summary>
+    public void Revoke(string account, string weapon) => Post(() =>
+    {
+        foreach (var c in Find(account))
+            c.Send(new WeaponRemovePacket { Name = weapon });
+    });
+
     protected IEnumerable<Client> Find(string account) =>
         Clients.Where(c => c.LoggedIn && c.Account.Equals(account, StringComparison.OrdinalIgnoreCase)).ToList();
 

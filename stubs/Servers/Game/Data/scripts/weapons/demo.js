@@ -1,8 +1,8 @@
 // Game server weapon (Default flags): a small window with the player's client.visits flag, the
 // clientr and serverr flags, the "news" collection, and buttons that call the server (shoot, post
 // news, poke the nearest NPC), query the news, fetch from the "tips" collection (cached across
-// runs) and have the server make this weapon join or leave the greeter class. Typing "/shoot" in
-// the chat bar shoots too.
+// runs), have the server make this weapon join or leave the greeter class, and ask for the level
+// again (updatelevel). Typing "/shoot" in the chat bar shoots too.
 var __bundle = (() => {
     const e = {};
     Object.defineProperty(e, "__esModule", { value: true });
@@ -56,7 +56,9 @@ var __bundle = (() => {
         };
         const member = add(new GuiButtonCtrl("Demo_Class"), 222, 254, 96, 28, { text: "Join/leave" });
         member.onAction = () => triggerServer("weapon", "demo", "class");
-        classes = add(new GuiTextCtrl("Demo_Classes"), 12, 292, 306, 20, { text: "" });
+        const update = add(new GuiButtonCtrl("Demo_Update"), 12, 290, 306, 28, { text: "Update level" });
+        update.onAction = () => { updatelevel(); reply.text = "Asked for the level again"; };
+        classes = add(new GuiTextCtrl("Demo_Classes"), 12, 328, 306, 20, { text: "" });
         collection("news").on("change", showNews).on("reset", showNews);
         showNews();
         showInfo();

@@ -15,7 +15,7 @@ var __bundle = (() => {
         return ctrl;
     }
 
-    function show(text) { status.text = text; }
+    function show(text) { status.text = text; echo("[editor] " + text); }
 
     e.onCreated = function () {
         win = new GuiWindowCtrl("Editor_Window");

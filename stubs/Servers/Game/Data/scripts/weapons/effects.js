@@ -1,8 +1,8 @@
 // Game server weapon (Default flags): script-driven visuals and input. A sign image with a caption
 // and a spark fountain (particle emitter) in the world, a hint line on the screen, a lantern
 // light that follows the player at night (ambient light), the camera focused on the house or
-// zoomed, and arrow buttons that walk the player by emulated keys. Keys N, F and Z do the same as
-// the buttons.
+// zoomed, and arrow buttons that walk the player by emulated keys (on a touch device, for as long
+// as a finger holds them). Keys N, F and Z do the same as the buttons.
 var __bundle = (() => {
     const e = {};
     Object.defineProperty(e, "__esModule", { value: true });
@@ -10,7 +10,7 @@ var __bundle = (() => {
     let win, status, lamp;
     let night = false, focused = false, zoomed = false;
 
-    function show(text) { status.text = text; }
+    function show(text) { status.text = text; echo("[effects] " + text); }
 
     function toggleNight() {
         night = !night;
@@ -54,7 +54,7 @@ var __bundle = (() => {
         caption.fontsize = 14; caption.style = "b"; caption.textshadow = true;
 
         const fountain = findimg(3);
-        fountain.x = 35; fountain.y = 34;
+        fountain.x = 35; fountain.y = 34; fountain.width = 0; fountain.height = 0;   // only its sparks show
         const sparks = fountain.emitter;
         sparks.delaymin = 0.05; sparks.delaymax = 0.1; sparks.nrofparticles = 2; sparks.maxparticles = 120;
         sparks.particle.image = "spark.png"; sparks.particle.lifetime = 1.5;
@@ -77,11 +77,17 @@ var __bundle = (() => {
         button("Effects_Night", 10, 30, 105, "Night", toggleNight);
         button("Effects_Focus", 125, 30, 105, "Focus", toggleFocus);
         button("Effects_Zoom", 240, 30, 105, "Zoom", toggleZoom);
-        [["Left", "<"], ["Up", "^"], ["Down", "v"], ["Right", ">"]].forEach(([key, label], i) =>
-            button("Effects_" + key, 10 + i * 85, 64, 80, label, () => walk(key)));
+        const touch = istouchdevice();
+        [["Left", "<"], ["Up", "^"], ["Down", "v"], ["Right", ">"]].forEach(([key, label], i) => {
+            const arrow = button("Effects_" + key, 10 + i * 85, 64, 80, label, touch ? null : () => walk(key));
+            if (!touch) return;
+            arrow.on("touchstart", () => { emulateKey(key, true); show("Touch: holding " + key); });
+            arrow.on("touchend", () => { emulateKey(key, false); show("Touch: released " + key); });
+        });
         status = new GuiTextCtrl("Effects_Status");
         status.x = 10; status.y = 100; status.width = 340; status.height = 20; status.text = "";
         win.addControl(status);
+        show(touch ? "Touch mode: hold an arrow to walk" : "Ready.");
     };
 
     e.onUpdate = function () {
