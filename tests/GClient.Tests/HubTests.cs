@@ -11,17 +11,18 @@ using Xunit;
 namespace GClient.Tests;
 
 /// <summary>
-/// The client's game object and the UI service it initializes, on a private Xvfb display; never run,
-/// only asked for its window, graphics device and focus. One per test process.
+/// The client's game object and the UI service it initializes, on a private Xvfb display, owned by one
+/// thread: graphics objects may only be made there. The game never runs; the session only asks it for
+/// its window, graphics device and focus. One per test process.
 /// </summary>
 public static class HubGame
 {
-    private static readonly Lazy<Game1> Instance = new(Create);
-    public static Game1 Game => Instance.Value;
+    private static readonly BlockingCollection<Action> Work = new();
+    public static Game1 Game { get; private set; } = null!;
 
     [DllImport("libc")] private static extern int setenv(string name, string value, int overwrite);
 
-    private static Game1 Create()
+    static HubGame()
     {
         var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1280x720x24 -nolisten tcp")
             { RedirectStandardOutput = true, RedirectStandardError = true })!;
@@ -29,15 +30,25 @@ public static class HubGame
         xvfb.BeginErrorReadLine();
         setenv("DISPLAY", ":" + xvfb.StandardOutput.ReadLine()!.Trim(), 1);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { xvfb.Kill(); } catch (InvalidOperationException) { } };
-        T("xvfb");
-        var game = new Game1();
-        T("game");
-        ((IGraphicsDeviceManager)game.Services.GetService(typeof(IGraphicsDeviceManager))!).CreateDevice();
-        Gum.GumService.Default.Initialize(game, Gum.Forms.DefaultVisualsVersion.V3);
-        T("gum");
-        return game;
+        new Thread(() =>
+        {
+            foreach (var work in Work.GetConsumingEnumerable()) work();
+        }) { IsBackground = true, Name = "game" }.Start();
+        Run(() =>
+        {
+            Game = new Game1();
+            ((IGraphicsDeviceManager)Game.Services.GetService(typeof(IGraphicsDeviceManager))!).CreateDevice();
+            Gum.GumService.Default.Initialize(Game, Gum.Forms.DefaultVisualsVersion.V3);
+        });
     }
-    public static void T(string m) => File.AppendAllText("/tmp/hub/trace.log", DateTime.Now.ToString("HH:mm:ss.fff ") + m + "\n");
+
+    /// <summary>Runs <paramref name="body"/> on the game's thread and waits for it.</summary>
+    public static void Run(Action body)
+    {
+        var done = new TaskCompletionSource();
+        Work.Add(() => { try { body(); done.SetResult(); } catch (Exception e) { done.SetException(e); } });
+        done.Task.GetAwaiter().GetResult();
+    }
 }
 
 /// <summary>
@@ -69,7 +80,6 @@ public sealed class HubClient : IDisposable
             Social = social, Gui = new GuiManager(), Session = Session, Scenes = Scenes,
             Updates = new UpdateService(WebStandIns.UpdateUrl, false), RunOnMainThread = _main.Enqueue,
         });
-        HubGame.T("begin");
         Session.Begin(login.AccountName + "@test.invalid", login.AccountName!, login.Token!, login.ExpiresAt, false);
     }
 
@@ -84,7 +94,6 @@ public sealed class HubClient : IDisposable
         while (!done())
         {
             if (DateTime.UtcNow > end) throw new TimeoutException();
-            HubGame.T("frame " + Session.State);
             while (_main.TryDequeue(out var action)) action();
             Net.Update();
             Scenes.Update(frame);
@@ -105,13 +114,15 @@ public sealed class HubClient : IDisposable
 [Collection(StandInCollection.Name)]
 public sealed class HubTests(WebStandIns web, WorldServers servers) : IClassFixture<WorldServers>
 {
-    private async Task<HubClient> SignInAsync(string name) => new(servers.Login.Port, await web.NewAccountAsync(name));
-
     [Fact]
     public async Task TheHubScriptDrawsTheServerList()
     {
-        using var c = await SignInAsync("h_list");
-        c.Until(() => c.Prop("Hub_Server0", "text") != null);
-        Assert.StartsWith("Stand-in World", c.Prop("Hub_Server0", "text"));
+        var login = await web.NewAccountAsync("h_list");
+        HubGame.Run(() =>
+        {
+            using var c = new HubClient(servers.Login.Port, login);
+            c.Until(() => c.Prop("Hub_Server0", "text") != null);
+            Assert.StartsWith("Stand-in World", c.Prop("Hub_Server0", "text"));
+        });
     }
 }

@@ -92,7 +92,7 @@ public sealed class GameClient : IDisposable
         var frame = new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(16));
         while (!done())
         {
-            if (DateTime.UtcNow > end) throw new TimeoutException();
+            if (DateTime.UtcNow > end) throw new TimeoutException($"scene {Scenes.Current?.GetType().Name}, active {HubGame.Game.IsActive}, notice '{Prop("Social_Notice", "text", true)}', state {Session.State}");
             GClient.Input.VirtualKeys.BeginFrame();
             while (_main.TryDequeue(out var action)) action();
             Net.Update();

@@ -1,17 +1,17 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 using GClient.Animations;
-using GClient.Audio;
 using GClient.Input;
 using GClient.Levels;
 using GClient.Networking;
 using GClient.Npcs;
 using GClient.Players;
-using GClient.Projectiles;
-using GClient.Rendering;
-using GClient.Scripting;
+using GClient.Scenes;
 using GClient.StandIns;
 using GClient.UI;
+using Gum.Forms.Controls;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using RalmeRen.Assets;
 using RalmeRen.Levels;
@@ -50,8 +50,6 @@ public sealed class WorldPeer : IDisposable
     private readonly ConcurrentQueue<string> _events = new();
     private readonly string _cache = Directory.CreateTempSubdirectory("gclient-cache-").FullName;
     public readonly NetworkClient Net;
-    /// <summary>One frame of the client; the network alone unless a <see cref="WorldClient"/> drives it.</summary>
-    public Action? OnFrame;
 
     public WorldPeer()
     {
@@ -72,9 +70,6 @@ public sealed class WorldPeer : IDisposable
         Net.NpcAdded += n => _events.Enqueue($"npc {n.NpcId} {n.ClientJs.Contains("onPlayerEnters")}");
         Net.NpcClientTriggered += t => _events.Enqueue($"npcsay {t.NpcId} {t.ParamsJson}");
         Net.TilePainted += p => _events.Enqueue($"paint {p.X},{p.Y} {p.TileId}");
-        Net.TileTypesPainted += p => _events.Enqueue($"types {p.X},{p.Y} {p.W}x{p.H} {p.Types[0]}");
-        Net.LevelLinksChanged += l => _events.Enqueue($"links {string.Join(" ", l.Links.Select(k => $"{k.X},{k.Y}>{k.DestLevel}"))}");
-        Net.LevelReloaded += n => _events.Enqueue($"reload {n}");
         Net.ProjectileAdded += p => _events.Enqueue($"shot {p.Gan}");
         Net.ProjectileStopped += p => _events.Enqueue($"stop {(byte)p.Reason}");
         Net.FlagsReset += () => _events.Enqueue($"flags {Net.Flags.JsonFor("client")}");
@@ -98,7 +93,7 @@ public sealed class WorldPeer : IDisposable
         while (!done())
         {
             if (DateTime.UtcNow > end) throw new TimeoutException();
-            (OnFrame ?? Net.Update)();
+            Net.Update();
             Thread.Sleep(2);
         }
     }
@@ -130,106 +125,199 @@ public sealed class WorldPeer : IDisposable
     }
 }
 
-/// <summary>
-/// A peer with the world parts GameScene joins to the network, wired as GameScene.Enter wires them:
-/// the PlayerManager, the script runtime with the NPCs and projectiles, on one level (no window,
-/// nothing drawn: no animation or image is fetched).
-/// </summary>
-public sealed class WorldClient : IDisposable
+[Collection(StandInCollection.Name)]
+public sealed class WorldTests(WebStandIns web, WorldServers servers) : IClassFixture<WorldServers>, IDisposable
 {
-    private const float Dt = 1 / 60f;
-    public readonly WorldPeer Peer;
-    public readonly PlayerManager Players;
-    public readonly WeaponRuntime Scripts;
-    public readonly NpcClientManager Npcs;
-    public LevelData Level = null!;
-    private string _levelName = "";
-
-    public WorldClient(WorldPeer peer)
-    {
-        Peer = peer;
-        var net = peer.Net;
-        ChatBubble.WorldOverlayLayer ??= new RenderingLibrary.Graphics.Layer();   // Game1.Initialize adds it to the GUI
-        var gans = new GanManager((_, _, _, _) => { });
-        var sounds = new SoundManager((_, _) => { });
-        var camera = new Camera();
-        Players = new PlayerManager(net, gans, sounds);
-        Players.BeginSession(net.PlayerId);
-        var images = new ScriptImageManager((_, _) => { }, (string _, out string? path) => (path = null) != null);
-        Scripts = new WeaponRuntime(Players, new WeaponRuntime.LocalPlayerAdapter(Players, () => _levelName, null, camera),
-            new GuiManager(), images, camera, net.Send, () => { }, (_, _, _) => -1, OnWall, (_, _) => 0,
-            (_, _, _) => null!, (_, _, _) => null!, net.Flags.JsonFor, (_, _) => { }, net.Weapons.IsGranted,
-            () => [], (_, _) => "{}", net.Send);
-        Npcs = new NpcClientManager(gans, sounds, Scripts, name => name == _levelName ? Vector2.Zero : null, OnWall);
-        Scripts.AttachNpcs(Npcs);
-        Scripts.AttachClasses(net.Classes);
-        Players.NpcBlocked = (x, y, w, h) => Npcs.RectBlockedByNpc(x, y, w, h);
-        var projectiles = new ProjectileClientManager(gans, sounds, Scripts, name => name == _levelName, OnWall, () => net.PlayerId);
-        net.NpcAdded += add => Npcs.HandleAdd(add, new WeaponRuntime.PlayerSnapshot(Players.Local));
-        net.NpcPropsChanged += Npcs.HandleProps;
-        net.NpcMoved += Npcs.HandleMove;
-        net.NpcClientTriggered += Npcs.HandleClientTrigger;
-        net.ProjectileAdded += projectiles.HandleAdd;
-        net.ProjectileStopped += projectiles.HandleStop;
-        peer.OnFrame = () =>
-        {
-            net.Update();
-            Players.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(Dt)), true);
-            Npcs.Update(Dt);
-            projectiles.Update(Dt);
-            Scripts.Tick(Dt);
-        };
-    }
-
-    public static async Task<WorldClient> JoinAsync(int port, AuthLoginResult login) => new(await WorldPeer.JoinAsync(port, login));
-
-    private bool OnWall(double x, double y, double w, double h) => Level.RectBlocked((float)x, (float)y, (float)w, (float)h);
-
-    /// <summary>Enters a level as GameScene.EnterLevel does once the level is in hand.</summary>
-    public void Enter(string name, float x, float y)
-    {
-        LevelData? data = null;
-        Peer.Net.Levels.Request(name, (l, _) => data = l);
-        Peer.Until(() => data != null);
-        (Level, _levelName) = (data!, name);
-        Npcs.OnLevelLeft();
-        Players.SetLevel(data!);
-        Players.OnLevelEntered();
-        Players.SetLocalPosition(x, y);
-        Peer.Net.Send(new PlayerEnterLevelPacket { LevelName = name, HasSpawn = true, X = x, Y = y });
-    }
-
-    /// <summary>Holds an arrow key for <paramref name="seconds"/> of frames, then lets it go.</summary>
-    public void Walk(Keys key, float seconds)
-    {
-        VirtualKeys.Hold(key, "test");
-        try
-        {
-            for (float t = 0; t < seconds; t += Dt) Peer.OnFrame!();
-            Assert.Equal("walk", Players.Local.Ani);
-        }
-        finally { VirtualKeys.Release(key); }
-        Frames(10);
-    }
-
-    public void Frames(int count)
-    {
-        for (int i = 0; i < count; i++) Peer.OnFrame!();
-    }
+    private readonly string _cache = Directory.CreateTempSubdirectory("gclient-play-").FullName;
 
     public void Dispose()
     {
-        Scripts.Dispose();
-        Players.Dispose();
-        Peer.Dispose();
+        try { Directory.Delete(_cache, true); } catch (IOException) { }
     }
-}
 
-[Collection(StandInCollection.Name)]
-public sealed class WorldTests(WebStandIns web, WorldServers servers) : IClassFixture<WorldServers>
-{
     private async Task<WorldPeer> JoinGameAsync(string name) => await WorldPeer.JoinAsync(servers.Game.Port, await web.NewAccountAsync(name));
-    private async Task<WorldClient> JoinWorldAsync(string name) => await WorldClient.JoinAsync(servers.Game.Port, await web.NewAccountAsync(name));
+
+    /// <summary>The client signed in and switched to the game server: its own GameScene runs, in start.glvl.</summary>
+    private async Task<GameClient> PlayAsync(string name) => new(servers, await web.NewAccountAsync(name), _cache);
+
+    private static PlayerManager Players(GameClient c) => c.Part<PlayerManager>("_players");
+
+    /// <summary>Holds an arrow key while the client runs until <paramref name="done"/>.</summary>
+    private static void Walk(GameClient c, Keys key, Func<bool> done)
+    {
+        VirtualKeys.Hold(key, "test");
+        try { c.Until(done); }
+        finally { VirtualKeys.Release(key); }
+    }
+
+    /// <summary>Opens the chat bar with Tab, writes <paramref name="text"/> in it and sends it with Enter.</summary>
+    private static void Say(GameClient c, string text)
+    {
+        var bar = c.Part<ChatBar>("_chatBar");
+        VirtualKeys.Tap(Keys.Tab);
+        c.Until(() => bar.IsOpen);
+        ((TextBox)GameClient.Control("chatBar")).Text = text;
+        VirtualKeys.Tap(Keys.Enter);
+        c.Until(() => !bar.IsOpen);
+    }
+
+    /// <summary>A second player (a bare peer) in the start level, once the client sees it.</summary>
+    private async Task<(WorldPeer Peer, Player Seen)> OtherPlayerAsync(GameClient c, string name)
+    {
+        var peer = await JoinGameAsync(name);
+        peer.Enter(World.StartLevel, 20, 30);
+        Player? seen = null;
+        c.Until(() => (seen = Players(c).Find(peer.Net.PlayerId)) != null);
+        return (peer, seen!);
+    }
+
+    /// <summary>
+    /// Puts the player in the guard's row, west of it, and waits for the guard to greet, walk where
+    /// the server sends it and stand idle there.
+    /// </summary>
+    private static NpcEntity BesideTheGuard(GameClient c)
+    {
+        Players(c).SetLocalPosition(30, 21.5f);
+        var guard = c.Part<NpcClientManager>("_npcs").Find(2)!;
+        c.Until(() => guard.Chat == $"Hello {c.Net.Account}!");   // the server's "say": its onActionSay
+        c.Until(() => !guard.Move.IsMoving && guard.Ani == "idle");
+        Assert.Contains(guard.Position.X, new[] { 36f, 40f });
+        return guard;
+    }
+
+    [Fact]
+    public async Task EnteringTheWorldShowsTheStartLevelWithItsTilesetAroundThePlayer()
+    {
+        using var c = await PlayAsync("w_see");
+        var level = c.Part<Level>("_level");
+        Assert.Equal((World.StartLevel, 64, 64), (c.Part<string>("_currentLevelName"), (int)level.Data.Width, (int)level.Data.Height));
+        Assert.Equal(new Vector2(GameServer.StartX, GameServer.StartY), Players(c).Local.Position);
+        Texture2D? tiles = null;
+        c.Part<TilesetCache>("_tilesets").Load(Art.TilesetName, t => tiles = t);
+        c.Until(() => tiles != null);
+        Assert.Equal((Art.TilesetTiles * 16, Art.TilesetTiles * 16), (tiles!.Width, tiles.Height));
+    }
+
+    [Fact]
+    public async Task TheGmapsCellsStreamInAndOutAsThePlayerWalksAcrossIt()
+    {
+        using var c = await PlayAsync("w_gmap");
+        Players(c).SetLocalPosition(60, 30);   // on the path, west of the link to the gmap
+        Walk(c, Keys.Right, () =>
+        {
+            if (c.Part<GmapContext>("_gmap") is not { } gmap) return false;
+            // Around the west cells only the two west columns load; further east the west column goes.
+            Assert.True(gmap.Center.cx == 2 || gmap.Loaded.Keys.All(k => k.Col <= gmap.Center.cx + 1));
+            return gmap.Loaded.ContainsKey((2, 0)) && !gmap.Loaded.ContainsKey((0, 0));
+        });
+    }
+
+    [Fact]
+    public async Task ArrowKeysWalkThePlayerAnimatedUntilAWallStopsItAndOthersSeeIt()
+    {
+        using var c = await PlayAsync("w_walker");
+        using var other = await JoinGameAsync("w_watcher");
+        other.Enter(World.StartLevel, 20, 30);
+        var me = Players(c).Local;
+        Players(c).SetLocalPosition(27, 20);   // below the house front (rows 6-11)
+        int stopped = 0;
+        Walk(c, Keys.Up, () => me.Ani == "walk" && me.Position.Y < 11.1f && ++stopped == 20);
+        Assert.InRange(me.Position.Y, 10.9f, 11.1f);   // held against the wall for 20 frames
+        Assert.Equal((27f, Direction.Up), (me.Position.X, me.Direction));
+        c.Until(() => me.Ani == "idle");
+        other.Next("moved 27 Up");
+    }
+
+    [Fact]
+    public async Task AnotherPlayerIsSeenMovingAndChangingItsLook()
+    {
+        using var c = await PlayAsync("w_viewer");
+        var (other, seen) = await OtherPlayerAsync(c, "w_mover");
+        using var _ = other;
+        var green = new Rgb(40, 160, 60);
+        other.Net.Send(new PlayerMovePacket { X = 22, Y = 30, Direction = Direction.Right });
+        other.Net.Send(new PlayerPropsPacket { Mask = PlayerPropMask.Ani | PlayerPropMask.Head | PlayerPropMask.Colors, Ani = "walk", Head = "head1.png", Colors = PlayerColors.Default.With(1, green) });
+        c.Until(() => seen.Position.X == 22 && seen.Head == "head1.png");
+        Assert.Equal((Direction.Right, "walk", green), (seen.Direction, seen.Ani, seen.Colors[1]));
+    }
+
+    [Fact]
+    public async Task ChatGoesBothWaysAndShowsAboveThePlayers()
+    {
+        using var c = await PlayAsync("w_talker");
+        var (other, seen) = await OtherPlayerAsync(c, "w_listener");
+        using var _ = other;
+        Say(c, "hello there");
+        Assert.Equal("chat hello there", other.Next("chat"));
+        Assert.Equal("hello there", Players(c).Local.Chat);
+        other.Net.Send(new PlayerChatPacket { Text = "hi back" });
+        c.Until(() => seen.Chat == "hi back");
+    }
+
+    [Fact]
+    public async Task ChatCommandsSetTheNickHeadBodyAndColoursAndRefuseBadValues()
+    {
+        using var c = await PlayAsync("w_dresser");
+        var (other, _) = await OtherPlayerAsync(c, "w_tailor");
+        using var __ = other;
+        var me = Players(c).Local;
+        foreach (var line in new[] { "setnick  Annie", "sethead head1.png", "setbody body.png", "setcolor coat 200,30,30", "setcolor coat nocolor", "sethead ../x.png", "showname" })
+            Say(c, line);
+        Assert.Equal(("Annie", "head1.png", "body.png", new Rgb(200, 30, 30)), (me.Nick, me.Head, me.Body, me.Colors[1]));
+        Assert.Equal("props Annie", other.Next("props Annie"));
+        var ctx = (SceneContext)typeof(Scene).GetProperty("Ctx", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(c.Scenes.Current)!;
+        Assert.Equal("Annie", ctx.Settings.Nickname);   // re-applied on the next entry
+    }
+
+    [Fact]
+    public async Task WalkingOntoTheHouseDoorEntersTheHouseAndItsDoorLeadsBack()
+    {
+        using var c = await PlayAsync("w_door");
+        Players(c).SetLocalPosition(30.6f, 20);
+        Walk(c, Keys.Up, () => c.Part<string>("_currentLevelName") == World.HouseLevel);
+        Assert.Equal(32, c.Part<Level>("_level").Data.Width);
+        Walk(c, Keys.Down, () => c.Part<string>("_currentLevelName") == World.StartLevel);
+    }
+
+    [Fact]
+    public async Task ServerChatCommandsPaintTilesReplaceLinksWarpAndReloadTheLevel()
+    {
+        using var c = await PlayAsync("w_builder");
+        var level = c.Part<Level>("_level").Data;
+        Players(c).SetLocalPosition(10, 20);   // touch point (11, 21.5)
+        Say(c, "!paint");
+        c.Until(() => level.GetTile(0, 11, 23) == Art.Painted && level.GetCollision(11, 23) == LevelData.BlockingType);
+        Say(c, "!links");
+        c.Until(() => level.Links.Any(l => (l.X, l.Y, l.DestLevel) == (14, 20, World.HouseLevel)));
+        Say(c, "!warp");
+        c.Until(() => Players(c).Local.Position == new Vector2(31, 31));
+        Say(c, "!reload");
+        c.Until(() => c.Part<Level>("_level").Data != level);
+        Assert.NotEqual(level.GetTile(0, 1, 1), c.Part<Level>("_level").Data.GetTile(0, 1, 1));
+        Assert.Equal(new Vector2(31, 31), Players(c).Local.Position);
+    }
+
+    [Fact]
+    public async Task NpcScriptsGreetWalkAndAnswerAPoke()
+    {
+        using var c = await PlayAsync("w_npcs");
+        var guard = BesideTheGuard(c);
+        Assert.Equal("Welcome to the stand-in world!", c.Part<NpcClientManager>("_npcs").Find(1)!.Chat);   // the sign's onPlayerEnters
+        GameClient.Click("Demo_Poke");
+        c.Until(() => guard.Chat == "w_npcs did 'poke'");
+    }
+
+    [Fact]
+    public async Task AnArrowShotAtTheGuardFiresItsOnShot()
+    {
+        using var c = await PlayAsync("w_archer");
+        var guard = BesideTheGuard(c);
+        Players(c).SetLocalDirection(Direction.Right);
+        int frames = 0;
+        c.Until(() => ++frames == 5);   // the facing reaches the server first
+        GameClient.Click("Demo_Shoot");
+        c.Until(() => guard.Chat == "Ouch!");
+    }
 
     [Fact]
     public async Task LoginServerAcceptsTheTokenAndPushesTheHubScriptsUnderAStableKey()
@@ -283,10 +371,6 @@ public sealed class WorldTests(WebStandIns web, WorldServers servers) : IClassFi
         peer.Net.Levels.Request(info!.Map.NameAt(1, 1), (l, _) => member = l);
         peer.Until(() => member != null);
         Assert.Equal((info.SegWidth, info.SegHeight), ((int)member!.Width, (int)member.Height));
-        // Cells stream in and out with the player: the window around the west edge leaves out the east column.
-        var gmap = new GmapContext(World.GmapName, info.Map, info.SegWidth, info.SegHeight, info.TilesetName, info.WindowRadius);
-        Assert.DoesNotContain((2, 0), gmap.WindowCells(gmap.CellAt(3, 31)));
-        Assert.Contains((2, 0), gmap.WindowCells(gmap.CellAt(70, 31)));
     }
 
     [Fact]
@@ -321,125 +405,6 @@ public sealed class WorldTests(WebStandIns web, WorldServers servers) : IClassFi
         Assert.Equal("props Annie", b.Next("props"));
         a.Enter(World.StartLevel);
         b.Next("removed");
-    }
-
-    [Fact]
-    public async Task WalkingOntoALinkAndTouchingItWarpsToItsDestination()
-    {
-        using var c = await JoinWorldAsync("w_link");
-        foreach (var (level, x, y, key, warp) in new[] { (World.StartLevel, 30.6f, 20f, Keys.Up, "house.glvl 15 26"), (World.HouseLevel, 15f, 26f, Keys.Down, "start.glvl 31 13") })
-        {
-            c.Enter(level, x, y);
-            c.Walk(key, 2);
-            // The point GameScene.CheckLinkTouch tests and sends.
-            var touch = c.Players.Local.Position + new Vector2(1, 1.5f);
-            Assert.Contains(c.Level.Links, l => l.Contains(touch.X, touch.Y));
-            c.Peer.Net.Send(new LinkTouchPacket { X = touch.X, Y = touch.Y });
-            Assert.Equal("warp " + warp, c.Peer.Next("warp"));
-        }
-    }
-
-    [Fact]
-    public async Task ArrowKeysWalkThePlayerAnimatedUntilAWallStopsItAndOthersSeeIt()
-    {
-        using var a = await JoinWorldAsync("w_walker");
-        using var b = await JoinWorldAsync("w_watcher");
-        a.Enter(World.StartLevel, 27, 20);   // below the house front (rows 6-11)
-        b.Enter(World.StartLevel, 20, 20);
-        a.Walk(Keys.Up, 2);
-        var me = a.Players.Local;
-        Assert.Equal((27f, Direction.Up, "idle"), (me.Position.X, me.Direction, me.Ani));
-        Assert.InRange(me.Position.Y, 10.9f, 11.1f);   // the feet row stops under the wall
-        Player? seen = null;
-        b.Peer.Until(() => (seen = b.Players.Find(me.PlayerId)) != null && seen.Position == me.Position && seen.Ani == "idle");
-        Assert.Equal(Direction.Up, seen!.Direction);
-    }
-
-    [Fact]
-    public async Task ChatNickHeadAndColoursReachTheOtherPlayerAndBadValuesAreRefused()
-    {
-        using var a = await JoinWorldAsync("w_looker");
-        using var b = await JoinWorldAsync("w_seer");
-        a.Enter(World.HouseLevel, 5, 5);
-        b.Enter(World.HouseLevel, 20, 5);
-        Player? seen = null;
-        b.Peer.Until(() => (seen = b.Players.Find(a.Players.Local.PlayerId)) != null);
-        a.Players.SetLocalChat("hi\tthere");
-        a.Players.SetLocalNick("  Annie ");
-        a.Players.SetLocalHead("head1.png");
-        a.Players.SetLocalHead("../secret.png");   // refused: climbs out
-        Assert.False(PlayerColors.TryParseColor("nocolor", out _));
-        Assert.True(PlayerColors.TryParseSlot("coat", out int coat));
-        Assert.True(PlayerColors.TryParseColor("200,30,30", out var red));
-        a.Players.SetLocalColor(coat, red);
-        b.Peer.Until(() => seen!.Colors == a.Players.Local.Colors);
-        Assert.Equal(("hi there", "Annie", "head1.png", red), (seen!.Chat, seen.Nick, seen.Head, seen.Colors[coat]));
-        b.Players.SetLocalChat("hello");
-        a.Peer.Until(() => a.Players.Find(b.Players.Local.PlayerId)?.Chat == "hello");
-    }
-
-    [Fact]
-    public async Task ChatCommandsMakeTheServerPaintRelinkWarpAndReload()
-    {
-        using var c = await JoinWorldAsync("w_cmds");
-        c.Enter(World.HouseLevel, 10, 10);   // touch point (11, 11.5)
-        c.Players.SetLocalChat("!paint");
-        Assert.Equal("paint 10,13 7", c.Peer.Next("paint"));
-        Assert.Equal($"types 10,13 3x1 {LevelData.BlockingType}", c.Peer.Next("types"));
-        c.Players.SetLocalChat("!links");
-        Assert.EndsWith(" 14,10>house.glvl", c.Peer.Next("links"));
-        c.Peer.Net.Send(new LinkTouchPacket { X = 14.5f, Y = 10.5f });
-        Assert.Equal("warp house.glvl 15 26", c.Peer.Next("warp"));
-        c.Players.SetLocalChat("!warp");
-        Assert.Equal("warp house.glvl 15 15", c.Peer.Next("warp"));
-
-        const string member = "world_0_0.glvl";
-        LevelData? before = null, after = null;
-        c.Peer.Net.Levels.Request(member, (l, _) => before = l);
-        c.Peer.Until(() => before != null);
-        c.Peer.Enter(World.GmapName, 2, 20);
-        c.Players.SetLocalChat("!reload");
-        Assert.Equal("reload " + member, c.Peer.Next("reload"));
-        c.Peer.Net.Levels.Request(member, (l, _) => after = l);
-        c.Peer.Until(() => after != null);
-        Assert.NotEqual(before!.GetTile(0, 0, 0), after!.GetTile(0, 0, 0));
-    }
-
-    [Fact]
-    public async Task NpcScriptsGreetFollowServerMovesAndAnswerActions()
-    {
-        using var c = await JoinWorldAsync("w_npcs");
-        var guard = EnterBesideTheGuard(c);
-        Assert.Equal("Welcome to the stand-in world!", c.Npcs.Find(1)!.Chat);   // the sign's onPlayerEnters
-        // An action near the guard (the demo weapon's "Poke NPC") is answered with a "say" to it.
-        c.Peer.Net.Send(new NpcTriggerActionPacket { X = guard.Position.X + 1, Y = 23, Action = "poke" });
-        c.Peer.Until(() => guard.Chat == "w_npcs did 'poke'");
-    }
-
-    [Fact]
-    public async Task AnArrowThatHitsTheGuardFiresItsOnShot()
-    {
-        using var c = await JoinWorldAsync("w_archer");
-        var guard = EnterBesideTheGuard(c);
-        c.Players.SetLocalDirection(Direction.Right);
-        c.Frames(5);
-        c.Peer.Net.Send(new TriggerServerPacket { ScriptType = "weapon", Name = "demo", ParamsJson = "[\"shoot\"]" });
-        c.Peer.Until(() => guard.Chat == "Ouch!");
-    }
-
-    /// <summary>
-    /// Enters the start level in the guard's row, west of it: the guard greets through its
-    /// onActionSay, walks to where the server sends it and is set idle there.
-    /// </summary>
-    private static NpcEntity EnterBesideTheGuard(WorldClient c)
-    {
-        c.Enter(World.StartLevel, 30, 21.5f);
-        NpcEntity? guard = null;
-        c.Peer.Until(() => (guard = c.Npcs.Find(2)) != null);
-        float to = MathF.Round(guard!.Position.X) == 36 ? 40 : 36;
-        c.Peer.Until(() => guard.Chat == $"Hello {c.Peer.Net.Account}!");
-        c.Peer.Until(() => MathF.Abs(guard.Position.X - to) < 0.01f && guard.Ani == "idle");
-        return guard;
     }
 
     [Fact]
