@@ -6,6 +6,7 @@ var __bundle = (() => {
 
     let win, back, friendName, notice, pmTo, pmText, pmLog;
     let rows = [];
+    let serverNote = "";   // why the last join failed or the last server dropped, until the next join
     const conversation = [];
 
     function add(ctrl, x, y, w, h, props) {
@@ -34,8 +35,8 @@ var __bundle = (() => {
             remove.onAction = () => friends.remove(f.account);
             rows.push(pm, remove);
         });
-        notice.text = !friends.connected ? "Friends service not connected."
-            : rows.length === 0 ? "No friends yet: add one below." : "";
+        notice.text = serverNote || (!friends.connected ? "Friends service not connected."
+            : rows.length === 0 ? "No friends yet: add one below." : "");
     }
 
     // A sender is an onPMReceived argument or a pendingPMs() entry: { account, server, system }.
@@ -76,7 +77,10 @@ var __bundle = (() => {
         for (const p of pendingPMs()) readPMs(p);
     };
 
-    e.onServerChanged = function (server, isLogin) { if (back) back.visible = !isLogin; };
+    e.onServerChanged = function (server, isLogin) {
+        if (back) back.visible = !isLogin;
+        if (!isLogin) serverNote = "";
+    };
     e.onFriendsChanged = function () { showFriends(); };
     e.onFriendRemoved = function (account) { showFriends(); notice.text = account + " was removed."; };
     e.onFriendError = function (account, code) { notice.text = "Friend " + account + ": " + code; };
@@ -84,9 +88,9 @@ var __bundle = (() => {
     e.onPMFailed = function (to, code) { say("(not delivered to " + to + ": " + code + ")"); };
     // This script stays loaded while the hub is away, so it reports failed joins and drops.
     e.onServerSwitchFailed = function (target, reason) {
-        notice.text = "Could not join " + (target ? target.name : "the server") + ": " + reason;
+        notice.text = serverNote = "Could not join " + (target ? target.name : "the server") + ": " + reason;
     };
-    e.onServerDisconnected = function (reason) { notice.text = "Disconnected: " + reason; };
+    e.onServerDisconnected = function (reason) { notice.text = serverNote = "Disconnected: " + reason; };
 
     return e;
 })();
