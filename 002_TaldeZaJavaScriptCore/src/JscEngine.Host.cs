@@ -49,12 +49,7 @@ public sealed partial class JscEngine
                 ClassName = (IntPtr)p,
                 Finalize = (IntPtr)(delegate* unmanaged[Cdecl]<IntPtr, void>)&FinalizeCallback,
             };
-            var cls = JscNative.JSClassCreate(&def);
-            if (cls == IntPtr.Zero)
-            {
-                throw new InvalidOperationException("JSClassCreate failed.");
-            }
-            return cls;
+            return JscNative.JSClassCreate(&def);
         }
     }
 }

@@ -150,6 +150,13 @@ public sealed class WorldTests(WebStandIns web, WorldServers servers) : IClassFi
         finally { VirtualKeys.Release(key); }
     }
 
+    /// <summary>Runs <paramref name="count"/> frames: enough for a position or facing to reach the server.</summary>
+    private static void Frames(GameClient c, int count = 5)
+    {
+        int frames = 0;
+        c.Until(() => ++frames > count);
+    }
+
     /// <summary>Opens the chat bar with Tab, writes <paramref name="text"/> in it and sends it with Enter.</summary>
     private static void Say(GameClient c, string text)
     {
@@ -201,7 +208,7 @@ public sealed class WorldTests(WebStandIns web, WorldServers servers) : IClassFi
     [Fact]
     public async Task TheGmapsCellsStreamInAndOutAsThePlayerWalksAcrossIt()
     {
-        using var c = await PlayAsync("w_gmap");
+        using var c = await PlayAsync("w_stream");
         Players(c).SetLocalPosition(60, 30);   // on the path, west of the link to the gmap
         Walk(c, Keys.Right, () =>
         {
@@ -285,6 +292,7 @@ public sealed class WorldTests(WebStandIns web, WorldServers servers) : IClassFi
         using var c = await PlayAsync("w_builder");
         var level = c.Part<Level>("_level").Data;
         Players(c).SetLocalPosition(10, 20);   // touch point (11, 21.5)
+        Frames(c);
         Say(c, "!paint");
         c.Until(() => level.GetTile(0, 11, 23) == Art.Painted && level.GetCollision(11, 23) == LevelData.BlockingType);
         Say(c, "!links");
@@ -313,8 +321,7 @@ public sealed class WorldTests(WebStandIns web, WorldServers servers) : IClassFi
         using var c = await PlayAsync("w_archer");
         var guard = BesideTheGuard(c);
         Players(c).SetLocalDirection(Direction.Right);
-        int frames = 0;
-        c.Until(() => ++frames == 5);   // the facing reaches the server first
+        Frames(c);
         GameClient.Click("Demo_Shoot");
         c.Until(() => guard.Chat == "Ouch!");
     }

@@ -21,13 +21,8 @@ public sealed class NetConnectionTests : IDisposable
 
     private ServerIdentity Identity() => ServerIdentity.LoadOrCreate(Path.Combine(_dir, "server.key"));
 
-    private async Task<NetConnection> AcceptOne(ServerIdentity identity, int? version = null)
-    {
-        var tcp = await _listener.AcceptTcpClientAsync();
-        if (version is not int v) return await NetConnection.AcceptAsync(tcp, identity);
-        using (tcp) await SecureChannel.AcceptHandshakeAsync(tcp.GetStream(), identity, v, default);
-        return null!;
-    }
+    private async Task<NetConnection> AcceptOne(ServerIdentity identity) =>
+        await NetConnection.AcceptAsync(await _listener.AcceptTcpClientAsync(), identity);
 
     private static async Task<T> Receive<T>(NetConnection c) where T : IPacket
     {
@@ -74,13 +69,26 @@ public sealed class NetConnectionTests : IDisposable
     [Fact]
     public async Task A_version_mismatch_is_reported_on_both_sides()
     {
-        const int serverVersion = 12;
-        using var identity = Identity();
-        var serverTask = AcceptOne(identity, serverVersion);
+        var newer = BitConverter.GetBytes(SecureChannel.ProtocolVersion + 1);
+        // A newer server by hand: its reply starts with its version.
+        var fakeServer = Task.Run(async () =>
+        {
+            using var tcp = await _listener.AcceptTcpClientAsync();
+            await tcp.GetStream().WriteAsync(newer);
+            while (await tcp.GetStream().ReadAsync(new byte[256]) > 0) { }
+        });
         var ex = await Assert.ThrowsAsync<ProtocolVersionMismatchException>(() => NetConnection.ConnectAsync("127.0.0.1", Port));
-        Assert.Equal(serverVersion, ex.RemoteVersion);
+        Assert.Equal(SecureChannel.ProtocolVersion + 1, ex.RemoteVersion);
+        await fakeServer;
+
+        // A newer client by hand: magic, version, an empty key and a 32-byte nonce.
+        using var identity = Identity();
+        var serverTask = AcceptOne(identity);
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, Port);
+        await client.GetStream().WriteAsync((byte[])[.. "RRSC"u8, .. newer, 0, 0, .. new byte[32]]);
         var serverEx = await Assert.ThrowsAsync<ProtocolVersionMismatchException>(() => serverTask);
-        Assert.Equal(SecureChannel.ProtocolVersion, serverEx.RemoteVersion);
+        Assert.Equal(SecureChannel.ProtocolVersion + 1, serverEx.RemoteVersion);
     }
 
     [Fact]

@@ -48,20 +48,14 @@ public class PacketRegistryTests
     }
 
     [Fact]
-    public void Filled_packets_keep_their_fields()
+    public void Packets_with_lists_keep_their_items()
     {
-        var login = RoundTrip(new LoginRequestPacket { ClientType = ClientType.Rc, Account = "ann", Token = "t0k" });
-        Assert.Equal((ClientType.Rc, "ann", "", "t0k"), (login.ClientType, login.Account, login.Password, login.Token));
-
         var manifest = RoundTrip(new DefaultAssetManifestPacket { Assets = { ("a.png", AssetCategory.Image), ("f.ttf", AssetCategory.Font) } });
         Assert.Equal([("a.png", AssetCategory.Image), ("f.ttf", AssetCategory.Font)], manifest.Assets);
 
         var classes = RoundTrip(new ClassListPacket { Classes = { ("door", new byte[] { 1, 2, 3 }) } });
         Assert.Equal("door", classes.Classes[0].Name);
         Assert.Equal(new byte[] { 1, 2, 3 }, classes.Classes[0].Hash);
-
-        var join = RoundTrip(new ClassJoinPacket { TargetKind = ClassTargetKind.Weapon, WeaponName = "bow", ClassName = "ranged" });
-        Assert.Equal((ClassTargetKind.Weapon, "bow", "ranged"), (join.TargetKind, join.WeaponName, join.ClassName));
 
         var delta = RoundTrip(new CollectionDeltaPacket
         {

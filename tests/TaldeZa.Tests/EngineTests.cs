@@ -7,7 +7,6 @@ public class EngineTests
 {
     public sealed class Hero
     {
-        public int Disposed;
         [JsMember("hp")] public int Hp { get; set; } = 10;
         [JsMember("tag")] public string Tag => "h" + Hp;
         [JsMember("hit")] public int Hit(int amount = 1, params int[] more) => Hp -= amount + more.Sum();

@@ -23,7 +23,6 @@ public sealed class SecureChannel : IDisposable
 
     private static readonly byte[] Magic = "RRSC"u8.ToArray();
     private const int NonceSize = 32;
-    private const int MaxKeySize = 1024;
     private const int TagSize = 16;
     /// <summary>No payload can exceed the connection's 32 MiB outbound cap.</summary>
     private const int MaxFrameSize = 32 * 1024 * 1024;
@@ -33,7 +32,6 @@ public sealed class SecureChannel : IDisposable
     private readonly AesGcm _receiveKey;
     private ulong _sendCounter;
     private ulong _receiveCounter;
-    private int _disposed;
 
     public string ServerFingerprint { get; }
 
@@ -50,17 +48,13 @@ public sealed class SecureChannel : IDisposable
     /// (<see cref="ServerIdentityMismatchException"/>); a version difference throws
     /// <see cref="ProtocolVersionMismatchException"/>.
     /// </summary>
-    public static Task<SecureChannel> ConnectHandshakeAsync(
+    public static async Task<SecureChannel> ConnectHandshakeAsync(
         Stream stream, IReadOnlyCollection<string>? pinnedFingerprints, CancellationToken ct)
-        => ConnectHandshakeAsync(stream, pinnedFingerprints, ProtocolVersion, ct);
-
-    internal static async Task<SecureChannel> ConnectHandshakeAsync(
-        Stream stream, IReadOnlyCollection<string>? pinnedFingerprints, int version, CancellationToken ct)
     {
         using var ecdh = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
         var hello = new MemoryStream();
         hello.Write(Magic);
-        WriteInt(hello, version);
+        WriteInt(hello, ProtocolVersion);
         WriteBlob(hello, ecdh.PublicKey.ExportSubjectPublicKeyInfo());
         hello.Write(RandomNumberGenerator.GetBytes(NonceSize));
         var clientHello = hello.ToArray();
@@ -68,7 +62,7 @@ public sealed class SecureChannel : IDisposable
         await stream.FlushAsync(ct);
 
         var serverVersion = await ReadIntAsync(stream, ct);
-        if (serverVersion != version) throw new ProtocolVersionMismatchException(version, serverVersion);
+        if (serverVersion != ProtocolVersion) throw new ProtocolVersionMismatchException(ProtocolVersion, serverVersion);
         var identityKey = await ReadBlobAsync(stream, ct);
         var serverEphemeral = await ReadBlobAsync(stream, ct);
         var signature = await ReadBlobAsync(stream, ct);
@@ -89,11 +83,7 @@ public sealed class SecureChannel : IDisposable
     }
 
     /// <summary>Server side: proves possession of <paramref name="identity"/> and checks the client's version.</summary>
-    public static Task<SecureChannel> AcceptHandshakeAsync(Stream stream, ServerIdentity identity, CancellationToken ct)
-        => AcceptHandshakeAsync(stream, identity, ProtocolVersion, ct);
-
-    internal static async Task<SecureChannel> AcceptHandshakeAsync(
-        Stream stream, ServerIdentity identity, int version, CancellationToken ct)
+    public static async Task<SecureChannel> AcceptHandshakeAsync(Stream stream, ServerIdentity identity, CancellationToken ct)
     {
         var magic = new byte[Magic.Length];
         await stream.ReadExactlyAsync(magic, ct);
@@ -112,16 +102,16 @@ public sealed class SecureChannel : IDisposable
 
         using var ecdh = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
         var serverEphemeral = ecdh.PublicKey.ExportSubjectPublicKeyInfo();
-        var transcript = Transcript(clientHello, version, identity.PublicKey, serverEphemeral);
+        var transcript = Transcript(clientHello, ProtocolVersion, identity.PublicKey, serverEphemeral);
         var reply = new MemoryStream();
         // The version goes first so that an outdated client can report the server's version.
-        WriteInt(reply, version);
+        WriteInt(reply, ProtocolVersion);
         WriteBlob(reply, identity.PublicKey);
         WriteBlob(reply, serverEphemeral);
         WriteBlob(reply, identity.Sign(transcript));
         await stream.WriteAsync(reply.ToArray(), ct);
         await stream.FlushAsync(ct);
-        if (clientVersion != version) throw new ProtocolVersionMismatchException(version, clientVersion);
+        if (clientVersion != ProtocolVersion) throw new ProtocolVersionMismatchException(ProtocolVersion, clientVersion);
 
         var (c2s, s2c) = DeriveKeys(ecdh, clientEphemeral, transcript);
         return new SecureChannel(stream, s2c, c2s, identity.Fingerprint);
@@ -208,16 +198,14 @@ public sealed class SecureChannel : IDisposable
         var b = new byte[2];
         await s.ReadExactlyAsync(b, ct);
         var length = BinaryPrimitives.ReadUInt16LittleEndian(b);
-        if (length > MaxKeySize) throw new InvalidDataException($"Handshake field of {length} bytes is too large.");
         var data = new byte[length];
         await s.ReadExactlyAsync(data, ct);
         return data;
     }
 
-    /// <summary>Idempotent; the stream belongs to the caller and is not closed here.</summary>
+    /// <summary>The stream belongs to the caller and is not closed here.</summary>
     public void Dispose()
     {
-        if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
         _sendKey.Dispose();
         _receiveKey.Dispose();
     }
