@@ -213,8 +213,8 @@ public sealed class WorldTests(WebStandIns web, WorldServers servers) : IClassFi
         Walk(c, Keys.Right, () =>
         {
             if (c.Part<GmapContext>("_gmap") is not { } gmap) return false;
-            // Around the west cells only the two west columns load; further east the west column goes.
-            Assert.True(gmap.Center.cx == 2 || gmap.Loaded.Keys.All(k => k.Col <= gmap.Center.cx + 1));
+            // Only the cells of the window around the player are loaded: the others wait or are dropped.
+            Assert.DoesNotContain(gmap.Loaded.Keys, k => Math.Max(Math.Abs(k.Col - gmap.Center.cx), Math.Abs(k.Row - gmap.Center.cy)) > gmap.WindowRadius);
             return gmap.Loaded.ContainsKey((2, 0)) && !gmap.Loaded.ContainsKey((0, 0));
         });
     }

@@ -1,6 +1,7 @@
 // Stand-in for a game server: the start level, levels and a .gmap, players relayed within a level,
-// link warps, NPCs with client scripts, projectiles, painted tiles, weapons (Default flags) and
-// classes, flags, one collection ("news"), triggers and kicks.
+// link warps, chat commands that change the world ("!warp", "!paint", "!links", "!reload"), NPCs
+// with client scripts, projectiles, painted tiles, weapons (Default flags) and classes, flags, one
+// collection ("news"), triggers and kicks.
 using System.Text.Json;
 using RalmeRen.Levels;
 using RalmeRen.Networking;
