@@ -39,7 +39,6 @@ public sealed class GameClient : IDisposable
     public GameClient(WorldServers servers, AuthLoginResult login, string cache)
     {
         Cache = cache;
-        Console.WriteLine("DBG ctor"); var g = HubGame.Game; Console.WriteLine("DBG game");
         var settings = new ClientSettings { LoginServerPort = servers.Login.Port };
         Net = new NetworkClient(cache);
         var social = new SocialClient(WebStandIns.SocialUrl, _main.Enqueue);
@@ -52,7 +51,7 @@ public sealed class GameClient : IDisposable
             Updates = new UpdateService(WebStandIns.UpdateUrl, false), RunOnMainThread = _main.Enqueue,
         });
         Session.Begin(login.AccountName + "@test.invalid", login.AccountName!, login.Token!, login.ExpiresAt, false);
-        Until(() => Session.IsOnLoginServer); Console.WriteLine("DBG LS");
+        Until(() => Session.IsOnLoginServer);
         // In the level once the server sends its NPCs, which it does on the client's entry.
         bool entered = false;
         Net.NpcAdded += _ => entered = true;
