@@ -125,7 +125,7 @@ namespace KernSmith
                     Model = new BmFontModel
                     {
                         Characters = entries.OrderBy(e => e.Id).ToList(),
-                        Common = new CommonBlock { LineHeight = (int)MathF.Round((asc - desc + gap) * scale), Base = baseY },
+                        Common = new CommonBlock { LineHeight = (int)MathF.Round((asc - desc + gap) * scale) },
                     },
                 };
             }

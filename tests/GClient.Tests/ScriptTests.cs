@@ -94,6 +94,7 @@ public sealed class GameClient : IDisposable
         {
             if (DateTime.UtcNow > end) throw new TimeoutException($"scene {Scenes.Current?.GetType().Name}, active {HubGame.Game.IsActive}, notice '{Prop("Social_Notice", "text", true)}', state {Session.State}");
             GClient.Input.VirtualKeys.BeginFrame();
+            Gum.GumService.Default.Update(frame);
             while (_main.TryDequeue(out var action)) action();
             Net.Update();
             Scenes.Update(frame);

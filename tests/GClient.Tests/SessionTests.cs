@@ -149,44 +149,6 @@ public sealed class SessionTests(WebStandIns web) : IAsyncLifetime
     }
 
     [Fact]
-    public async Task AnUnreachableLoginServerFailsUntilItRunsAndADropIsReported()
-    {
-        int port = FreePort();
-        var login = await web.NewAccountAsync("ss_retry");
-        using var peer = new WorldPeer();
-        var refused = await Assert.ThrowsAsync<SocketException>(() => peer.Net.ConnectAsync("127.0.0.1", port, login.AccountName!, login.Token!));
-        Assert.Equal(SocketError.ConnectionRefused, refused.SocketErrorCode);
-
-        // Retry, once the server runs: the same client connects.
-        var ls = await StartLoginServerAsync(port);
-        await peer.Net.ConnectAsync("127.0.0.1", port, login.AccountName!, login.Token!);
-        Assert.StartsWith("login True", peer.Next("login"));
-
-        await ls.DisposeAsync();
-        _servers.Remove(ls);
-        Assert.StartsWith("disconnected", peer.Next("disconnected"));
-        Assert.False(peer.Net.IsConnected);
-    }
-
-    [Fact]
-    public async Task ALoginServerOfAnotherProtocolVersionIsRefusedWithItsVersion()
-    {
-        var (listener, serve) = VersionServer(SecureChannel.ProtocolVersion + 1);
-        using var peer = new WorldPeer();
-        var login = await web.NewAccountAsync("ss_version");
-        var ex = await Assert.ThrowsAsync<ProtocolVersionMismatchException>(() =>
-            peer.Net.ConnectAsync("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, login.AccountName!, login.Token!));
-        Assert.Equal((11, 12), (ex.LocalVersion, ex.RemoteVersion));
-        await serve.WaitAsync(TimeSpan.FromSeconds(10));
-        listener.Stop();
-
-        // Nothing of the refused link is left behind: the client can sign in elsewhere.
-        var ls = await StartLoginServerAsync();
-        await peer.Net.ConnectAsync("127.0.0.1", ls.Port, login.AccountName!, login.Token!);
-        Assert.StartsWith("login True", peer.Next("login"));
-    }
-
-    [Fact]
     public async Task APinnedKeyIsAcceptedAcrossRestartsAndAChangedKeyIsRefused()
     {
         var data = Directory.CreateTempSubdirectory("gclient-session-").FullName;

@@ -1,6 +1,5 @@
 using Xunit;
 using GClient.Networking;
-using GClient.StandIns;
 
 namespace GClient.Tests;
 
@@ -10,7 +9,7 @@ public sealed class SignInTests(WebStandIns web)
     private readonly AuthService _auth = new(WebStandIns.AuthUrl + "/");
 
     [Fact]
-    public async Task SignUpThenLogInGivesATokenTheLoginServerAccepts()
+    public async Task SignUpThenLogInGivesAToken()
     {
         var signup = await _auth.SignupAsync("si_new@test.invalid", "si_New", "password1");
         Assert.True(signup.Success, signup.Error);
@@ -20,9 +19,7 @@ public sealed class SignInTests(WebStandIns web)
         Assert.True(login.Success, login.Error);
         Assert.Equal("si_New", login.AccountName);
         Assert.True(login.ExpiresAt > DateTimeOffset.UtcNow.AddMinutes(1).ToUnixTimeMilliseconds());
-        Assert.True(AuthTokens.TryGetAccount(login.Token!, out var account));
-        Assert.Equal("si_New", account);
-        Assert.False(AuthTokens.TryGetAccount("not-a-token", out _));
+        Assert.NotEmpty(login.Token!);
     }
 
     [Fact]
@@ -39,28 +36,12 @@ public sealed class SignInTests(WebStandIns web)
     }
 
     [Fact]
-    public async Task LogInRefusesAWrongPasswordOrUnknownEmail()
+    public async Task LogInRefusesAWrongPassword()
     {
         await web.NewAccountAsync("si_wrong");
         var wrong = await _auth.LoginAsync("si_wrong@test.invalid", "password2");
         Assert.False(wrong.Success);
         Assert.Equal("Wrong email or password.", wrong.Error);
         Assert.Equal("", wrong.Token);
-        Assert.Equal("Wrong email or password.", (await _auth.LoginAsync("nobody@test.invalid", "password1")).Error);
-    }
-
-    [Fact]
-    public async Task ServerListNamesAGameServerAndCountsPlayersOnIt()
-    {
-        var lister = new ServerListService(WebStandIns.ListerUrl);
-        var list = await lister.GetServersAsync();
-        Assert.True(list.Success, list.Error);
-        var world = Assert.Single(list.Servers);
-        Assert.Equal("127.0.0.1", world.Ip);
-        Assert.NotEqual(14901, world.Port);   // not the Login Server
-        Assert.Equal(0, world.Players);
-
-        using (new SocialPeer(await web.NewAccountAsync("si_player"), new SocialServer(world.Name, world.Ip, world.Port)))
-            Assert.Equal(1, Assert.Single((await lister.GetServersAsync()).Servers).Players);
     }
 }

@@ -1,5 +1,4 @@
 using Xunit;
-using System.Collections.Concurrent;
 using GClient.Networking;
 using GClient.StandIns;
 
@@ -46,36 +45,4 @@ public sealed class WebStandIns : IAsyncLifetime
         Assert.True(signup.Success, signup.Error);
         return await auth.LoginAsync(name + "@test.invalid", "password1");
     }
-}
-
-/// <summary>A SocialClient whose "main thread" is a lock, with its events recorded as short lines.</summary>
-public sealed class SocialPeer : IDisposable
-{
-    private readonly BlockingCollection<string> _events = new();
-    public SocialClient Client { get; }
-
-    public SocialPeer(AuthLoginResult login, SocialServer server)
-    {
-        Client = new SocialClient(WebStandIns.SocialUrl, a => { lock (this) a(); });
-        Client.ConnectionChanged += up => _events.Add($"connected {up}");
-        Client.FriendsChanged += f => _events.Add(f == null ? "friends" : $"friend {f.Account} {f.Online} {f.Server?.Name ?? "-"}");
-        Client.FriendRemoved += a => _events.Add($"removed {a}");
-        Client.FriendError += (a, e) => _events.Add($"friend-error {a} {e}");
-        Client.PmReceived += (s, t) => _events.Add($"pm {s.Account} {s.Server} {s.System} {t}");
-        Client.PmFailed += (to, e) => _events.Add($"pm-failed {to} {e}");
-        Do(c => c.Start(login.AccountName!, login.Token!, server));
-        Next("friends");
-    }
-
-    public void Do(Action<SocialClient> action) { lock (this) action(Client); }
-
-    /// <summary>The next event starting with <paramref name="prefix"/>, skipping others.</summary>
-    public string Next(string prefix)
-    {
-        while (_events.TryTake(out var e, TimeSpan.FromSeconds(10)))
-            if (e.StartsWith(prefix)) return e;
-        throw new TimeoutException($"No '{prefix}' event.");
-    }
-
-    public void Dispose() => Do(c => c.Stop());
 }

@@ -12,11 +12,6 @@ public sealed class PmInbox {
     public const int MaxPerSender = 200;
 
     /// <summary>
-    ///     Scripts read camel-cased names, as in the onPMReceived sender that openPM is given.
-    /// </summary>
-    private static readonly JsonSerializerOptions ScriptJson = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
-
-    /// <summary>
     /// Keyed case-insensitively, so senders whose accounts differ only in letter case share one
     /// thread.
     /// </summary>
@@ -63,7 +58,7 @@ public sealed class PmInbox {
         foreach (Message message in thread.Unread) {
             messages.Add(new { message.Text, message.At, message.System });
         }
-        return JsonSerializer.Serialize(messages, ScriptJson);
+        return JsonSerializer.Serialize(messages, JsonSerializerOptions.Web);
     }
 
     /// <summary>
@@ -78,7 +73,7 @@ public sealed class PmInbox {
                 Count = thread.Unread.Count
             });
         }
-        return JsonSerializer.Serialize(pending, ScriptJson);
+        return JsonSerializer.Serialize(pending, JsonSerializerOptions.Web);
     }
 
     public void Clear() {

@@ -54,7 +54,7 @@ namespace KernSmith.Gum
             chars[0] = chars['?'] ?? new BitmapCharacterInfo { XAdvance = Math.Max(1, bmfcSave.FontSize / 3) };
             for (int i = 1; i < chars.Length; i++)
                 chars[i] ??= chars[0];
-            return new BitmapFont(texture, chars, result.Model.Common.LineHeight, result.Model.Common.Base);
+            return new BitmapFont(texture, chars, result.Model.Common.LineHeight);
         }
     }
 }

@@ -11,7 +11,7 @@ namespace GClient.StandIns;
 
 /// <summary>A release to offer: the build folder to zip, its version and the oldest version still
 /// allowed to play ("" = none).</summary>
-public sealed record UpdateRelease(string Folder, string Version, string MinVersion = "", string Notes = "");
+public sealed record UpdateRelease(string Folder, string Version, string MinVersion = "");
 
 internal sealed partial class UpdateStandIn(string dataDir)
 {
@@ -59,7 +59,6 @@ internal sealed partial class UpdateStandIn(string dataDir)
                 url = $"{request.Scheme}://{request.Host}/files/{Path.GetFileName(zip.Path)}",
                 sha256 = zip.Sha256,
                 size = zip.Size,
-                notes = release.Notes,
             });
         });
 

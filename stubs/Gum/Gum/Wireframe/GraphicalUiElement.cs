@@ -257,12 +257,6 @@ namespace Gum.Wireframe
                 base.InsertItem(Math.Min(index, Count), item);
             }
 
-            protected override void SetItem(int index, GraphicalUiElement item)
-            {
-                RemoveItem(index);
-                InsertItem(index, item);
-            }
-
             protected override void RemoveItem(int index)
             {
                 this[index]._parent = null;

@@ -8,19 +8,16 @@ namespace RenderingLibrary.Graphics
     public class BitmapFont : IDisposable
     {
         /// <param name="characters">Indexed by char code; [0] is the fallback entry, chars the font lacks point at it.</param>
-        public BitmapFont(Texture2D texture, BitmapCharacterInfo[] characters, int lineHeightInPixels, int baselineY)
+        public BitmapFont(Texture2D texture, BitmapCharacterInfo[] characters, int lineHeightInPixels)
         {
             Texture = texture;
             Characters = characters;
             LineHeightInPixels = lineHeightInPixels;
-            BaselineY = baselineY;
         }
 
         public Texture2D Texture { get; }
         public BitmapCharacterInfo[] Characters { get; }
         public int LineHeightInPixels { get; }
-        /// <summary>Distance from the top of a line to its baseline, in pixels.</summary>
-        public int BaselineY { get; }
 
         public float EffectiveLineHeight(float fontScale, float lineHeightMultiplier) =>
             LineHeightInPixels * fontScale * lineHeightMultiplier;

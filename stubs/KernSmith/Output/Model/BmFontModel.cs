@@ -28,7 +28,5 @@ namespace KernSmith.Output.Model
     public sealed class CommonBlock
     {
         public int LineHeight { get; init; }
-        /// <summary>From the top of the line to the baseline.</summary>
-        public int Base { get; init; }
     }
 }
