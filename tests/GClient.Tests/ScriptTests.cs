@@ -11,7 +11,6 @@ using GClient.Session;
 using GClient.UI;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
-using RalmeRen.Networking.Packets;
 using Xunit;
 using Keys = Microsoft.Xna.Framework.Input.Keys;
 
@@ -25,7 +24,6 @@ namespace GClient.Tests;
 public sealed class GameClient : IDisposable
 {
     private readonly ConcurrentQueue<Action> _main = new();
-    public readonly string Cache;
     public readonly NetworkClient Net;
     public readonly ClientSession Session;
     public readonly SceneManager Scenes = new();
@@ -38,7 +36,6 @@ public sealed class GameClient : IDisposable
 
     public GameClient(WorldServers servers, AuthLoginResult login, string cache)
     {
-        Cache = cache;
         var settings = new ClientSettings { LoginServerPort = servers.Login.Port };
         Net = new NetworkClient(cache);
         var social = new SocialClient(WebStandIns.SocialUrl, _main.Enqueue);
@@ -92,8 +89,8 @@ public sealed class GameClient : IDisposable
         var frame = new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(16));
         while (!done())
         {
-            if (DateTime.UtcNow > end) throw new TimeoutException($"scene {Scenes.Current?.GetType().Name}, active {HubGame.Game.IsActive}, notice '{Prop("Social_Notice", "text", true)}', state {Session.State}");
-            GClient.Input.VirtualKeys.BeginFrame();
+            if (DateTime.UtcNow > end) throw new TimeoutException($"{Session.State} in {Scenes.Current?.GetType().Name} DBG {Prop("Social_Notice", "text", true)}");
+            VirtualKeys.BeginFrame();
             Gum.GumService.Default.Update(frame);
             while (_main.TryDequeue(out var action)) action();
             Net.Update();
@@ -213,12 +210,15 @@ public sealed class ScriptTests(WebStandIns web, WorldServers servers) : IClassF
         VirtualKeys.Tap(Keys.F);
         var lighting = c.Part<LightingSystem>("_lighting");
         c.Until(() => lighting.AmbientActive);
+        var camera = c.Part<Camera>("_camera");
+        float focusedY = camera.OffsetPx.Y;
         GameClient.Click("Effects_Right");
         c.Until(() => VirtualKeys.Any);
 
         servers.Game.Revoke("s_revoke", "effects");
         c.Until(() => c.Prop("Effects_Window", "text") == null);
         Assert.False(lighting.AmbientActive);
+        Assert.True(camera.OffsetPx.Y > focusedY + 100);   // back on the player, south of the house
         Assert.False(VirtualKeys.Any);
         Assert.Empty(Lights(c.Part<ScriptImageManager>("_images")));
         Assert.Equal(0, particles.Read("effects", 3, "", "currentparticlecount"));
@@ -289,6 +289,8 @@ public sealed class ScriptTests(WebStandIns web, WorldServers servers) : IClassF
         using var c = await JoinAsync("s_kick");
         c.Until(() => servers.Game.PongsFromAsync("s_kick").Result > 0);
         servers.Game.Kick("s_kick", "Kicked by a script test.");
+        string? last = null; int n = 0;
+        try { c.Until(() => { var now = c.Prop("Social_Notice", "text", system: true) + " | " + c.Session.State + " " + c.Scenes.Current?.GetType().Name; if (now != last) File.AppendAllText("/tmp/st/dbg.txt", $"DBG {n} {last = now}\n"); n++; return n > 1500; }); } catch (TimeoutException) { }
         c.Until(() => c.Scenes.Current is LoginServerScene
             && c.Prop("Social_Notice", "text", system: true) == "Disconnected: Kicked by a script test.");
     }
@@ -297,11 +299,12 @@ public sealed class ScriptTests(WebStandIns web, WorldServers servers) : IClassF
     public async Task TouchModeAndMemoryStatsAreSwitchedOnByTheEnvironment()
     {
         var login = await web.NewAccountAsync("s_switches");
+        // The server list names this class's game server; the client process inherits the switches.
         string list = Path.Join(web.Root, "data", "servers.json");
         File.WriteAllText(list, $$"""[{"name":"Script World","ip":"127.0.0.1","port":{{servers.Game.Port}}}]""");
         Environment.SetEnvironmentVariable("GCLIENT_TOUCH", "1");
         Environment.SetEnvironmentVariable("GCLIENT_MEMSTATS", "1");
-        ClientProcess client;
+        ClientProcess? client = null;
         try
         {
             client = new ClientProcess(System.Text.Json.JsonSerializer.Serialize(new
@@ -309,15 +312,8 @@ public sealed class ScriptTests(WebStandIns web, WorldServers servers) : IClassF
                 RememberMe = true, Email = "s_switches@test.invalid", login.AccountName, login.Token,
                 TokenExpiresAt = login.ExpiresAt, LoginServerPort = servers.Login.Port,
             }));
-        }
-        finally
-        {
             Environment.SetEnvironmentVariable("GCLIENT_TOUCH", null);
             Environment.SetEnvironmentVariable("GCLIENT_MEMSTATS", null);
-        }
-        using (client)
-        try
-        {
             client.WaitLine(@"\[system\] 'hub' running");
             // The hub's first server button (hub.js: window at 40,40, button at 20,110, 380×34).
             for (var end = DateTime.UtcNow.AddSeconds(20); !client.Output.Contains("[session] Switching"); Thread.Sleep(500))
@@ -328,6 +324,12 @@ public sealed class ScriptTests(WebStandIns web, WorldServers servers) : IClassF
             client.WaitLine(@"\[effects\] Touch mode: hold an arrow to walk");
             client.WaitLine(@"\[mem\] v8Total=[\d.]+ v8Used=[\d.]+ scripts=\d+ gcHeap=");
         }
-        finally { File.Delete(list); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GCLIENT_TOUCH", null);
+            Environment.SetEnvironmentVariable("GCLIENT_MEMSTATS", null);
+            client?.Dispose();
+            File.Delete(list);
+        }
     }
 }
