@@ -48,7 +48,8 @@ public sealed class GameClient : IDisposable
             Updates = new UpdateService(WebStandIns.UpdateUrl, false), RunOnMainThread = _main.Enqueue,
         });
         Session.Begin(login.AccountName + "@test.invalid", login.AccountName!, login.Token!, login.ExpiresAt, false);
-        Until(() => Session.IsOnLoginServer);
+        // On the Login Server once its system scripts run, as a player waits for the hub.
+        Until(() => Session.SystemHasWeapon("hub") && Session.SystemHasWeapon("social"));
         // In the level once the server sends its NPCs, which it does on the client's entry.
         bool entered = false;
         Net.NpcAdded += _ => entered = true;
@@ -89,7 +90,7 @@ public sealed class GameClient : IDisposable
         var frame = new GameTime(TimeSpan.Zero, TimeSpan.FromMilliseconds(16));
         while (!done())
         {
-            if (DateTime.UtcNow > end) throw new TimeoutException($"{Session.State} in {Scenes.Current?.GetType().Name} DBG {Prop("Social_Notice", "text", true)}");
+            if (DateTime.UtcNow > end) throw new TimeoutException($"{Session.State} in {Scenes.Current?.GetType().Name}");
             VirtualKeys.BeginFrame();
             Gum.GumService.Default.Update(frame);
             while (_main.TryDequeue(out var action)) action();
@@ -289,8 +290,6 @@ public sealed class ScriptTests(WebStandIns web, WorldServers servers) : IClassF
         using var c = await JoinAsync("s_kick");
         c.Until(() => servers.Game.PongsFromAsync("s_kick").Result > 0);
         servers.Game.Kick("s_kick", "Kicked by a script test.");
-        string? last = null; int n = 0;
-        try { c.Until(() => { var now = c.Prop("Social_Notice", "text", system: true) + " | " + c.Session.State + " " + c.Scenes.Current?.GetType().Name; if (now != last) File.AppendAllText("/tmp/st/dbg.txt", $"DBG {n} {last = now}\n"); n++; return n > 1500; }); } catch (TimeoutException) { }
         c.Until(() => c.Scenes.Current is LoginServerScene
             && c.Prop("Social_Notice", "text", system: true) == "Disconnected: Kicked by a script test.");
     }
