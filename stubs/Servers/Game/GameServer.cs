@@ -1,7 +1,7 @@
 // Stand-in for a game server: the start level, levels and a .gmap, players relayed within a level,
-// link warps, chat commands that change the world ("!warp", "!paint", "!links", "!reload"), NPCs
-// with client scripts, projectiles, painted tiles, weapons (Default flags) and classes, flags, one
-// collection ("news"), triggers and kicks.
+// link warps, chat commands that change the world ("!warp", "!paint", "!links", "!reload") or kick the
+// player ("!kick"), NPCs with client scripts, projectiles, painted tiles, weapons (Default flags) and
+// classes, flags, one collection ("news"), triggers and kicks.
 using System.Text.Json;
 using RalmeRen.Levels;
 using RalmeRen.Networking;
@@ -51,7 +51,7 @@ public sealed class GameServer : StandInServer
         _npcs.Add(new Npc(1, World.StartLevel, new NpcAddPacket
         {
             NpcId = 1, LevelName = World.StartLevel, X = 24, Y = 27, Image = "sign.png",
-            ClientJs = Content.Script("npcs", "sign"), HasShape = true, ShapeW = 2, ShapeH = 2,
+            ClientJs = Content.Script("npcs", "sign"), HasShape = true, ShapeW = 32, ShapeH = 32,
         }));
         _npcs.Add(new Npc(2, World.StartLevel, new NpcAddPacket
         {
@@ -222,7 +222,8 @@ public sealed class GameServer : StandInServer
     /// Chat commands for the server-driven world changes (C-8), said where the player stands:
     /// "!warp" moves the player to the middle of the level (or gmap member), "!paint" paints a blocking row two
     /// tiles below the player, "!links" lays a door three tiles to the right that leads into the
-    /// house, "!reload" swaps grass and flowers in the level (or gmap member) and has it reloaded.
+    /// house, "!reload" swaps grass and flowers in the level (or gmap member) and has it reloaded,
+    /// "!kick" kicks the player who says it (C-19).
     /// </summary>
     private bool WorldCommand(Client c, string text)
     {
@@ -261,6 +262,9 @@ public sealed class GameServer : StandInServer
                         if (at.Data.GetTile(0, tx, ty) is (Art.Grass or Art.Flowers) and var tile)
                             at.Data.SetTile(0, tx, ty, tile == Art.Grass ? Art.Flowers : Art.Grass);
                 Broadcast(c.Level, new LevelReloadPacket { Name = at.Name });
+                return true;
+            case "!kick":
+                Kick(c.Account, "Kicked by the !kick command.");
                 return true;
         }
         return false;

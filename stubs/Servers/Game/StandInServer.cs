@@ -92,7 +92,7 @@ public abstract class StandInServer : IAsyncDisposable
     {
         foreach (var c in Find(account))
         {
-            Console.WriteLine($"[{Tag}] kicking {c.Account}: {reason}");
+            Console.WriteLine($"[{Tag}] kicking {c.Account}: {reason} ({c.Pongs} pongs)");
             c.Send(new DisconnectPacket { Reason = reason });
             // The client closes on the packet; a client that doesn't is closed shortly after.
             _ = Task.Delay(2000).ContinueWith(_ => c.Connection.Close());
