@@ -15,14 +15,11 @@ public sealed class PacketWriter : IDisposable
 
     public void WriteByte(byte value) => _writer.Write(value);
     public void WriteBool(bool value) => _writer.Write(value);
-    public void WriteInt16(short value) => _writer.Write(value);
     public void WriteUInt16(ushort value) => _writer.Write(value);
-    public void WriteInt32(int value) => _writer.Write(value);
     public void WriteUInt32(uint value) => _writer.Write(value);
     public void WriteInt64(long value) => _writer.Write(value);
     public void WriteUInt64(ulong value) => _writer.Write(value);
     public void WriteSingle(float value) => _writer.Write(value);
-    public void WriteDouble(double value) => _writer.Write(value);
     public void WriteString(string value) => _writer.Write(value ?? "");
     public void WriteVarInt(int value) => _writer.Write7BitEncodedInt(value);
 

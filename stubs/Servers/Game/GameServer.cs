@@ -71,10 +71,6 @@ public sealed class GameServer : StandInServer
             c.Send(new ServerFlagPacket { Name = name, ValueJson = valueJson });
     });
 
-    /// <summary>The client.* flags the server holds for <paramref name="account"/>.</summary>
-    public Task<Dictionary<string, string>> FlagsOfAsync(string account) =>
-        QueryAsync(() => new Dictionary<string, string>(SavedFlags(account)));
-
     // ---- session ----
 
     protected override void OnLogin(Client c)
