@@ -243,7 +243,8 @@ public sealed class UpdateService
             }
             else
             {
-                string script = Path.Join(Path.GetTempPath(), "mytharyn-update.sh");
+                string script = Path.Join(Directory.CreateTempSubdirectory("mytharyn-update-").FullName,
+                    "mytharyn-update.sh");
                 File.WriteAllText(script,
                     OperatingSystem.IsMacOS() ? MacScript : LinuxScript);
                 Process.Start(new ProcessStartInfo("/bin/sh", [script, pid, target, staged, log])
