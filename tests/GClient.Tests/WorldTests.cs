@@ -267,6 +267,22 @@ public sealed class WorldTests(WebStandIns web, WorldServers servers) : IClassFi
     }
 
     [Fact]
+    public async Task ALevelStillLoadingItsTilesetIsNotEnteredOnceANewerEntryHasStarted()
+    {
+        using var c = await PlayAsync("w_late");
+        var tilesets = c.Part<TilesetCache>("_tilesets");
+        var loading = (System.Collections.IDictionary)typeof(TilesetCache).GetField("_pending", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tilesets)!;
+        var requested = (System.Collections.IDictionary)typeof(LevelStore).GetField("_pendingLevels", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(c.Net.Levels)!;
+        var enter = typeof(GameScene).GetMethod("EnterLevel", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        tilesets.Replace(Art.TilesetName, "late.png");   // not cached: the house waits for the server's answer
+        enter.Invoke(c.Scenes.Current, [World.HouseLevel, null]);
+        // Runs right after the scene's own callback has started loading the house's tileset.
+        c.Net.Levels.Request(World.HouseLevel, (_, _) => enter.Invoke(c.Scenes.Current, ["missing.glvl", null]));
+        c.Until(() => requested.Count == 0 && loading.Count == 0);
+        Assert.Equal(World.StartLevel, c.Part<string>("_currentLevelName"));
+    }
+
+    [Fact]
     public async Task ServerChatCommandsPaintTilesReplaceLinksWarpAndReloadTheLevel()
     {
         using var c = await PlayAsync("w_builder");

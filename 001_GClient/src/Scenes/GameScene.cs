@@ -1164,6 +1164,8 @@ public sealed class GameScene : Scene
             // warp to/from this level — resolves against its real collision.
             level.BindTilesets(_tilesets!, tilesetName, () =>
             {
+                // A newer Enter started while the tilesets were decoding.
+                if (seq != _enterSeq) return;
                 // The TilesetCache is shared, but Level keeps a non-owning
                 // (ownsTileset: false) binding to it — disposing the previous
                 // Level only drops this Level's reference.
