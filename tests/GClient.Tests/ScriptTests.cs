@@ -7,6 +7,7 @@ using GClient.Networking;
 using GClient.Particles;
 using GClient.Rendering;
 using GClient.Scenes;
+using GClient.Scripting;
 using GClient.Session;
 using GClient.UI;
 using Microsoft.Xna.Framework;
@@ -177,6 +178,27 @@ public sealed class ScriptTests(WebStandIns web, WorldServers servers) : IClassF
         GameClient.Control("Editor_File").IsFocused = true;
         VirtualKeys.Tap(Keys.Enter);
         c.Until(() => c.Prop("Editor_Status", "text") == "Submitted hello.js");
+    }
+
+    [Fact]
+    public async Task AnActorSetWholeOnAnImageStartsFromTheDefaultsWhenAColourIsWrittenInTheSameTick()
+    {
+        using var c = await JoinAsync("s_actor");
+        c.Part<WeaponRuntime>("_weapons").LoadWeapon("actor", """
+            var __bundle = (() => {
+                const e = {};
+                Object.defineProperty(e, "__esModule", { value: true });
+                e.onCreated = function () {
+                    const pic = new GuiImageCtrl("Actor_Pic");
+                    pic.actor = { colors: ["1,2,3", "1,2,3", "1,2,3", "1,2,3", "1,2,3"] };
+                    setTimeout(() => { pic.actor = { ani: "walk" }; pic.actor.colors[1] = "255,0,0"; }, 0);
+                };
+                return e;
+            })();
+            """);
+        var colors = RalmeRen.Players.PlayerColors.Default.ToStrings();
+        colors[1] = "255,0,0";
+        c.Until(() => c.Prop("Actor_Pic", "actor.colors") == string.Join(";", colors));
     }
 
     [Fact]

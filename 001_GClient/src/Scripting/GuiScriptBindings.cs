@@ -459,7 +459,7 @@ static class GuiScriptBindings
                 function currentColors() {
                     const pending = state.pending.actor;
                     if (pending && pending.colors) return pending.colors.slice();
-                    if (pending !== null && state.flushed && !state.destroyed) {
+                    if (pending !== null && !(pending && pending.reset) && state.flushed && !state.destroyed) {
                         const value = host.get(state.name, 'actor.colors');
                         if (value !== null) return String(value).split(';');
                     }
@@ -469,7 +469,7 @@ static class GuiScriptBindings
                 function currentJson(prop, empty) {
                     const pending = state.pending.actor;
                     if (pending && prop in pending) return pending[prop];
-                    if (pending !== null && state.flushed && !state.destroyed) {
+                    if (pending !== null && !(pending && pending.reset) && state.flushed && !state.destroyed) {
                         const json = host.get(state.name, 'actor.' + prop);
                         if (json) return deepFreeze(JSON.parse(json));
                     }
@@ -485,12 +485,12 @@ static class GuiScriptBindings
                         const pending = state.pending.actor;
                         if (pending === null) return undefined;
                         if (pending && prop in pending) return pending[prop];
-                        if (state.flushed && !state.destroyed) {
+                        if (!(pending && pending.reset) && state.flushed && !state.destroyed) {
                             const value = host.get(state.name, 'actor.' + prop);
                             if (value !== null) return value;
                         }
-                        // Not created yet (or not flushed): the defaults a
-                        // write would start from.
+                        // Not created yet, not flushed, or reset this tick:
+                        // the defaults a write would start from.
                         if (prop === 'ani') return 'idle';
                         if (prop === 'dir') return 'down';
                         if (prop === 'x' || prop === 'y') return 0;
