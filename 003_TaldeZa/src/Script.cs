@@ -165,13 +165,16 @@ public class Script
     // stable - cache per name and skip the probing work.
     private static bool HasExport(Dictionary<string, bool> cache, JsObject module, string funcName)
     {
-        if (!cache.TryGetValue(funcName, out var isFunction))
+        lock (cache)
         {
-            isFunction = IsFunction(module, funcName);
-            cache[funcName] = isFunction;
-        }
+            if (!cache.TryGetValue(funcName, out var isFunction))
+            {
+                isFunction = IsFunction(module, funcName);
+                cache[funcName] = isFunction;
+            }
 
-        return isFunction;
+            return isFunction;
+        }
     }
 
     private static bool IsFunction(JsObject module, string funcName)
