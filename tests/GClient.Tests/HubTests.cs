@@ -153,7 +153,7 @@ public sealed class HubClient : IDisposable
     }
 }
 
-/// <summary>The Login Server hub as its system scripts make it (jobs B-1…B-6, D-1…D-4).</summary>
+/// <summary>The Login Server hub as its system scripts make it.</summary>
 [Collection(StandInCollection.Name)]
 public sealed class HubTests(WebStandIns web, WorldServers servers) : IClassFixture<WorldServers>
 {

@@ -112,7 +112,7 @@ public sealed class GameClient : IDisposable
     }
 }
 
-/// <summary>The game scripts as the game server pushes them and the client runs them (jobs C-11…C-19, E-3).</summary>
+/// <summary>The game scripts as the game server pushes them and the client runs them.</summary>
 [Collection(StandInCollection.Name)]
 public sealed class ScriptTests(WebStandIns web, WorldServers servers) : IClassFixture<WorldServers>, IDisposable
 {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace GClient.Tests;
 
-/// <summary>The session with the Login Server: resume, sign-out, retry, protocol version and key pinning (jobs A-4…A-9).</summary>
+/// <summary>The session with the Login Server: resume, sign-out, retry, protocol version and key pinning.</summary>
 [Collection(StandInCollection.Name)]
 public sealed class SessionTests(WebStandIns web) : IAsyncLifetime
 {

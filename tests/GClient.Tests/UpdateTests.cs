@@ -4,7 +4,7 @@ using GClient.StandIns;
 
 namespace GClient.Tests;
 
-/// <summary>A-7 through UpdateService against the update stand-in: none, available, required, a
+/// <summary>Updates through UpdateService against the update stand-in: none, available, required, a
 /// hash mismatch, staging. (The swap script itself replaces the running install: seen by hand only.)</summary>
 [Collection(StandInCollection.Name)]
 public sealed class UpdateTests : IDisposable

@@ -28,7 +28,7 @@ public sealed class GameServer : StandInServer
     private readonly Dictionary<string, string> _serverFlags = new(StringComparer.Ordinal);
     private readonly SortedDictionary<string, string> _news = new(StringComparer.Ordinal);
     private ulong _newsVersion = 1;
-    /// <summary>Records scripts fetch by key and the client keeps in its cache across runs (C-16).</summary>
+    /// <summary>Records scripts fetch by key and the client keeps in its cache across runs.</summary>
     private readonly Dictionary<string, string> _tips = new()
     {
         ["1"] = """{"text":"Arrow keys walk"}""",
@@ -63,7 +63,7 @@ public sealed class GameServer : StandInServer
 
     // ---- operations a test runs (posted to the loop) ----
 
-    /// <summary>Sets a serverr flag for everyone (C-15); "" deletes it.</summary>
+    /// <summary>Sets a serverr flag for everyone; "" deletes it.</summary>
     public void SetServerFlag(string name, string valueJson) => Post(() =>
     {
         if (valueJson.Length == 0) _serverFlags.Remove(name); else _serverFlags[name] = valueJson;
@@ -86,7 +86,7 @@ public sealed class GameServer : StandInServer
         SendCollections(c);
         c.Send(new ClassListPacket { Classes = Classes.Values.Select(k => (k.Name, k.Hash)).ToList() });
         SendWeaponList(c);
-        // The demo weapon is a member of the greeter class (C-12).
+        // The demo weapon is a member of the greeter class.
         _demoLeft.Remove(c.Account);
         c.Send(new ClassJoinPacket { TargetKind = ClassTargetKind.Weapon, WeaponName = "demo", ClassName = "greeter" });
         SetServerFlag("online", Clients.Count(o => o.LoggedIn).ToString());
@@ -215,11 +215,11 @@ public sealed class GameServer : StandInServer
     }
 
     /// <summary>
-    /// Chat commands for the server-driven world changes (C-8), said where the player stands:
+    /// Chat commands for the server-driven world changes, said where the player stands:
     /// "!warp" moves the player to the middle of the level (or gmap member), "!paint" paints a blocking row two
     /// tiles below the player, "!links" lays a door three tiles to the right that leads into the
     /// house, "!reload" swaps grass and flowers in the level (or gmap member) and has it reloaded,
-    /// "!kick" kicks the player who says it (C-19).
+    /// "!kick" kicks the player who says it.
     /// </summary>
     private bool WorldCommand(Client c, string text)
     {
@@ -363,7 +363,7 @@ public sealed class GameServer : StandInServer
     }
 
     /// <summary>
-    /// The collections at entry (C-16): the news subscription as a snapshot, or up to date when the
+    /// The collections at entry: the news subscription as a snapshot, or up to date when the
     /// client announced the current version from its cache; the tips it fetched in an earlier run,
     /// up to date when the cached version is current, else the cached keys again.
     /// </summary>

@@ -26,7 +26,7 @@ public abstract class StandInServer : IAsyncDisposable
         public PlayerColors Colors = PlayerColors.Default;
         /// <summary>Pongs received, each answering one of the server's pings.</summary>
         public int Pongs;
-        /// <summary>The collections the client said it holds in its cache, sent before its login (C-16).</summary>
+        /// <summary>The collections the client said it holds in its cache, sent before its login.</summary>
         public readonly List<IPacket> CachedCollections = [];
         public void Send(IPacket packet) => Connection.Send(packet);
     }
@@ -84,10 +84,10 @@ public abstract class StandInServer : IAsyncDisposable
         return done.Task;
     }
 
-    /// <summary>Pongs the server got from <paramref name="account"/>'s connections (C-19).</summary>
+    /// <summary>Pongs the server got from <paramref name="account"/>'s connections.</summary>
     public Task<int> PongsFromAsync(string account) => QueryAsync(() => Find(account).Sum(c => c.Pongs));
 
-    /// <summary>Kicks every connection of <paramref name="account"/> with a DisconnectPacket (C-19).</summary>
+    /// <summary>Kicks every connection of <paramref name="account"/> with a DisconnectPacket.</summary>
     public void Kick(string account, string reason) => Post(() =>
     {
         foreach (var c in Find(account))
@@ -99,7 +99,7 @@ public abstract class StandInServer : IAsyncDisposable
         }
     });
 
-    /// <summary>Takes a weapon away from every connection of <paramref name="account"/> for this session (C-11).</summary>
+    /// <summary>Takes a weapon away from every connection of <paramref name="account"/> for this session.</summary>
     public void Revoke(string account, string weapon) => Post(() =>
     {
         foreach (var c in Find(account))
