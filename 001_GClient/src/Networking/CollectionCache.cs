@@ -6,8 +6,8 @@ using RalmeRen.Networking.Packets;
 namespace GClient.Networking;
 
 /// <summary>
-/// The client's mirror of collections streamed to it (spec/collections.md
-/// §4.3), serving the script APIs' synchronous reads. Two modes per
+/// The client's mirror of collections streamed to it, serving the script
+/// APIs' synchronous reads. Two modes per
 /// collection: `active` = subscribed — mirror kept exact by snapshot +
 /// deltas; `cache` = client-persist read-through mirror (cross-session).
 /// </summary>
@@ -80,7 +80,7 @@ public sealed class CollectionCache
         _mirrors.Where(m => m.Value.Active).Select(m => m.Key).ToList();
 
     /// <summary>The mirror's records as a JSON object, for the cache-write-through
-    /// flush (spec/collections.md §8.4.4.1).</summary>
+    /// flush.</summary>
     public string RecordsJsonFor(string name, string scope)
     {
         // An unknown mirror, or one with no records, yields "{}".
@@ -118,7 +118,7 @@ public sealed class CollectionCache
 
     /// <summary>Applies a delta to the mirror and activates it. Returns true
     /// when the mirror was not active before, so the caller re-subscribes
-    /// (re-snapshot, §4.3).</summary>
+    /// (re-snapshot).</summary>
     public bool ApplyDelta(CollectionDeltaPacket delta)
     {
         var mirror = MirrorFor(delta.Collection, delta.Scope);
@@ -140,8 +140,7 @@ public sealed class CollectionCache
                     break;
                 case CollectionOpKind.Patch:
                     // op.Json is the patch body, not necessarily the whole new
-                    // record — apply it to the mirror's existing record
-                    // (spec/collections.md §8.3.9.1).
+                    // record — apply it to the mirror's existing record.
                     mirror.Records[op.Key] = MergePatch(
                         mirror.Records.TryGetValue(op.Key, out var existing) ? existing : null, op.Json);
                     break;
@@ -172,8 +171,7 @@ public sealed class CollectionCache
         return existing.ToJsonString();
     }
 
-    /// <summary>Marks a mirror as no longer subscribed (spec/collections.md
-    /// §8.2.2 CollectionDropResult); its records stay held.</summary>
+    /// <summary>Marks a mirror as no longer subscribed; its records stay held.</summary>
     public void Drop(string name, string scope)
     {
         if (_mirrors.TryGetValue((name, scope), out var mirror))

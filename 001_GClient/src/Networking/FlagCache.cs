@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace GClient.Networking;
 
 /// <summary>
-/// Client cache of the active flags (spec/scripting.md §6.2) — mirrors the
+/// Client cache of the active flags — mirrors the
 /// collection cache's role for scope flags: the GetFlag* script reads answer
 /// synchronously from here, kept current by the sync at login (full per
 /// scope) and delta pushes (FlagChanged).

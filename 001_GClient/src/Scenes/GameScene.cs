@@ -149,7 +149,7 @@ public sealed class GameScene : Scene
         Ctx.Session.GamePlayer = adapter;
         _weapons = new WeaponRuntime(
             _players, adapter, Ctx.Gui, _images, _camera,
-            // Version-aware route (2.4.3): v1-only sends are swallowed.
+            // Version-aware route: v1-only sends are swallowed.
             p => Ctx.Network.Send(p),
             // getLevel(player) can call onLevelUpdate() to refresh the
             // cached LevelList before the first server cadence tick.
@@ -167,7 +167,7 @@ public sealed class GameScene : Scene
             Ctx.Network.Flags.JsonFor,
             SendClientFlag,
             Ctx.Network.Weapons.IsGranted,
-            // Collections (LevelCollections.txt action #17): queries resolve
+            // Collections: queries resolve
             // through server round-trips the runtime correlates.
             () => Ctx.Network.Collections.ActiveMirrors,
             Ctx.Network.Collections.RecordsJsonFor,
@@ -207,8 +207,8 @@ public sealed class GameScene : Scene
         {
             // Swap the animation script with the animation — before the body
             // request, so a fresh script receives the initial ani and the
-            // request is async besides (CLAUDE.md). No client GAni (cached or
-            // vanilla) → the old keep-old-script fallback (spec 2.2.3.6), and
+            // request is async besides. No client GAni (cached or
+            // vanilla) → the old keep-old-script fallback, and
             // UnloadGaniScript already dropped any stale subscriptions. The gan
             // arrives by callback, so the player's animation must still be the
             // one this callback was linked to.
@@ -268,7 +268,7 @@ public sealed class GameScene : Scene
             if (flags != WeaponFlags.Default) return;
             // Remove this weapon's classes from the live NPC state, not
             // just from the roster — a removed weapon's contribution must
-            // stop applying (BaddyGroups.md §6.3). Idempotent: a weapon
+            // stop applying. Idempotent: a weapon
             // whose classes were never joined simply removes nothing.
             _weapons?.ForgetWeaponClassState(name);
             // The resets below run whether or not a script was actually unloaded.
@@ -300,7 +300,7 @@ public sealed class GameScene : Scene
         };
         _onFlagChanged = (scope, name, json) => _weapons?.ApplyFlagDelta(scope, name, json);
         _onFlagsReset = () => _weapons?.ReseedFlags();
-        // Collections (LevelCollections.txt actions #9/#11-16). A reset or
+        // Collections. A reset or
         // post-drop reauthorization reseeds the local mirror; deltas and
         // drops arrive pre-filtered by the server.
         _onCollectionReset = (name, scope) => _weapons?.ReseedCollection(name, scope);
@@ -312,7 +312,7 @@ public sealed class GameScene : Scene
         _onPlayerWarped = warp =>
         {
             // Same level, !reenter: a repositioning add — no re-entry, keeps
-            // sparring partners in sync (PlayerWarpPacket.Reenter, spec §7.6).
+            // sparring partners in sync (PlayerWarpPacket.Reenter).
             if (!warp.Reenter && string.Equals(warp.Level, _currentLevelName,
                     StringComparison.OrdinalIgnoreCase))
             {
@@ -335,8 +335,8 @@ public sealed class GameScene : Scene
                 // teleport them.
                 EnterLevel(_currentLevelName);
             }
-            // A .gmap member's LevelBoard just changed on the server (GMAPs.md
-            // §include caching). Re-request the cell. Evict the in-memory copy
+            // A .gmap member's LevelBoard just changed on the server. Re-request
+            // the cell. Evict the in-memory copy
             // first — OnAssetRefreshed already rewrote the disk file, so a
             // direct Request would be a silent cache hit serving the old bytes
             // — and drop any NPCs that were derived from it so the re-entry's
@@ -363,7 +363,7 @@ public sealed class GameScene : Scene
             if (LevelDataFor(paint.LevelName) is not { } data) return;
             if (paint.Layer >= data.Layers.Count || paint.X >= data.Width || paint.Y >= data.Height) return;
             // Vanilla accepts tile ids up to the loaded tileset's max tile
-            // and rejects the rest (Test3.txt.out.js:26114); 65535 is the
+            // and rejects the rest; 65535 is the
             // undefined -1 "erase to transparent" sentinel.
             if (paint.TileId != 65535 && paint.TileId >= data.MaxTileId((int)paint.Layer))
                 return;
@@ -390,7 +390,7 @@ public sealed class GameScene : Scene
             // entirely rather than clipped. With Width 64, X 60 and W 5, 60 + 5 = 65 > 64, so
             // nothing is applied.
             if (paint.X + paint.W > data.Width || paint.Y + paint.H > data.Height) return;
-            // Collision grid trimmed to nothing (0x26 GmapNetwork.txt:1010);
+            // Collision grid trimmed to nothing (0x26);
             // rebuild in memory as the server does, full-walkable first.
             if (data.Collision.Length == 0)
             {
@@ -420,7 +420,7 @@ public sealed class GameScene : Scene
         _onPlayerAddedNpc = add =>
         {
             // onPlayerEnters for the "npc" group (ccweapon.cs:10879,
-            // :11094; Baddies 4g.md L588): a roster player adding during
+            // :11094): a roster player adding during
             // play is a player entering this client's level. Their own
             // join is not in `players` yet at the initial enter — that
             // is the arrival snapshot, not an event.
@@ -432,7 +432,7 @@ public sealed class GameScene : Scene
         };
         _onClassJoined = join =>
         {
-            // One roster, two states (BaddyGroups.md §4.4, §6.3): weapon
+            // One roster, two states: weapon
             // class state and NPC class state are symmetric mutations on
             // the same roster — a mutation of one never touches the other.
             if (join.TargetKind == ClassTargetKind.Weapon)
@@ -481,7 +481,7 @@ public sealed class GameScene : Scene
     }
 
     /// <summary>
-    /// Client-local v2.1 command set (8.6, EventsList10.txt 0x4D/0x70-0x73):
+    /// Client-local v2.1 command set:
     /// /setnick, /sethead, /setbody, /setcolor. They set the local player's
     /// appearance and are echoed to attached GScripts as a local (not
     /// received) chat — GS2 Player.cs:2676-2731 / Networking.cs:2573.
@@ -630,8 +630,8 @@ public sealed class GameScene : Scene
             Ctx.Gui.PollPointerEvents();
             Ctx.Gui.PollTouchEvents(Ctx.Game.IsActive);
             Ctx.Gui.PollKeyboardEvents(Ctx.Game.IsActive);
-            // GUI-sent buttonClicked packets (GraalGui.txt "Interface →
-            // weapons"), delivered synchronously from script context.
+            // GUI-sent buttonClicked packets, delivered synchronously from
+            // script context.
             weapons.DispatchGuiEvents();
             // Rising edges since the last Tick, delivered to available script
             // hosts during this tick.
@@ -649,11 +649,11 @@ public sealed class GameScene : Scene
                 && !uiTextWasFocused);
             // onUpdate runs after the poll (ccscriptengine.cs:440): listeners
             // see key events and pendingMouse* state first. delta = seconds
-            // since the last tick (decl.txt:1264).
+            // since the last tick.
             weapons.TriggerEvent("onUpdate",
                 (double)delta);
-            // The "npc" group's onUpdate (ccweapon.cs:11085; Baddies
-            // 4g.md L615) — every weapon that has called joinNpcClientScript.
+            // The "npc" group's onUpdate (ccweapon.cs:11085) — every weapon
+            // that has called joinNpcClientScript.
             weapons.TriggerGroupEvent("npc", "onUpdate",
                 (double)delta);
         }
@@ -671,9 +671,9 @@ public sealed class GameScene : Scene
         // positions, then overlays below draw them where they stand.
         _npcs!.Update((float)gameTime.ElapsedGameTime.TotalSeconds);
         _projectiles!.Update((float)gameTime.ElapsedGameTime.TotalSeconds);
-        // Server-fired particle emitters (ParticleEmitters.md): tick before
+        // Server-fired particle emitters: tick before
         // lighting + draw so a frame sees the just-simulated particles. The
-        // client owns the run (server values untouched, §4.2, §4.4).
+        // client owns the run (server values untouched).
         _particles!.Update((float)gameTime.ElapsedGameTime.TotalSeconds, ViewRectPx());
         CheckLinkTouch();
         var viewport = Ctx.Game.GraphicsDevice.Viewport;
@@ -681,7 +681,7 @@ public sealed class GameScene : Scene
         _camera.Update(_players.Local.Position + new Vector2(1f), viewport.Width, viewport.Height);
         // WorldText scales baked fonts to match the camera zoom, only while a
         // script holds it — see WorldText.Zoom (ccscriptengine.cs:15579-15624,
-        // decl.txt:822-850 setFocus).
+        // setFocus).
         WorldText.Zoom = _camera.AppliedZoom;
         _players.PositionOverlays(_camera.OffsetPx, _camera.AppliedZoom);
         // Head balloons track their NPC / remote player per frame (the
@@ -691,9 +691,7 @@ public sealed class GameScene : Scene
         // the capture. Two-pass as on the server — stamping step, then a
         // blur of just that rect (ccscriptengine.cs:8252-8338).
         _lightScratch.Clear();
-        // Light sources (LightSourcesflagwork.md §"This flag is light
-        // sources." / "a lighting effect is enabled on either the Player or
-        // NPC"): each NPC/player with the lightsource attr adds a source at
+        // Light sources: each NPC/player with the lightsource attr adds a source at
         // its position, gated on its shareability (server at-least for
         // "Everybody", self-or-server-player for "All players") so the client
         // renders exactly what the server would have computed.
@@ -706,8 +704,8 @@ public sealed class GameScene : Scene
     public override Matrix WorldTransform => _camera.Transform;
 
     /// <summary>
-    /// Link touch-and-warp — re-expression of Level30.txt.out.js:24027-24258,
-    /// verified against vanilla dumps: links have no level-side touch logic;
+    /// Link touch-and-warp — verified against vanilla dumps: links have no
+    /// level-side touch logic;
     /// the server evaluates touch (Levels.cs). Edge-detected (set
     /// _inLink on enter to avoid warps on spawn).
     /// </summary>
@@ -836,7 +834,7 @@ public sealed class GameScene : Scene
     /// AND echoed to attached GScripts as a local chat (the `true` parameter),
     /// so a script like weaponSetChatAndNick.gs2bc can react to the nick
     /// change. Other /-commands are swallowed, not sent (no server command
-    /// parser, spec 2.2.2). Everything else is sent as chat, shown locally,
+    /// parser). Everything else is sent as chat, shown locally,
     /// and echoed to scripts through the chat-events path below.
     /// </summary>
     private void SubmitChat(string text)
@@ -849,7 +847,7 @@ public sealed class GameScene : Scene
         }
         else if (text.Equals("showname", StringComparison.OrdinalIgnoreCase))
         {
-            // setNick command for showing the own nick tag (19.1.3)
+            // setNick command for showing the own nick tag
             _players!.Local.ShowNameTag();
         }
         else if (text.StartsWith('/'))
@@ -890,7 +888,7 @@ public sealed class GameScene : Scene
         }
         else if (tabPressed && !Ctx.Gui.TextInputFocused)
         {
-            // Focused GUI text entry outranks Tab (GraalGui.txt:358, 2.4.3).
+            // Focused GUI text entry outranks Tab.
             _chatBar.Open();
         }
     }
@@ -947,7 +945,7 @@ public sealed class GameScene : Scene
         _projectiles!.Draw(spriteBatch);
         _images.DrawOverPlayer(spriteBatch, view);
 
-        // Particle emitters (ParticleEmitters.md §5.2): additive world pass over
+        // Particle emitters: additive world pass over
         // the images, under the (transform-only) lighting darkness. World space.
         _particles!.Draw(spriteBatch, WorldTransform, view);
 
@@ -955,7 +953,7 @@ public sealed class GameScene : Scene
         // (server imagehalo.gif sprites around sources, ccscriptengine.cs
         // :8224-8250) — the server composites sources around the GUI
         // element stack, so a GUI drawn here keeps its server-side
-        // positions (GUIs.md risk 4).
+        // positions.
         _lighting!.Draw(spriteBatch, WorldTransform);
     }
 
@@ -963,7 +961,7 @@ public sealed class GameScene : Scene
     {
         var viewport = Ctx.Game.GraphicsDevice.Viewport.Bounds;
         // Always drawn, even with an empty image layer: its chrome draws
-        // also clean up the GUI auto-animation popups (decl.txt:1100-1122).
+        // also clean up the GUI auto-animation popups.
         _images!.DrawScreen(spriteBatch, viewport);
     }
 
@@ -984,7 +982,7 @@ public sealed class GameScene : Scene
 
     private void SendClientFlag(string name, string json)
     {
-        // "Everybody" trust model over a v1 link (spec §5.2.6).
+        // "Everybody" trust model over a v1 link.
         Ctx.Network.Flags.Apply("client", name, json);
         // Applied to the local flag store first, then sent. A null value goes over the wire as an
         // empty string.
@@ -1114,7 +1112,7 @@ public sealed class GameScene : Scene
     /// <summary>Position all member-local world drawing (overlay text, NPC
     /// graphics, lights) adds to turn a server world anchor into member
     /// pixels: member pixel = world position − this origin, where the world
-    /// anchor is "local pixel + cell origin" (decl.txt:2889 setPos;
+    /// anchor is "local pixel + cell origin" (setPos;
     /// gmap.cs:59-73 for the tile-grid frame). Zero here.</summary>
     private Vector2? LevelOriginFor(string levelName)
     {
@@ -1137,7 +1135,7 @@ public sealed class GameScene : Scene
     {
         // A .gmap is a zoned collective — a different beast from a level, and
         // namespaced by the folder walk rather than exposed as one level's
-        // SquareLevelKeys (gmap.txt.out.js:7180-7238, decl.txt:1797-1849).
+        // SquareLevelKeys.
         if (levelName.EndsWith(".gmap", StringComparison.OrdinalIgnoreCase))
         {
             EnterGmap(levelName, spawn);
@@ -1207,7 +1205,7 @@ public sealed class GameScene : Scene
         // gmap entry, and the other way round.
         Ctx.Network.Levels.RequestGmap(gmapName, info =>
         {
-            if (seq != _enterSeq) return;                 // superseded (CLAUDE.md)
+            if (seq != _enterSeq) return;                 // superseded
             // A failed gmap listing leaves the current map as it is.
             if (info is null)
             {
@@ -1237,9 +1235,9 @@ public sealed class GameScene : Scene
             // the same cells.
             var window = new List<(int cx, int cy)>(ctx.WindowCells(center));
 
-            // Tileset + dimension-gated member data: one shared tileset load
-            // (spec 12.5), then the member reads. Build the window only when
-            // every piece has landed (CLAUDE.md callback pattern).
+            // Tileset + dimension-gated member data: one shared tileset load,
+            // then the member reads. Build the window only when
+            // every piece has landed.
             int outstanding = 1 + window.Count;
             void PieceDone()
             {
@@ -1265,7 +1263,7 @@ public sealed class GameScene : Scene
                     }
                     else if (data.Width != ctx.SegW || data.Height != ctx.SegH)
                     {
-                        // Spec 20.2: dimension check — a member is exactly
+                        // Dimension check — a member is exactly
                         // one segment; anything else is a bad member, dropped.
                         Console.WriteLine(
                             $"[gmap] Member '{memberName}' is {data.Width}x{data.Height}, " +
@@ -1289,8 +1287,7 @@ public sealed class GameScene : Scene
     }
 
     /// <summary>Installs a freshly-entered gmap window and tells the server
-    /// where the player is (PlayerEnterLevelPacket → to-level scripts fire,
-    /// GMAPs.md risk 5).</summary>
+    /// where the player is (PlayerEnterLevelPacket → to-level scripts fire).</summary>
     private void FinishGmapEntry(GmapContext ctx, ValueTuple<int, int> center,
                                  Vector2? spawn)
     {
@@ -1350,8 +1347,7 @@ public sealed class GameScene : Scene
     /// <summary>
     /// Recomputes the zone-centred window around the local player: evicts
     /// loaded cells that left the window (static slot reverts to border,
-    /// NPC instances dropped — ZoneNpcLevelTransitionAPI.md §RemoveLevel
-    /// path) and requests cells that entered it.
+    /// NPC instances dropped) and requests cells that entered it.
     /// </summary>
     private void UpdateGmapWindow()
     {
@@ -1359,8 +1355,8 @@ public sealed class GameScene : Scene
 
         var player = _players!.Local.Position;
         var newCenter = gz.CellAt(player.X + 1f, player.Y + 1f);
-        // A gmap is a bounded box of zones — it does NOT loop (vanilla 13.1.4;
-        // gmap.txt.out.js:15924-15929 drops a neighbour past its edge). Off
+        // A gmap is a bounded box of zones — it does NOT loop (vanilla
+        // drops a neighbour past its edge). Off
         // the map the center clamps to the edge zone, so the player stays
         // rendered and collided on it rather than vanishing into a wrapped one.
         newCenter = new ValueTuple<int, int>(
@@ -1424,7 +1420,7 @@ public sealed class GameScene : Scene
             }
             // Same dimension gate as the entry window: a differently-sized
             // member would be clipped incorrectly by the cached tileset
-            // binding, so it is dropped, never cached (spec 20.2).
+            // binding, so it is dropped, never cached.
             if (data.Width != ctx.SegW || data.Height != ctx.SegH)
             {
                 Console.WriteLine(
