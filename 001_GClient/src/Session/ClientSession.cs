@@ -412,9 +412,9 @@ public sealed class ClientSession
                     return;
                 }
                 global::System.Console.WriteLine("[session] " + ex.Message);
-                // A remote version above 11 means this client is the outdated side. The session
-                // signs out but keeps the saved token (forgetToken: false).
-                var outdated = ex.RemoteVersion > 11;
+                // A remote version above SecureChannel.ProtocolVersion means this client is the
+                // outdated side. The session signs out but keeps the saved token (forgetToken: false).
+                var outdated = ex.RemoteVersion > SecureChannel.ProtocolVersion;
                 if (outdated)
                 {
                     _ctx!.Updates.MarkProtocolRejected();
@@ -431,7 +431,7 @@ public sealed class ClientSession
                 if (attempt == _attempt)
                 {
                     OnConnectFailed(ex is ProtocolVersionMismatchException pex
-                        ? pex.RemoteVersion > 11
+                        ? pex.RemoteVersion > SecureChannel.ProtocolVersion
                             ? "That server runs a newer version — update your client to join it."
                             : "That server runs an older version than your client."
                         : ex is ServerIdentityMismatchException
