@@ -23,11 +23,11 @@ public static class GmapCollision
         // The 0.001 inset keeps an edge lying exactly on a cell border from pulling in the
         // neighbour. With segWidth 64, x 0 and w 64, (64 - 0.001) / 64 floors to 0, so only column
         // 0 is tested.
-        var minCol = (int)MathF.Floor((x + 0.001f) / segWidth);
-        var minRow = (int)MathF.Floor((y + 0.001f) / segHeight);
+        var minCol = (int)MathF.Floor((x + LevelData.CollisionEpsilon) / segWidth);
+        var minRow = (int)MathF.Floor((y + LevelData.CollisionEpsilon) / segHeight);
         // Math.Max keeps max ≥ min when w or h is zero or under 0.002 and the insets cross.
-        var maxCol = Math.Max(minCol, (int)MathF.Floor((x + w - 0.001f) / segWidth));
-        var maxRow = Math.Max(minRow, (int)MathF.Floor((y + h - 0.001f) / segHeight));
+        var maxCol = Math.Max(minCol, (int)MathF.Floor((x + w - LevelData.CollisionEpsilon) / segWidth));
+        var maxRow = Math.Max(minRow, (int)MathF.Floor((y + h - LevelData.CollisionEpsilon) / segHeight));
         // The whole rect is blocked if any part of it lies off the grid.
         if (minCol < 0 || minRow < 0 || maxCol >= gridWidth || maxRow >= gridHeight)
         {
