@@ -320,11 +320,11 @@ public sealed partial class JscEngine : JsEngine
             {
                 stack = ToStringValue(stackVal);
             }
-            var line = GetPropertyNoThrow(exception, "sourceURL");
+            var sourceUrl = GetPropertyNoThrow(exception, "sourceURL");
             var lineNo = GetPropertyNoThrow(exception, "line");
-            if (line != IntPtr.Zero && JscNative.JSValueGetType(_ctx, line) == JscNative.TypeString)
+            if (sourceUrl != IntPtr.Zero && JscNative.JSValueGetType(_ctx, sourceUrl) == JscNative.TypeString)
             {
-                var where = ToStringValue(line);
+                var where = ToStringValue(sourceUrl);
                 if (lineNo != IntPtr.Zero && JscNative.JSValueGetType(_ctx, lineNo) == JscNative.TypeNumber)
                 {
                     where += ":" + (int)JscNative.JSValueToNumber(_ctx, lineNo, null);
@@ -430,8 +430,8 @@ public sealed partial class JscEngine : JsEngine
         IntPtr* argv, IntPtr* exception)
     {
         // The map is keyed by global context, and ctx here may be an inner execution context.
-        var group = JscNative.JSContextGetGlobalContext(ctx);
-        if (!Engines.TryGetValue(group, out var engine))
+        var globalContext = JscNative.JSContextGetGlobalContext(ctx);
+        if (!Engines.TryGetValue(globalContext, out var engine))
         {
             return JscNative.JSValueMakeUndefined(ctx);
         }
