@@ -183,8 +183,7 @@ public sealed partial class JscEngine : JsEngine
     {
         if (!_protos.TryGetValue(type, out var proto))
         {
-            var src = HostBinder.GetTypeInfo(type).SpecJson;
-            proto = (JscObject)_defineType.Invoke(src)!;
+            proto = (JscObject)_defineType.Invoke(HostBinder.GetTypeInfo(type).SpecJson)!;
             _protos[type] = proto;
         }
         return proto;
@@ -444,8 +443,7 @@ public sealed partial class JscEngine : JsEngine
             var handle = JscNative.JSObjectGetPrivate(argv[0]);
             var target = GCHandle.FromIntPtr(handle).Target!;
             var member = (int)JscNative.JSValueToNumber(ctx, argv[1], null);
-            var n = (int)argc;
-            var args = new object?[n - 2];
+            var args = new object?[(int)argc - 2];
             for (int i = 0; i < args.Length; i++)
             {
                 args[i] = engine.FromJs(argv[i + 2]);
