@@ -436,7 +436,7 @@ public sealed partial class JscEngine : JsEngine
         }
         try
         {
-            if (argc < (UIntPtr)2 || !JscNative.JSValueIsObjectOfClass(ctx, argv[0], HostClass))
+            if (argc < 2 || !JscNative.JSValueIsObjectOfClass(ctx, argv[0], HostClass))
             {
                 throw new InvalidOperationException("Host member called on a non-host object.");
             }
@@ -455,7 +455,7 @@ public sealed partial class JscEngine : JsEngine
             var js = JscNative.CreateString(ex.Message);
             var jv = JscNative.JSValueMakeString(ctx, js);
             JscNative.JSStringRelease(js);
-            *exception = JscNative.JSObjectMakeError(ctx, (UIntPtr)1, &jv, null);
+            *exception = JscNative.JSObjectMakeError(ctx, 1, &jv, null);
             return JscNative.JSValueMakeUndefined(ctx);
         }
     }
