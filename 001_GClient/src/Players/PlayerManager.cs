@@ -548,7 +548,7 @@ public sealed partial class PlayerManager : IDisposable
         // axis instead of 6.
         direction.Normalize();
         // At 60 fps: 6 × 1/60 = 0.1 tiles per frame along the pressed direction.
-        var delta_ = direction * Player.Speed * delta;
+        var step = direction * Player.Speed * delta;
 
         // Each axis moves on its own so the player slides along walls, and a
         // player whose footprint is already blocked may move freely to get
@@ -556,12 +556,12 @@ public sealed partial class PlayerManager : IDisposable
         var startBlocked = FootprintBlocked(Local.Position.X, Local.Position.Y);
         // The footprint stays fully inside the level. With a width of 64 and a size of 2, X stays
         // in [0, 62].
-        var clampedX = MathHelper.Clamp(Local.Position.X + delta_.X, 0, _levelWidth - Player.SizeTiles);
+        var clampedX = MathHelper.Clamp(Local.Position.X + step.X, 0, _levelWidth - Player.SizeTiles);
         // X is tested at the old Y and Y at the new X, so one axis can still move when the other
         // is blocked.
         if (startBlocked || !FootprintBlocked(clampedX, Local.Position.Y))
             Local.Position.X = clampedX;
-        var clampedY = MathHelper.Clamp(Local.Position.Y + delta_.Y, 0, _levelHeight - Player.SizeTiles);
+        var clampedY = MathHelper.Clamp(Local.Position.Y + step.Y, 0, _levelHeight - Player.SizeTiles);
         if (startBlocked || !FootprintBlocked(Local.Position.X, clampedY))
             Local.Position.Y = clampedY;
 
