@@ -11,17 +11,17 @@ public class ClientSettingsTests
         // Read once, when ClientSettings first resolves its data folder.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("gclient-settings-").FullName);
 
-    static string File_ => Path.Join(ClientSettings.DataDir, "settings.dev.json");
+    static string SettingsFile => Path.Join(ClientSettings.DataDir, "settings.dev.json");
     static string Release => Path.Join(AppContext.BaseDirectory, "release.json");
 
     [Fact]
     public void LoadsTheFileSavesItAndReleaseJsonOverridesTheKeysItNames()
     {
-        Assert.StartsWith(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, File_);
+        Assert.StartsWith(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, SettingsFile);
         try
         {
             Directory.CreateDirectory(ClientSettings.DataDir);
-            File.WriteAllText(File_, """{ "Email": "a@b.c", "AuthUrl": "http://127.0.0.1:5000", "LoginServerPort": 15000 }""");
+            File.WriteAllText(SettingsFile, """{ "Email": "a@b.c", "AuthUrl": "http://127.0.0.1:5000", "LoginServerPort": 15000 }""");
             var dev = ClientSettings.Load();
             Assert.Equal(("a@b.c", "http://127.0.0.1:5000", 15000, false), (dev.Email, dev.AuthUrl, dev.LoginServerPort, dev.IsRelease));
 
@@ -31,12 +31,12 @@ public class ClientSettingsTests
 
             release.Nickname = "nick";
             release.Save();
-            var saved = JsonNode.Parse(File.ReadAllText(File_))!.AsObject();
+            var saved = JsonNode.Parse(File.ReadAllText(SettingsFile))!.AsObject();
             Assert.Equal("nick", (string?)saved["Nickname"]);
             Assert.False(saved.ContainsKey("IsRelease"));
 
             // A broken file keeps the defaults; a broken release.json still marks a release build.
-            File.WriteAllText(File_, "{ not json");
+            File.WriteAllText(SettingsFile, "{ not json");
             File.WriteAllText(Release, "{ not json");
             var broken = ClientSettings.Load();
             Assert.Equal(("", "http://127.0.0.1:4000", 14901, true), (broken.Email, broken.AuthUrl, broken.LoginServerPort, broken.IsRelease));
