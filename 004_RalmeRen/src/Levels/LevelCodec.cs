@@ -160,8 +160,7 @@ public static class LevelCodec
             level.LayerTilesets.Add(ts);
 
             // Tile ids are range-checked against this layer's own tileset, not the level's.
-            var stream = r.ReadBytes();
-            level.Layers.Add(DecodeRle(stream, tileCount, ts.WidthTiles * ts.HeightTiles));
+            level.Layers.Add(DecodeRle(r.ReadBytes(), tileCount, ts.WidthTiles * ts.HeightTiles));
         }
 
         level.Collision = version >= 2 ? DecodeCollisionRle(r.ReadBytes(), tileCount) : FilledCollision(tileCount);

@@ -20,8 +20,7 @@ public static class CodeEditing
 	{
 		// Searching from index - 1 makes a caret just after a newline belong to the next line.
 		// When no newline is found, -1 + 1 gives 0.
-		int start = index > 0 ? text.LastIndexOf('\n', index - 1) + 1 : 0;
-		return start;
+		return index > 0 ? text.LastIndexOf('\n', index - 1) + 1 : 0;
 	}
 
 	private static int LineEnd(string text, int index)

@@ -151,8 +151,7 @@ public sealed class RcFolderRootsPacket : IPacket
 
         for (int i = 0; i < count; i++)
         {
-            var category = (AssetCategory)reader.ReadByte();
-            Roots.Add((category, reader.ReadString()));
+            Roots.Add(((AssetCategory)reader.ReadByte(), reader.ReadString()));
         }
     }
 }
