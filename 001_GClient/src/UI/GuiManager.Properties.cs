@@ -6,8 +6,6 @@ using Gum.Forms.Controls;
 using Gum.Forms.DefaultVisuals.V3;
 using Gum.GueDeriving;
 using Microsoft.Xna.Framework;
-using IFsWindow = Gum.Forms.Window;
-using IfsLabel = Gum.Forms.Controls.Label;
 
 namespace GClient.UI
 {
@@ -95,7 +93,7 @@ namespace GClient.UI
                     if (entry.Control is TextBoxBase ph) ph.Placeholder = value.GetString() ?? "";
                     break;
                 case "canresize":
-                    if (entry.Control is IFsWindow win) win.ResizeMode = value.GetBoolean() ? ResizeMode.CanResize : ResizeMode.NoResize;
+                    if (entry.Control is Window win) win.ResizeMode = value.GetBoolean() ? ResizeMode.CanResize : ResizeMode.NoResize;
                     break;
                 case "canclose":
                     if (entry.CloseButton is not null) entry.CloseButton.IsVisible = value.GetBoolean();
@@ -191,7 +189,7 @@ namespace GClient.UI
                                                          : RenderingLibrary.Graphics.HorizontalAlignment.Left;
                     break;
                 case "color": // Label = its text colour; a skinned window = its panel colour; otherwise the background fill
-                    if (entry.Control is IfsLabel && entry.Control.Visual is TextRuntime tr)
+                    if (entry.Control is Label && entry.Control.Visual is TextRuntime tr)
                     {
                         if (TryParseColor(value.GetString() ?? "", out byte r, out byte g, out byte b, out byte ca))
                         {

@@ -15,7 +15,6 @@ using Gum.Managers;
 using Gum.Wireframe;
 using MonoGameGum;
 using RalmeRen.Networking;
-using GueControl = Gum.Forms.Controls.FrameworkElement;
 
 namespace GClient.UI;
 
@@ -299,7 +298,7 @@ public sealed partial class GuiManager
             SetVisualBackgroundColor(entry.Control, Color.White);
     }
 
-    private static Color? GetVisualBackgroundColor(GueControl control) => control.Visual switch
+    private static Color? GetVisualBackgroundColor(FrameworkElement control) => control.Visual switch
     {
         ButtonVisual visual => visual.BackgroundColor,
         WindowVisual visual => visual.BackgroundColor,
@@ -310,7 +309,7 @@ public sealed partial class GuiManager
         _ => null,
     };
 
-    private static void SetVisualBackgroundColor(GueControl control, Color color)
+    private static void SetVisualBackgroundColor(FrameworkElement control, Color color)
     {
         switch (control.Visual)
         {
@@ -377,7 +376,7 @@ public sealed partial class GuiManager
         if (keep) radio.GroupName = radio.GroupName;
     }
 
-    private static void Detach(GueControl control)
+    private static void Detach(FrameworkElement control)
     {
         // A visual with no parent is taken to be on the root.
         if (control.Visual.Parent != null) control.Visual.Parent = null;
@@ -443,7 +442,7 @@ public sealed partial class GuiManager
         foreach (var button in entry.TabButtons)
         {
             // Forget the old text defaults so TextDefaults holds no text from removed tabs.
-            if (((GueControl)button).Visual is ButtonVisual oldVisual)
+            if (((FrameworkElement)button).Visual is ButtonVisual oldVisual)
                 entry.TextDefaults.RemoveAll(t => t.T == oldVisual.TextInstance);
             button.Visual.Parent = null; // the strip's own Children list removes it
         }
@@ -517,12 +516,12 @@ public sealed partial class GuiManager
         {
             var button = entry.TabButtons[i];
             // Non-themed tabs keep the stock look; only the index is tracked for them.
-            if (((GueControl)button).Visual is not ThemedButtonVisual native) continue;
+            if (((FrameworkElement)button).Visual is not ThemedButtonVisual native) continue;
             var selected = i == index;
             native.Pieces.Normal = selected ? "tab.selected" : "tab";
             native.Pieces.Hover = selected ? "tab.selected" : "tab.hover";
             // Re-apply the visual's state now so the new pieces paint without waiting for input.
-            ((GueControl)button).UpdateState();
+            ((FrameworkElement)button).UpdateState();
         }
     }
 }
