@@ -285,7 +285,7 @@ internal sealed class GuiCanvas : IDisposable
 		float[] n = op.N;
 		// Premultiplies the colour for the AlphaBlend formula, e.g. (255, 0, 0, 128) becomes (128,
 		// 0, 0, 128).
-		Color color = Color.FromNonPremultiplied((int)op.Color.R, (int)op.Color.G, (int)op.Color.B, (int)op.Color.A);
+		Color color = Color.FromNonPremultiplied(op.Color.R, op.Color.G, op.Color.B, op.Color.A);
 		switch (op.Kind)
 		{
 			case OpKind.ClearAll:
@@ -494,7 +494,7 @@ internal sealed class GuiCanvas : IDisposable
 		float x = op.N[0];
 		if (op.Style.Contains('c')) // centred on x
 			x -= font.MeasureString(op.Name).X / 2;
-		Color color = Color.FromNonPremultiplied((int)op.Color.R, (int)op.Color.G, (int)op.Color.B, (int)op.Color.A);
+		Color color = Color.FromNonPremultiplied(op.Color.R, op.Color.G, op.Color.B, op.Color.A);
 		Use(batch, StateFor(op.Blend, true));
 		batch.DrawString(font, op.Name, new Vector2(MathF.Round(x), MathF.Round(op.N[1])), color);
 		return true;

@@ -147,7 +147,7 @@ public sealed partial class GuiManager
             text.Alpha = (int)Math.Round(entry.LabelAlpha * entry.Opacity); return;
         }
 
-        if (((GumVisual)entry.Control.Visual).RenderableComponent is not RenderingLibrary.Graphics.InvisibleRenderable renderable) return;
+        if (entry.Control.Visual.RenderableComponent is not RenderingLibrary.Graphics.InvisibleRenderable renderable) return;
         // Opaque value-add panels stay on the fast default target. Compositing one panel is
         // effectively a full-window target, which the Windows iGPU pays for on every frame.
         bool fade = entry.Opacity < 1f;

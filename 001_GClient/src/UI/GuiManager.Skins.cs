@@ -442,7 +442,7 @@ public sealed partial class GuiManager
         foreach (var button in entry.TabButtons)
         {
             // Forget the old text defaults so TextDefaults holds no text from removed tabs.
-            if (((FrameworkElement)button).Visual is ButtonVisual oldVisual)
+            if (button.Visual is ButtonVisual oldVisual)
                 entry.TextDefaults.RemoveAll(t => t.T == oldVisual.TextInstance);
             button.Visual.Parent = null; // the strip's own Children list removes it
         }
@@ -516,12 +516,12 @@ public sealed partial class GuiManager
         {
             var button = entry.TabButtons[i];
             // Non-themed tabs keep the stock look; only the index is tracked for them.
-            if (((FrameworkElement)button).Visual is not ThemedButtonVisual native) continue;
+            if (button.Visual is not ThemedButtonVisual native) continue;
             var selected = i == index;
             native.Pieces.Normal = selected ? "tab.selected" : "tab";
             native.Pieces.Hover = selected ? "tab.selected" : "tab.hover";
             // Re-apply the visual's state now so the new pieces paint without waiting for input.
-            ((FrameworkElement)button).UpdateState();
+            button.UpdateState();
         }
     }
 }
