@@ -784,8 +784,8 @@ public sealed partial class GuiManager
         {
             if (entry.Canvas is not { } canvas) continue;
             // Canvases draw in design space, not screen pixels, clamped to 1..4096 per side.
-            int width = Math.Clamp((int)MathF.Ceiling(DesignWidth(entry)), 1, 4096);
-            int height = Math.Clamp((int)MathF.Ceiling(DesignHeight(entry)), 1, 4096);
+            int width = Math.Clamp((int)MathF.Ceiling(DesignWidth(entry)), 1, GuiCanvas.MaxSize);
+            int height = Math.Clamp((int)MathF.Ceiling(DesignHeight(entry)), 1, GuiCanvas.MaxSize);
             if (canvas.Target != null && canvas.Target.Width == width && canvas.Target.Height == height && canvas.Ops.Count == 0)
             {
                 continue;

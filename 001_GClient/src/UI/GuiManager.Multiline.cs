@@ -106,7 +106,7 @@ public sealed partial class GuiManager
                 int digits = Math.Max(2, lineNoCount.ToString().Length);
                 // This measures a string of `digits` nines. Example: 150 lines gives digits 3, so
                 // "999" is measured, scaled by FontScale, 6 is added and the result rounded up.
-                gutterWidth = float.Ceiling(txt.MeasureString("9" + new string('9', digits - 1)) * txt.FontScale + 6);
+                gutterWidth = float.Ceiling(txt.MeasureString("9" + new string('9', digits - 1)) * txt.FontScale + GutterPadding);
             }
 
             float lineH = txt.LineHeightInPixels * txt.FontScale * txt.LineHeightMultiplier;
@@ -137,7 +137,7 @@ public sealed partial class GuiManager
             // The horizontal bar's strip takes height from the text, so the vertical
             // bar is re-checked once the horizontal one shows.
             if (hWouldScrollB && !vWouldScrollB)
-                vWouldScrollB = contentH > totalH - 24 - vInset;
+                vWouldScrollB = contentH > totalH - ScrollBarThickness - vInset;
 
             var chrome = (gutterWidth, vWouldScrollB, hWouldScrollB);
             // Tuple equality compares all three parts, so the layout below is rewritten only when

@@ -405,7 +405,7 @@ public sealed partial class GuiManager
 		vertical.Visual.YUnits = Gum.Converters.GeneralUnitType.PixelsFromSmall;
 		vertical.Visual.Y = 0;
 		vertical.Visual.WidthUnits = Gum.DataTypes.DimensionUnitType.Absolute;
-		vertical.Visual.Width = 24;
+		vertical.Visual.Width = ScrollBarThickness;
 		vertical.Visual.HeightUnits = Gum.DataTypes.DimensionUnitType.RelativeToParent;
 		vertical.Visual.Height = 0;
 
@@ -431,7 +431,7 @@ public sealed partial class GuiManager
 		horizontal.Visual.Y = 0;
 		horizontal.Visual.WidthUnits = Gum.DataTypes.DimensionUnitType.RelativeToParent;
 		horizontal.Visual.HeightUnits = Gum.DataTypes.DimensionUnitType.Absolute;
-		horizontal.Visual.Height = 24;
+		horizontal.Visual.Height = ScrollBarThickness;
 
 		horizontal.ValueChangedByUi += (_, _) =>
 		{

@@ -460,7 +460,7 @@ public sealed partial class GuiManager
                 var visual = button.Visual;
                 visual.WidthUnits = DimensionUnitType.RelativeToChildren;
                 // With RelativeToChildren, this 20 is added to the text's width as padding.
-                visual.Width = 20f;
+                visual.Width = TabPadding;
                 visual.HeightUnits = DimensionUnitType.PercentageOfParent;
                 visual.Height = 100f;
                 if (visual is ButtonVisual native)
