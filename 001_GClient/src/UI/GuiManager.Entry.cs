@@ -258,7 +258,7 @@ public sealed partial class GuiManager
         /// -1 means no tab is selected.
         /// </summary>
         public int TabSelected { get; set; } = -1;
-        public (bool VisualsOnly, bool Instant)? TabStyle { get; set; }
+        public (bool Bold, bool Italic)? TabStyle { get; set; }
 
         public double Step { get; set; }
         public float? TextTop { get; set; }
@@ -270,7 +270,7 @@ public sealed partial class GuiManager
         public ScrollBar? VScroll { get; set; }
         public ScrollBar? HScroll { get; set; }
 
-        public (float W, bool Custom, bool Default)? ChromeLayout { get; set; }
+        public (float GutterWidth, bool Vertical, bool Horizontal)? ChromeLayout { get; set; }
 
         // The canvas, null on every other control.
         public GuiCanvas? Canvas { get; set; }
