@@ -68,22 +68,22 @@ public sealed partial class GuiManager
             // Line-number gutter: one number per '\n'-delimited line (empty lines
             // included); wrap-induced continuations get no number.
             float gutterWidth = 0;
-            if (e.GutterText is { } guttery && e.Gutter is not null)
+            if (e.GutterText is { } gutterText && e.Gutter is not null)
             {
                 // The numbers use the text's own font and vertical placement so each
                 // number lines up with the line it numbers.
-                if (guttery.Font != textRt.Font) guttery.Font = textRt.Font;
-                if (guttery.FontSize != textRt.FontSize) guttery.FontSize = textRt.FontSize;
-                if (guttery.IsBold != textRt.IsBold) guttery.IsBold = textRt.IsBold;
-                if (guttery.IsItalic != textRt.IsItalic) guttery.IsItalic = textRt.IsItalic;
-                if (guttery.FontScale != textRt.FontScale) guttery.FontScale = textRt.FontScale;
-                if (guttery.VerticalAlignment != textRt.VerticalAlignment) guttery.VerticalAlignment = textRt.VerticalAlignment;
+                if (gutterText.Font != textRt.Font) gutterText.Font = textRt.Font;
+                if (gutterText.FontSize != textRt.FontSize) gutterText.FontSize = textRt.FontSize;
+                if (gutterText.IsBold != textRt.IsBold) gutterText.IsBold = textRt.IsBold;
+                if (gutterText.IsItalic != textRt.IsItalic) gutterText.IsItalic = textRt.IsItalic;
+                if (gutterText.FontScale != textRt.FontScale) gutterText.FontScale = textRt.FontScale;
+                if (gutterText.VerticalAlignment != textRt.VerticalAlignment) gutterText.VerticalAlignment = textRt.VerticalAlignment;
 
-                if (guttery.YUnits != textRt.YUnits) guttery.YUnits = textRt.YUnits;
-                if (guttery.YOrigin != textRt.YOrigin) guttery.YOrigin = textRt.YOrigin;
-                if (guttery.HeightUnits != textRt.HeightUnits) guttery.HeightUnits = textRt.HeightUnits;
-                if (guttery.Height != textRt.Height) guttery.Height = textRt.Height;
-                if (guttery.Y != textRt.Y) guttery.Y = textRt.Y;
+                if (gutterText.YUnits != textRt.YUnits) gutterText.YUnits = textRt.YUnits;
+                if (gutterText.YOrigin != textRt.YOrigin) gutterText.YOrigin = textRt.YOrigin;
+                if (gutterText.HeightUnits != textRt.HeightUnits) gutterText.HeightUnits = textRt.HeightUnits;
+                if (gutterText.Height != textRt.Height) gutterText.Height = textRt.Height;
+                if (gutterText.Y != textRt.Y) gutterText.Y = textRt.Y;
 
                 var gutterSb = new System.Text.StringBuilder();
                 int lineNoCount = 0;
@@ -100,7 +100,7 @@ public sealed partial class GuiManager
                 if (wrapped is { Count: > 0 } && wrapped[^1].EndsWith('\n'))
                     gutterSb.Append('\n').Append(++lineNoCount);  // trailing '\n'-ended line still counts
                 var gutterStr = gutterSb.ToString();
-                if (guttery.Text != gutterStr) guttery.Text = gutterStr;
+                if (gutterText.Text != gutterStr) gutterText.Text = gutterStr;
 
                 // Width of at least two '9' digits (more for larger line counts) plus 6px.
                 int digits = Math.Max(2, lineNoCount.ToString().Length);
@@ -129,17 +129,17 @@ public sealed partial class GuiManager
                     maxLineW = System.Math.Max(maxLineW, txt.MeasureString(wl) * txt.FontScale);
             float totalW = v.GetAbsoluteWidth();
             float totalH = v.GetAbsoluteHeight();
-            bool vWouldScrollB = contentH > totalH - vInset;
-            bool hWouldScrollB = noWrap &&
+            bool vWouldScroll = contentH > totalH - vInset;
+            bool hWouldScroll = noWrap &&
                           maxLineW > totalW - gutterWidth
-                            - (vWouldScrollB ? SB_THICK : 0)
+                            - (vWouldScroll ? SB_THICK : 0)
                             - hInset;
             // The horizontal bar's strip takes height from the text, so the vertical
             // bar is re-checked once the horizontal one shows.
-            if (hWouldScrollB && !vWouldScrollB)
-                vWouldScrollB = contentH > totalH - ScrollBarThickness - vInset;
+            if (hWouldScroll && !vWouldScroll)
+                vWouldScroll = contentH > totalH - ScrollBarThickness - vInset;
 
-            var chrome = (gutterWidth, vWouldScrollB, hWouldScrollB);
+            var chrome = (gutterWidth, vWouldScroll, hWouldScroll);
             // Tuple equality compares all three parts, so the layout below is rewritten only when
             // the gutter width or a bar's visibility changes.
             if (e.ChromeLayout != chrome)
@@ -147,8 +147,8 @@ public sealed partial class GuiManager
             e.ChromeLayout = chrome;
 
             // Re-anchor only when the gutter width or a bar's visibility changed.
-            float rightReserved = vWouldScrollB ? SB_THICK : 0;
-            float botReserved = hWouldScrollB ? SB_THICK : 0;
+            float rightReserved = vWouldScroll ? SB_THICK : 0;
+            float botReserved = hWouldScroll ? SB_THICK : 0;
             var cc = v.ClipContainer;
             cc.XOrigin = HorizontalAlignment.Left;   // left edge (x=0), shifted right by the gutter's width
             cc.XUnits = GeneralUnitType.PixelsFromSmall;
@@ -166,16 +166,16 @@ public sealed partial class GuiManager
                 gutter.Width = gutterWidth;
                 gutter.Height = -botReserved;
             }
-            e.VScroll.IsVisible = vWouldScrollB;
+            e.VScroll.IsVisible = vWouldScroll;
             e.VScroll.Visual.Height = -botReserved;   // reserve the horizontal bar's own strip below itself
-            e.HScroll.IsVisible = hWouldScrollB;
+            e.HScroll.IsVisible = hWouldScroll;
             e.HScroll.Visual.X = gutterWidth;            // starts after the gutter's own strip on its left
             e.HScroll.Visual.Width = -(gutterWidth + rightReserved);   // and reserves the vertical bar's strip on its right
             }
 
             // Sync the bars' ranges to the clip container's size, in the same
             // coordinates the text lays itself out in.
-            if (vWouldScrollB)
+            if (vWouldScroll)
             {
                 // This reads the clip container after any re-anchor above, so the range uses the
                 // height that is left once the horizontal strip is taken out.
@@ -187,7 +187,7 @@ public sealed partial class GuiManager
                     (e.TextTop ?? 0) - textRt.Y);  // value: inset top - displacement
             }
 
-            if (hWouldScrollB)
+            if (hWouldScroll)
             {
                 float viewportW = v.ClipContainer.GetAbsoluteWidth();
                 // The floor of 1 keeps the small step from being 0 when the space glyph measures 0
@@ -237,8 +237,8 @@ public sealed partial class GuiManager
                 // With no TextLeft recorded, the current X serves as the rest position, so that X
                 // becomes the right-hand limit of the clamp.
                 float originLeft = e.TextLeft ?? tv.TextInstance.X;  // the text's rest position
-                float totalWW = tv.ClipContainer.GetAbsoluteWidth();
-                float clipW = totalWW - 2 * System.Math.Max(0, originLeft);
+                float totalW = tv.ClipContainer.GetAbsoluteWidth();
+                float clipW = totalW - 2 * System.Math.Max(0, originLeft);
                 float maxScroll = System.Math.Max(0, contentW - clipW);
 
                 float caretW = System.Math.Max(1, txt.MeasureString(" ") * txt.FontScale);

@@ -294,9 +294,9 @@ public sealed partial class GuiManager
 
 			var visual = entry.Control.Visual;
 			var left = entry.Control.AbsoluteLeft;
-			var top2 = entry.Control.AbsoluteTop;
+			var topEdge = entry.Control.AbsoluteTop;
 			// Half-open bounds: a point on the right or bottom edge misses the control.
-			if (x < left || y < top2 || x >= left + visual.GetAbsoluteWidth() || y >= top2 + visual.GetAbsoluteHeight())
+			if (x < left || y < topEdge || x >= left + visual.GetAbsoluteWidth() || y >= topEdge + visual.GetAbsoluteHeight())
 			{
 				continue;
 			}

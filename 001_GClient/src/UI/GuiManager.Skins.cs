@@ -88,14 +88,14 @@ public sealed partial class GuiManager
             ApplySkinTexture(entry, cached);
             return;
         }
-        var control = entry.Name; // not the entry: _controls can swap it mid-resolution
+        var controlName = entry.Name; // not the entry: _controls can swap it mid-resolution
         AssetResolver(assetName, AssetCategory.Gui, path =>
         {
             if (path == null) { Console.WriteLine($"[gui] skin asset '{assetName}' not found."); return; }
             // A later SetSkin with another name, or ClearSkin (which empties SkinAsset), makes
             // SkinAsset differ here, so a stale response is dropped instead of overwriting the
             // newer skin.
-            if (!_controls.TryGetValue(control, out var e) || e.Skin == null || e.SkinAsset != assetName)
+            if (!_controls.TryGetValue(controlName, out var e) || e.Skin == null || e.SkinAsset != assetName)
                 return; // destroyed or re-skinned while the request was in flight
             if (!_textures.TryGetValue(path, out var texture))
             {
