@@ -272,12 +272,11 @@ public sealed partial class GuiManager
                 var stretchHost = (FrameworkElement)new Panel();
                 stretchHost.Visual.ClipsChildren = true;
                 // The content container is sized in absolute pixels inside the clipping host.
-                var stretchContainer = new ContainerRuntime
+                content = new ContainerRuntime
                 {
                     WidthUnits = DimensionUnitType.Absolute,
                     HeightUnits = DimensionUnitType.Absolute,
                 };
-                content = stretchContainer;
                 stretchHost.AddChild(content);
                 control = stretchHost;
                 break;
@@ -339,7 +338,7 @@ public sealed partial class GuiManager
                 tabsHost.Visual.WidthUnits = DimensionUnitType.Absolute;
                 tabsHost.Visual.HeightUnits = DimensionUnitType.Absolute;
                 tabsHost.Visual.ClipsChildren = true;
-                var tabStripContainer = new ContainerRuntime
+                tabStrip = new ContainerRuntime
                 {
                     Width = 100,
                     Height = 100,
@@ -348,7 +347,6 @@ public sealed partial class GuiManager
                     ChildrenLayout = Gum.Managers.ChildrenLayout.LeftToRightStack,
                     StackSpacing = 2,
                 };
-                tabStrip = tabStripContainer;
                 tabsHost.AddChild(tabStrip);
                 control = tabsHost;
                 break;
