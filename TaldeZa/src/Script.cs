@@ -180,12 +180,12 @@ public class Script
     private static bool IsFunction(JsObject module, string funcName)
     {
         var func = module.Get(funcName);
+        // An exported object that is not a function is no handler; asked before the dispose below.
+        var isFunction = func is JsObject { IsFunction: true };
         // JS function handles are IDisposable - dispose the probe result so a
         // non-invoked handle doesn't leak for the engine's lifetime.
         Discard(func);
-        // The type test only looks at the managed reference, so it still holds after the dispose
-        // above.
-        return func is JsObject;
+        return isFunction;
     }
 
     private static void Discard(object? value)

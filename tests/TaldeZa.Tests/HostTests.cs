@@ -28,6 +28,8 @@ public class HostTests
         h.TriggerGroupAction("npc", "onHit", "[]");
         Assert.True(h.TriggerScriptEvent("a", "onAsk"));
         Assert.Equal(["c", "i", "hit2!", "group", "hit3?", "group", "own"], h.Log);
+        // An exported object that is not a function is no handler.
+        Assert.False(h.Load("o", "onHit: {}").HasHandler("onHit"));
     }
 
     [Theory, V8, Jsc]
